@@ -1,0 +1,43 @@
+using Newtonsoft.Json;
+using System;
+
+namespace ExchangeAPI.Data
+{
+    /// <summary>
+    /// Subscription record read from JSON. The date fields are not nullable, so any date missing
+    /// from the JSON stays DateTime.MinValue.
+    /// </summary>
+    public class ApplicationSubscriptionHistory
+    {
+        /// <summary>
+        /// Parameterless constructor used by the JSON deserializer.
+        /// </summary>
+        public ApplicationSubscriptionHistory()
+        {
+        }
+
+        [JsonProperty(PropertyName = "subscriptionToken")]
+        public string SubscriptionToken { get; set; }
+
+        [JsonProperty(PropertyName = "expiryDateTime")]
+        public DateTime ExpiryDateTime { get; set; }
+
+        [JsonProperty(PropertyName = "expiredDateTime")]
+        public DateTime ExpiredDateTime { get; set; }
+
+        [JsonProperty(PropertyName = "createdDateTime")]
+        public DateTime CreatedDateTime { get; set; }
+
+        [JsonProperty(PropertyName = "activationDateTime")]
+        public DateTime ActivationDateTime { get; set; }
+
+        [JsonProperty(PropertyName = "cancellationDateTime")]
+        public DateTime CancellationDateTime { get; set; }
+
+        [JsonProperty(PropertyName = "subscriptionStatus")]
+        public SubscriptionStatus Status { get; set; }
+
+        [JsonProperty(PropertyName = "clientReference")]
+        public string ClientReference { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Bookmakers
+{
+    /// <summary>
+    /// Members have no explicit values, so reordering changes their stored integers.
+    /// </summary>
+    public enum EventType
+    {
+        HorseRaces,
+        Soccer,
+        Greyhounds,
+        Cricket
+    }
+}
