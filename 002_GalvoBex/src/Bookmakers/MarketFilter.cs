@@ -1,4 +1,3 @@
-using ExchangeAPI.Models;
 using System;
 using System.Collections.Generic;
 

@@ -25,11 +25,11 @@ namespace CacheForRedis
 	        }
 
         static private readonly Lazy<ConnectionMultiplexer> LazyConnection = new(() =>
-	        ConnectionMultiplexer.Connect($"cache.redis.example:6380,password=<redis-password>,ssl=True,abortConnect=False"));
+	        ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,password=<redis-password>,ssl=True"},abortConnect=False"));
 
         private static ConnectionMultiplexer Connection => LazyConnection.Value;
 
-        private static Lazy<ILogger> LazyAnotarLogger { get; } = new Lazy<ILogger>(LogManager.ForContext<Redis>, LazyThreadSafetyMode.PublicationOnly);
+        private static Lazy<ILogger> LazyAnotarLogger { get; } = new Lazy<ILogger>(() => LogManager.ForContext(typeof(Redis)), LazyThreadSafetyMode.PublicationOnly);
 
         public static readonly ISubscriber Subscriber = Connection.GetSubscriber();
         public static readonly IDatabase DefaultCache = Connection.GetDatabase(1);

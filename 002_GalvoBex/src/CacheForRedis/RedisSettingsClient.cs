@@ -10,7 +10,7 @@ namespace CacheForRedis
     public abstract class RedisSettingsClient
     {
 	    static private readonly Lazy<ConnectionMultiplexer> LazyConnection = new Lazy<ConnectionMultiplexer>(() => {
-										  var connectionMultiplexer = ConnectionMultiplexer.Connect($"cache.redis.example:6380,password=<redis-password>,ssl=True,defaultDatabase=2,abortConnect=False");
+										  var connectionMultiplexer = ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,password=<redis-password>,ssl=True"},defaultDatabase=2,abortConnect=False");
 
 									      return connectionMultiplexer;
 									  });

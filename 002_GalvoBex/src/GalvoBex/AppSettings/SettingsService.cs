@@ -73,7 +73,7 @@ namespace GalvoBex.AppSettings
         /// </summary>
         private bool GetValueOrDefaultInternal(string key, bool defaultValue = false)
         {
-            bool? value = false;
+            bool? value = null;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 

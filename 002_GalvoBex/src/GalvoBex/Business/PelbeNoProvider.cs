@@ -25,7 +25,7 @@ namespace GalvoBex.Business
         public static string Password { get; set; }
         public static string Message { get; set; }
         public static bool IsLoggedIn { get; set; }
-        private const string RestBase = "https://exchange-backend.example/api";
+        private static readonly string RestBase = Environment.GetEnvironmentVariable("GALVOBEX_BACKEND") ?? "https://exchange-backend.example/api";
 
         private static readonly RestClient _restClient = new RestClient(RestBase);
 
@@ -309,7 +309,7 @@ namespace GalvoBex.Business
         {
             try
             {
-                var json = await "https://exchange-backend.example/api/client/drawOrders".WithOAuthBearerToken(Token)
+                var json = await $"{RestBase}/client/drawOrders".WithOAuthBearerToken(Token)
                     .SetQueryParam("marketId", marketId).GetJsonAsync<List<DrawMarketPosition>>();
 
                 return json;
@@ -328,7 +328,7 @@ namespace GalvoBex.Business
 
             try
             {
-                var result = await "https://exchange-backend.example/api/draw/result".AddQueryParam("marketId", marketId).GetStringAsync();
+                var result = await $"{RestBase}/draw/result".AddQueryParam("marketId", marketId).GetStringAsync();
                 return result;
             }
             catch (FlurlHttpException fle)
@@ -363,7 +363,7 @@ namespace GalvoBex.Business
         {
             try
             {
-                return await "https://exchange-backend.example/api/orders/runPositions"
+                return await $"{RestBase}/orders/runPositions"
                     .AddQueryParam("marketId", marketId)
                     .WithHeader("Authorization", "Bearer " + Token)
                     .GetJsonAsync<Dictionary<string, decimal>>().ConfigureAwait(false);

@@ -16,7 +16,7 @@ namespace GalvoBex.Models
             {
                 if (SelectionName.EndsWith(" Runs"))
                 {
-                    return Side == OrderSide.BACK ? "Under" : "Over";
+                    return Side == OrderSide.Back ? "Under" : "Over";
                 }
                 return Side.ToString();
             }
@@ -27,7 +27,7 @@ namespace GalvoBex.Models
         public Color SideColor {
             get
             {
-                if (Side == OrderSide.BACK)
+                if (Side == OrderSide.Back)
                     return Color.FromHex("#77BBEF");
                 else
                     return Color.FromHex("#FAA9BA");

@@ -1,11 +1,7 @@
 using System;
 using System.Reflection;
-using IntelligentExchange.Main;
-using ExchangeAPI.Data;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using BetfairPrice = ExchangeAPI.Data.Price;
-using GalvoBex.Tools;
 using Xamarin.Forms;
 using MoreLinq;
 namespace GalvoBex.Models

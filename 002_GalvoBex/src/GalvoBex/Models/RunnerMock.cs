@@ -1,5 +1,3 @@
-using ExchangeAPI;
-
 namespace GalvoBex.Models
 {
     /// <summary>

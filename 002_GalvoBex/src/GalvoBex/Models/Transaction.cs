@@ -3,22 +3,6 @@ using System.ComponentModel;
 
 namespace GalvoBex.Models
 {
-    /// <summary>
-    /// Numeric values are not contiguous; keep them stable, since stored transactions may hold the
-    /// number.
-    /// </summary>
-    public enum TransactionType
-    {
-        Unknown = 0,
-        Sign_Up = 1,
-        Match_Placing = 2,
-        Unmatched_Return = 3,
-        Market_Settlement = 4,
-        Nmr_Spin = 9,
-        Cash_Withdrawn = 101,
-        Admin = 666
-    }
-
     public class Transaction
     {
         public long Id { get; set; }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mapster;
-using GalvoBex.CacheForRedis;
+using CacheForRedis;
 using GalvoBex.Business;
 using GalvoBex.Models;
 using ReactiveUI;

@@ -29,7 +29,7 @@ namespace GalvoBex.Views
             // ignored.
             if (e.CurrentSelection.FirstOrDefault() is CurrentBetRecord record && PelbeNoProvider.IsLoggedIn)
             {
-                var markets = await PelbeNoProvider.GetMarkets();
+                var markets = await PelbeNoProvider.GetMarkets(false);
                 var market = markets.Where(m => m.Id == record.MarketId).FirstOrDefault();
                 // A bet whose market is not in the list opens the draw-market view instead.
                 if (market != null)

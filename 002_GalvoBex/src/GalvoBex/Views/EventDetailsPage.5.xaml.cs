@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using ExchangeAPI.Models;
 using GalvoBex.Models;
 using GalvoBex.ViewModels;
 using Flurl.Http;

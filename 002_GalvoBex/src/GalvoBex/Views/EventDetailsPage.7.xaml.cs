@@ -4,7 +4,6 @@ using GalvoBex.ViewModels;
 using Syncfusion.SfNumericTextBox.XForms;
 using Syncfusion.XForms.PopupLayout;
 using GalvoBex.Models;
-using GalvoBex.PopUps;
 
 namespace GalvoBex.Views
 {

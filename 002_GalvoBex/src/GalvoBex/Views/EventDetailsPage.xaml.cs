@@ -7,7 +7,6 @@ using GalvoBex.ViewModels;
 using GalvoBex.Business;
 using GalvoBex.Models;
 using System.ComponentModel;
-using GalvoBex.Business.Utilities;
 using System.Timers;
 
 namespace GalvoBex.Views

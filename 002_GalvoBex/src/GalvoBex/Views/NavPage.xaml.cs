@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ExchangeAPI;
-using ExchangeAPI.Models;
 using Newtonsoft.Json;
 using Flurl.Http;
 using Flurl.Util;
