@@ -13,7 +13,7 @@ namespace GalvoBex.Droid
     /// <summary>
     /// Rotation and resizing don't recreate this activity.
     /// </summary>
-    [Activity(Label = "GalvoBex", Icon = "@mipmap/icon", Theme = "@style/MainTheme", ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation)]
+    [Activity(Label = "GalvoBex", MainLauncher = true, Icon = "@mipmap/icon", Theme = "@style/MainTheme", ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation)]
     public class MainActivity : Xamarin.Forms.Platform.Android.FormsAppCompatActivity
     {
         public static Android.App.Activity ActivityContext { get; private set; }

@@ -9,6 +9,16 @@ namespace GalvoBex.Droid {
 		static Resource() {
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
+		
+		public partial class Style {
+
+			static Style() {
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Style() {
+			}
+		}
 	}
 }
 #pragma warning restore 1591
