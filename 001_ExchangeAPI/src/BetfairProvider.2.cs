@@ -260,17 +260,6 @@ namespace ExchangeAPI
                     Venue = e.Event.Venue
                 }).ToList();
         }
-        public IEnumerable<CompetitionResult> GetCompetitions(MarketFilter marketFilter = null)
-        {
-            return _bettingClient.listCompetitions(GetBetfairMarketFilter(marketFilter), marketFilter?.Locale ?? Locale)
-                .Select(x => new CompetitionResult(x.Competition.Id, x.Competition.Name, x.Region, x.MarketCount));
-        }
-
-        public override IEnumerable<MarketType> GetMarketTypes(MarketFilter marketFilter)
-        {
-            return _bettingClient.listMarketTypes(GetBetfairMarketFilter(marketFilter), Locale)
-                .Select(t => new MarketType(t.MarketType, t.MarketCount));
-        }
 
         public override IEnumerable<Event> GetNavigationTree(IEnumerable<object> eventFilter = null)
         {

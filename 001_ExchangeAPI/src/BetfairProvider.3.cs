@@ -42,7 +42,7 @@ namespace ExchangeAPI
                 Thread.Sleep(350); // Send max 3 orders per second
 
 
-            PlaceExecutionReport executionReport = _bettingClient.placeOrders(marketId:(string)marketId, instructions:bets.Select(z=> new PlaceInstruction(z)).ToList(), customerStrategyRef:customerStrategyRef, async:async);
+            PlaceExecutionReport executionReport = _bettingClient.placeOrders(marketId:(string)marketId, instructions:bets.Select(z=> ToInstruction(z)).ToList(), customerStrategyRef:customerStrategyRef, async:async);
 
             if (executionReport.Status != ExecutionReportStatus.SUCCESS)
             {
@@ -96,7 +96,7 @@ namespace ExchangeAPI
         public bool PlaceLowBets(string marketId, List<Order> lowBetsList, string customerStrategyRef = null, bool async = false)
         {
             // place a back/lay at the bigger size
-            PlaceExecutionReport placeExecutionReport = _bettingClient.placeOrders(marketId: marketId, instructions:lowBetsList.Select(z=> new PlaceInstruction(z)).ToList(), customerStrategyRef: customerStrategyRef, async: async);
+            PlaceExecutionReport placeExecutionReport = _bettingClient.placeOrders(marketId: marketId, instructions:lowBetsList.Select(z=> ToPlaceInstruction(z)).ToList(), customerStrategyRef: customerStrategyRef, async: async);
 
             if (placeExecutionReport.Status != ExecutionReportStatus.SUCCESS)
             {

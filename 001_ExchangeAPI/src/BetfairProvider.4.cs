@@ -1,12 +1,10 @@
 using Betfair_API_NG.TO;
 using ExchangeAPI.Data;
-using ExchangeAPI.Utils;
 using Betfair_API_NG;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Monads;
-using ExchangeAPI.Services.Interfaces;
 
 namespace ExchangeAPI
 {

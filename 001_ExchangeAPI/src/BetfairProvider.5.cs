@@ -25,7 +25,7 @@ namespace ExchangeAPI
                 var executionReport = _bettingClient.updateOrders(marketId, updatePersistenceTypeBets.Select(b => new Betfair_API_NG.TO.UpdateInstruction
                 {
                     BetId = b.Id,
-                    NewpersistenceType = b.NewPersistenceType.Value
+                    NewpersistenceType = (Betfair_API_NG.TO.PersistenceType)b.NewPersistenceType.Value
                 }), null);
 
                 if (executionReport.Status == Betfair_API_NG.TO.ExecutionReportStatus.SUCCESS)
@@ -236,7 +236,7 @@ namespace ExchangeAPI
             {
                 Inplay = b.IsInplay,
                 BetDelay = b.BetDelay,
-                Status = b.Status,
+                Status = (Data.MarketStatus)b.Status,
                 NWinners = b.NumberOfWinners,
                 NRunners = b.NumberOfActiveRunners
             };
@@ -251,12 +251,12 @@ namespace ExchangeAPI
             return new Betfair_API_NG.TO.PlaceInstruction
             {
                 OrderType = Betfair_API_NG.TO.OrderType.LIMIT,
-                Side = b.Side,
+                Side = (Betfair_API_NG.TO.Side)b.Side,
                 SelectionId = b.SelectionId,
                 Handicap = (double?)b.Handicap,
                 LimitOrder = new Betfair_API_NG.TO.LimitOrder()
                 {
-                    PersistenceType = b.PersistenceType,
+                    PersistenceType = (Betfair_API_NG.TO.PersistenceType)b.PersistenceType,
                     Price = (double)ReservedPrice(b.Side),
                     Size = (double)MinSize
                 },

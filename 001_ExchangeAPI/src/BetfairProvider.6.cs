@@ -233,7 +233,7 @@ namespace ExchangeAPI
                                 // E-sport runners are always in play. Others are in play when the
                                 // computed row has any back or lay price.
                                 rm.IsInPlay = m.eventType.id == Betfair.ESportEventTypeId ||
-                                    (rm1?.layPrices?.Any() ?? false) || (rm1?.backPrices?.Any() ?? false);
+                                    (rm1?.LayPrices?.Any() ?? false) || (rm1?.BackPrices?.Any() ?? false);
                                 return rm;
                             }
                             ).OrderBy(r => r.SortPriority).ToList(),
@@ -544,12 +544,12 @@ namespace ExchangeAPI
             {
                 OrderType = b.PersistenceType == BetPersistenceType.SP ?
                     OrderType.LIMIT_ON_CLOSE : OrderType.LIMIT,
-                Side = b.Side,
+                Side = (Betfair_API_NG.TO.Side)b.Side,
                 SelectionId = b.SelectionId,
                 Handicap = (double?)b.Handicap,
                 LimitOrder = b.PersistenceType == BetPersistenceType.SP ? null : new LimitOrder()
                 {
-                    PersistenceType = b.PersistenceType,
+                    PersistenceType = (PersistenceType)b.PersistenceType,
                     Price = (double)b.Price,
                     Size = (double)b.Size,
                 },
@@ -609,7 +609,7 @@ namespace ExchangeAPI
             UpdateInstruction b = new UpdateInstruction()
             {
                 BetId = updateOrder.Id,
-                NewPersistenceType = updateOrder.NewPersistenceType.Value,
+                NewPersistenceType = (PersistenceType)updateOrder.NewPersistenceType.Value,
             };
 
             var orderResults = TimeProcess(updateOrder, () => JsonRpcClient.updateOrders(marketId: updateOrder.MarketId, instructions: new UpdateInstruction[] { b }, customerRef: YPBetRef)).Value;
@@ -669,13 +669,13 @@ namespace ExchangeAPI
                 order.Id = ir.PlaceInstructionReport.BetId == null ? (string)replaceOrders1[j].Id :
                                     ir.PlaceInstructionReport.BetId;
                 order.AveragePriceMatched = ir.PlaceInstructionReport.AveragePriceMatched == null ? replaceOrders1[j].Price :
-                                    (double)ir.PlaceInstructionReport.AveragePriceMatched;
+                                    (decimal)ir.PlaceInstructionReport.AveragePriceMatched;
                 order.SizeMatched = ir.PlaceInstructionReport.SizeMatched == null ? 0 :
-                        (double)ir.PlaceInstructionReport.SizeMatched;
+                        (decimal)ir.PlaceInstructionReport.SizeMatched;
                 // Without a reported remaining size, NewSize is taken as still unmatched, and a
                 // null NewSize throws.
-                order.SizeRemaining = ir.PlaceInstructionReport.SizeRemaining == null ? (double)replaceOrders1[j].NewSize :
-                                    (double)ir.PlaceInstructionReport.SizeRemaining;
+                order.SizeRemaining = ir.PlaceInstructionReport.SizeRemaining == null ? replaceOrders1[j].NewSize :
+                                    (decimal)ir.PlaceInstructionReport.SizeRemaining;
                 return order;
             }).ToList();
         }
@@ -718,7 +718,7 @@ namespace ExchangeAPI
                 // Assumes the first order's MarketFilter is a MarketFilter with at least one
                 // market id. Otherwise this throws.
                 GetBets((cancelOrders.First().MarketFilter as MarketFilter).MarketIds.First(), true);
-                var first = AccountData?.BetsOnMarket.Where(f => cancelOrders.Select(c => c.Id).Contains(f.Id)).ToList();
+                var first = AccountData?.BetsOnMarket.Where(f => cancelOrders.Select(c => c.Id).Contains((object)f.Id)).ToList();
                 foreach (var cancelOrder in cancelOrders)
                 {
                     var m = first?.Where(o => o.Id == cancelOrder.Id)?.FirstOrDefault();
@@ -780,9 +780,9 @@ namespace ExchangeAPI
                 MarketId = o.MarketId,
                 IsNew = false,
                 Id = o.BetId,
-                SizeMatched = (decimal?)Math.Round(o.SizeMatched, 2),
-                SizeRemaining = (decimal?)Math.Round(o.SizeRemaining, 2),
-                AveragePriceMatched = (decimal?)o.AveragePriceMatched,
+                SizeMatched = Math.Round(o.SizeMatched, 2),
+                SizeRemaining = Math.Round(o.SizeRemaining, 2),
+                AveragePriceMatched = o.AveragePriceMatched,
                 Handicap = (decimal?)o.Handicap,
                 PlacedDate = o.PlacedDate.ToLocalTime(),
                 MatchedDate = o.MatchedDate.ToLocalTime()
@@ -871,14 +871,14 @@ namespace ExchangeAPI
                     MarketId = o.MarketId,
                     MarketName = o.ItemDescription.MarketDesc,
                     NumberOfWinners = o.ItemDescription.NumberOfWinners,
-                    PersistenceType = o.PersistenceType,
+                    PersistenceType = (BetPersistenceType)o.PersistenceType,
                     PlacedDate = o.PlacedDate.ToLocalTime(),
                     SettledDate = o.SettledDate.ToLocalTime(),
                     PriceMatched = o.PriceMatched,
                     PriceRequested = o.PriceRequested,
                     Profit = o.Profit,
                     SelectionName = o.ItemDescription.RunnerDesc,
-                    Side = o.Side,
+                    Side = (BetSide)o.Side,
                     SizeMatched = o.SizeSettled,
                     SizeRemained = o.SizeCancelled,
                     Size = o.SizeSettled + o.SizeCancelled,
@@ -909,7 +909,7 @@ namespace ExchangeAPI
             // Only the start of the settled range is converted to UTC. The end is passed as given.
             var f1 = filter.From.SelectOrDefault(o => Betfair.ChangeTimeToUTC(o));
             var response = rpc.listClearedOrders(
-                    betStatus: BetStatus.SETTLED,
+                    betStatus: Betfair_API_NG.TO.BetStatus.SETTLED,
                     eventTypeIds: EventTypes,
                     eventIds: filter.EventIds.SelectOrDefault(AddHandicap),
                     marketIds: filter.MarketIds.SelectOrDefault(AddHandicap),
@@ -931,7 +931,7 @@ namespace ExchangeAPI
             var eventList = GetEventResults(filter);
             // Only events that already carry a score are queried. With none, no request is made
             // and an empty array is returned.
-            List<string> eventIds = eventList.Where(r => r.Score != null).Select(r => r.Id).Distinct().ToList();
+            List<string> eventIds = eventList.Where(r => r.Score != null).Select(r => (string)r.Id).Distinct().ToList();
             if (eventIds.Any())
             {
                 bool ScoresFromBetfairRestError(ExchangeErrorEnum err, dynamic data) { return true; }

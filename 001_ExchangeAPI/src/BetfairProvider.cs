@@ -1,8 +1,7 @@
 using Anotar.Serilog;
 using Betfair_API_NG;
 using Betfair_API_NG.TO;
-using CsvTools;
-using Monads;
+using System.Monads;
 using Newtonsoft.Json.Linq;
 using ServiceStack;
 using System;
@@ -10,6 +9,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using ExchangeAPI.Data;
+using MarketFilter = Betfair_API_NG.TO.MarketFilter;
+using PriceData = Betfair_API_NG.TO.PriceData;
 
 namespace ExchangeAPI
 {
@@ -169,7 +170,7 @@ namespace ExchangeAPI
                     runnerData = new RunnerData(-1, "") { Id = runner.SelectionId , Handicap = (decimal?)runner.Handicap };
                     marketData.Runners.Add(runnerData);
                 }
-                runnerData.Status = runner.Status;
+                runnerData.Status = (Data.RunnerStatus)runner.Status;
                 // Missing adjustment factor and last traded price are stored as 0.
                 runnerData.ReductionFactor = (decimal) (runner.AdjustmentFactor??0);
                 runnerData.TotalAmount = (decimal)runner.TotalMatched;
@@ -191,7 +192,7 @@ namespace ExchangeAPI
         static private void UpdateMarketStatus(MarketData marketData, MarketBook book, bool updateTotalMatched = true)
         {
             marketData.IsMarketDataDelayed = book.IsMarketDataDelayed;
-            marketData.Status = book.Status;
+            marketData.Status = (Data.MarketStatus)book.Status;
             marketData.Inplay = book.IsInplay;
             marketData.BetDelay = book.BetDelay;
             marketData.NWinners = book.NumberOfWinners;
@@ -324,7 +325,7 @@ namespace ExchangeAPI
                                     ProfitAndLoss = o.Profit,
                                     AveragePriceMatched = o.PriceMatched,
                                     SizeMatched = o.SizeSettled,
-                                    Side = o.Side,
+                                    Side = (BetSide)o.Side,
                                     NewSize = o.SizeCancelled
                                 }
                                 ));

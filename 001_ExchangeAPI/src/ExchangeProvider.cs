@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Anotar.Serilog;
-using BetfairAPI_std;
 using ExchangeAPI;
 using ExchangeAPI.Data;
 using Newtonsoft.Json;
@@ -277,5 +276,28 @@ namespace ExchangeAPI
         public abstract bool ModifyBets(dynamic marketId, List<Order> bets, string strategy = null);
 
         public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        // Calls only some providers support; the others throw NotSupportedException.
+        public virtual void GetDeveloperTools() => throw new NotSupportedException();
+        public virtual IEnumerable<Event> GetEvents(MarketFilter filter) => throw new NotSupportedException();
+        public virtual IEnumerable<Competition> GetCompetitions(MarketFilter filter) => throw new NotSupportedException();
+        public virtual IEnumerable<CompetitionResult> GetCompetitionsResults(MarketFilter filter) => throw new NotSupportedException();
+        public virtual IEnumerable<MarketData> StreamMarkets(MarketFilter filter) => throw new NotSupportedException();
+        public virtual IEnumerable<OrderResult> PlaceOrders(IEnumerable<Order> placeOrders, bool async = false) => throw new NotSupportedException();
+        public virtual OrderResult UpdateOrder(Order updateOrder) => throw new NotSupportedException();
+        public virtual IEnumerable<Order> ReplaceOrders(IEnumerable<Order> replaceOrders) => throw new NotSupportedException();
+        public virtual IEnumerable<OrderResult> CancelOrders(IEnumerable<Order> cancelOrders) => throw new NotSupportedException();
+        public virtual void DownloadAllBets(BetFilter betFilter) => throw new NotSupportedException();
+        public virtual bool HasMatchingStationKey(string stationKey) => throw new NotSupportedException();
+        public virtual MarketVolumeResult GetMarketVolume(string marketId, double depth) => throw new NotSupportedException();
+        public virtual IEnumerable<StatementReport> GetStatementReport(StatementFilter filter) => throw new NotSupportedException();
+        public virtual List<ApplicationSubscriptionHistory> GetSubscriptionHistory() => throw new NotSupportedException();
+        public virtual IEnumerable<ScoresData> GetScoresData(MarketFilter filter) => throw new NotSupportedException();
+        public virtual IEnumerable<Event> GetEventResults(MarketFilter filter) => throw new NotSupportedException();
     }
 }

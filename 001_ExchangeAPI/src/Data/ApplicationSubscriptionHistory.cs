@@ -16,6 +16,19 @@ namespace ExchangeAPI.Data
         {
         }
 
+        public ApplicationSubscriptionHistory(Betfair_API_NG.TO.SubscriptionHistory history)
+        {
+            SubscriptionToken = history.SubscriptionToken;
+            ExpiryDateTime = history.ExpiryDateTime ?? default;
+            ExpiredDateTime = history.ExpiredDateTime ?? default;
+            CreatedDateTime = history.CreatedDateTime ?? default;
+            ActivationDateTime = history.ActivationDateTime ?? default;
+            CancellationDateTime = history.CancellationDateTime ?? default;
+            Enum.TryParse(history.SubscriptionStatus, out SubscriptionStatus status);
+            Status = status;
+            ClientReference = history.ClientReference;
+        }
+
         [JsonProperty(PropertyName = "subscriptionToken")]
         public string SubscriptionToken { get; set; }
 

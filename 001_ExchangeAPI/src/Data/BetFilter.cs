@@ -40,5 +40,7 @@ namespace ExchangeAPI.Data
         public System.DateTime? From { get; set; }
         public System.DateTime? To { get; set; }
         public OrderBy? OrderBy { get; set; }
+        /// <summary>Bets asked for in one page.</summary>
+        public int? PageSize { get; set; } = 1000;
     }
 }

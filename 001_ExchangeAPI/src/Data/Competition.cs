@@ -11,7 +11,14 @@ namespace ExchangeAPI.Data
             Name = name;
         }
 
+        public Competition(string id, string name)
+        {
+            Id = id;
+            Name = name;
+        }
+
         public object Id { get; set; }
+        public int MarketsCount { get; set; }
         public string Name { get; set; }
     }
 }

@@ -18,6 +18,11 @@ namespace ExchangeAPI.Data
             MarketCount = marketCount;
         }
 
+        public CompetitionResult(string id, string name, string countryCode, int marketCount)
+            : this((object)id, name, countryCode, marketCount)
+        {
+        }
+
         public Competition Competition { get; set; }
         public string Region { get; set; }
         public int MarketCount { get; set; }

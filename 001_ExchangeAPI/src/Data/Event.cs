@@ -106,6 +106,9 @@ namespace ExchangeAPI.Data
         /// Json.NET from writing it.
         /// </summary>
         public List<Event> Events { get; set; }
+        public bool IsInactive { get; set; }
+        /// <summary>The event's score when it has one.</summary>
+        public string Score { get; set; }
         public bool ShouldSerializeEvents()
         {
             return false;

@@ -46,7 +46,32 @@ namespace ExchangeAPI.Data
             Handicap = handicap;
         }
 
+        /// <summary>
+        /// A runner from Betfair's catalogue with its offers: prices paired with their volumes by
+        /// position (a missing volume counts 0).
+        /// </summary>
+        public RunnerData(long id, string name, int sortPriority, string runnerStatus, List<double?> backPrices, List<double?> layPrices,
+            List<double?> backVolumes, List<double?> layVolumes, RunnerDescription runnerSummary)
+            : this(id, name, runnerSummary?.Handicap)
+        {
+            SortPriority = sortPriority;
+            BackPrices = ToPriceSizes(backPrices, backVolumes);
+            LayPrices = ToPriceSizes(layPrices, layVolumes);
+            RunnerSummary = runnerSummary;
+        }
+
+        private static List<PriceSize> ToPriceSizes(List<double?> prices, List<double?> volumes) =>
+            prices?.Select((p, i) => new PriceSize((decimal)(p ?? 0), (decimal)(volumes != null && i < volumes.Count ? volumes[i] ?? 0 : 0))).ToList()
+            ?? new List<PriceSize>();
+
         #region Properties
+
+        /// <summary>The catalogue entry the runner was built from.</summary>
+        public RunnerDescription RunnerSummary { get; set; }
+        public bool IsInPlay { get; set; }
+        /// <summary>Position in the market: the catalogue's sort priority.</summary>
+        public int Index => RunnerSummary?.SortPriority ?? SortPriority;
+        public decimal? FirstBackPriceListed => BackPrices.FirstOrDefault()?.Price;
 
         public decimal? Handicap
         {
@@ -299,13 +324,13 @@ namespace ExchangeAPI.Data
 
         public decimal BestPrice(BetSide side)
         {
-            return side == BetSide.BACK ? this.BestBack : this.BestLay;
+            return side == BetSide.Back ? this.BestBack : this.BestLay;
         }
 
         public decimal BestSize(BetSide side)
         {
             // An empty list or a null first entry yields zero.
-            return side == BetSide.LAY ? LayPrices.If(lp => lp.Count > 0 && lp[0] != null).With(lp => lp[0].Size) : BackPrices.If(bp => bp.Count > 0 && bp[0] != null).With(bp => bp[0].Size);
+            return side == BetSide.Lay ? LayPrices.If(lp => lp.Count > 0 && lp[0] != null).With(lp => lp[0].Size) : BackPrices.If(bp => bp.Count > 0 && bp[0] != null).With(bp => bp[0].Size);
         }
 
         public decimal OptimalSize(BetSide side)
@@ -313,7 +338,7 @@ namespace ExchangeAPI.Data
             // Sizes come from the opposite book, which holds the offers a bet on this side would
             // match against. The result averages the top two levels and halves it: sizes 100 and
             // 50 give 150 / 2 / 2 = 37.5.
-            var allPrices = side == BetSide.BACK ? this.LayPrices : this.BackPrices;
+            var allPrices = side == BetSide.Back ? this.LayPrices : this.BackPrices;
             decimal sum = 0;
             const int maxLevel = 2;
             int count = 0;
@@ -361,7 +386,7 @@ namespace ExchangeAPI.Data
                 if (price > Decimal.Zero)
                 {
                     decimal size = sum / price;
-                    var hedgBet = new Order(Id, sum > Decimal.Zero ? BetSide.LAY : BetSide.BACK, price, Math.Round(Math.Abs(size), 2), BetPersistenceType.NONE)
+                    var hedgBet = new Order(Id, sum > Decimal.Zero ? BetSide.Lay : BetSide.Back, price, Math.Round(Math.Abs(size), 2), BetPersistenceType.NONE)
                     {
                         // The order carries this runner's ResetCount.
                         ResetCount = this.ResetCount
@@ -377,7 +402,7 @@ namespace ExchangeAPI.Data
             var bets = selectionBets.Where(b => b.SelectionId == this.Id);
             // Back bets add and lay bets subtract. For example, back 10 at 3.0 gives 30, lay 5 at
             // 2.0 gives -10, for a net of 20.
-            return bets.Sum(b => b.SizeMatched * b.AveragePriceMatched * (b.Side == BetSide.BACK ? 1 : -1));
+            return bets.Sum(b => b.SizeMatched * b.AveragePriceMatched * (b.Side == BetSide.Back ? 1 : -1));
         }
 
         public StartingPrices StartingPrices

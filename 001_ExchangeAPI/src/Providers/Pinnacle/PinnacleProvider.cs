@@ -40,7 +40,7 @@ namespace ExchangeAPI.Providers.Pinnacle
         {
             // Every request carries the current Authorization header. Requests made before Login
             // carry a null value.
-            return new RestRequest { Method = method, Resource = resource, JsonSerializer = new JsonSerializer() }.AddHeader("Authorization", _authorization);
+            return new RestRequest { Method = method, Resource = resource, JsonSerializer = new RestSharp.Serialization.Json.JsonSerializer() }.AddHeader("Authorization", _authorization);
         }
 
         public override decimal AvailableFunds => _availableFunds;
@@ -271,7 +271,7 @@ namespace ExchangeAPI.Providers.Pinnacle
             {
                 // All markets are priced under the sport of the first market's event. A list that
                 // mixes sports gets odds for that sport only.
-                var res = GetOdds(markets[0].Event.TypeId, markets.Select(m => (long) m.Event.Id), pricesFilter.IsLive, pricesFilter.Last);
+                var res = GetOdds(Convert.ToInt32(markets[0].Event.TypeId), markets.Select(m => (long) m.Event.Id), pricesFilter.IsLive, pricesFilter.Last);
 
                 // The reply's cursor is kept in the filter, so the next poll requests only
                 // changes.
@@ -354,7 +354,7 @@ namespace ExchangeAPI.Providers.Pinnacle
 
                         // A draw slot is added only for this sport id. The draw runner is always
                         // created, but for other sports it has no price slot and is never priced.
-                        if (market.Event.TypeId == 29)
+                        if (Convert.ToInt32(market.Event.TypeId) == 29)
                         {
                             market.Runners[2].BackPrices.Add(null);
                         }
@@ -365,7 +365,7 @@ namespace ExchangeAPI.Providers.Pinnacle
                     market.Runners[0].BackPrices[0] = new PriceSize(period.MoneyLine.Home, maxMoneyLine);
                     market.Runners[1].BackPrices[0] = new PriceSize(period.MoneyLine.Away, maxMoneyLine);
 
-                    if (market.Event.TypeId == 29)
+                    if (Convert.ToInt32(market.Event.TypeId) == 29)
                     {
                         market.Runners[2].BackPrices[0] = new PriceSize(period.MoneyLine.Draw, maxMoneyLine);
                     }
@@ -558,7 +558,7 @@ namespace ExchangeAPI.Providers.Pinnacle
 
                         // Only for this sport id does the market get a third runner, the draw,
                         // which is priced further down. Other sports keep two runners.
-                        if (market.Event.TypeId == 29)
+                        if (Convert.ToInt32(market.Event.TypeId) == 29)
                         {
                             market.Runners.Add(new ExchangeData.RunnerData(0, "Draw"));
                             market.Runners[2].BackPrices.Add(null);
@@ -570,7 +570,7 @@ namespace ExchangeAPI.Providers.Pinnacle
                     market.Runners[0].BackPrices[0] = new PriceSize(period.MoneyLine.Home, maxMoneyLine);
                     market.Runners[1].BackPrices[0] = new PriceSize(period.MoneyLine.Away, maxMoneyLine);
 
-                    if (market.Event.TypeId == 29)
+                    if (Convert.ToInt32(market.Event.TypeId) == 29)
                     {
                         market.Runners[2].BackPrices[0] = new PriceSize(period.MoneyLine.Draw, maxMoneyLine);
                     }
@@ -760,5 +760,33 @@ namespace ExchangeAPI.Providers.Pinnacle
 
             return getLeaguesResult.Data;
         }
+
+        // Members issue 13 brings from Pinnacle's API; until then they are not supported.
+        public override decimal MaxPrice => throw new NotSupportedException();
+        public override decimal MinPrice => throw new NotSupportedException();
+        public override decimal MinSize => throw new NotSupportedException();
+        public override List<ExchangeData.Order> GetCurrentBets(BetFilter betFilter = null) => throw new NotSupportedException();
+        public override decimal GetPrevPrice(decimal price) => throw new NotSupportedException();
+        public override decimal GetNextPrice(decimal price) => throw new NotSupportedException();
+        public override decimal NormalizePrice(decimal price) => throw new NotSupportedException();
+        public override List<ExchangeData.Order> GetClearedOrders(BetFilter betFilter = null) => throw new NotSupportedException();
+        public override void GetGroupsCommonValues(IEnumerable<ExchangeData.MarketData> res, ExchangeData.MarketData parentGroup) => throw new NotSupportedException();
+        public override int GetSpread(decimal back, decimal lay) => throw new NotSupportedException();
+        public override int GetSpread(RunnerData runner) => throw new NotSupportedException();
+        public override string PriceToString(decimal price) => throw new NotSupportedException();
+        public override List<StatementReport> GetAccountStatements(StatementFilter filter) => throw new NotSupportedException();
+        public override void GetMarketsProfitAndLoss(List<ExchangeData.MarketData> markets) => throw new NotSupportedException();
+        public override void SetSessionToken(string sessionToken) => throw new NotSupportedException();
+        public override IEnumerable<ExchangeData.Event> GetNavigationTree(IEnumerable<object> eventFilter = null) => throw new NotSupportedException();
+        public override EventType ToBookmakerEventTypeId(object eventTypeId) => throw new NotSupportedException();
+        public override IEnumerable<MarketType> GetMarketTypes(MarketFilter marketFilter) => throw new NotSupportedException();
+        public override List<ExchangeData.MarketData> GetMarkets(MarketFilter marketFilter = null) => throw new NotSupportedException();
+        public override void UpdateMarkets(IList<ExchangeData.MarketData> markets, MarketFilter marketFilter = null) => throw new NotSupportedException();
+        public override void FillMarketData(ExchangeData.MarketData marketData) => throw new NotSupportedException();
+        public override void UpdateMarketsStatus(IList<ExchangeData.MarketData> markets) => throw new NotSupportedException();
+        public override bool PlaceBets(object marketId, List<ExchangeData.Order> bets, string customerStrategyRef = null, bool async = false) => throw new NotSupportedException();
+        public override bool CancelBets(BetFilter betFilter) => throw new NotSupportedException();
+        public override bool CancelAllBetsOnMarket(object marketId) => throw new NotSupportedException();
+        public override bool ModifyBets(object marketId, List<ExchangeData.Order> bets, string strategy = null) => throw new NotSupportedException();
     }
 }
