@@ -78,8 +78,8 @@ namespace GalvoBex.Business
             {
                 var dynamicResult =
                     (await RestBase.AppendPathSegment("client/funds").WithOAuthBearerToken(Token).GetJsonAsync());
-                Funds.Balance = dynamicResult.Item1;
-                Funds.Exposure = dynamicResult.Item2;
+                Funds.Balance = (int)dynamicResult.Item1;
+                Funds.Exposure = (int)dynamicResult.Item2;
             }
             catch (FlurlHttpException fle)
             {
@@ -451,6 +451,7 @@ namespace GalvoBex.Business
             var marketStatements = bets.GroupBy(statement => statement.MarketId)
                 .Select(g => new { g, market = markets.FirstOrDefault(m => m.Id == g.Key) })
                 .Select(b => new { b, drawMarket = b.market == null ? drawMarkets.Find(m => m.Id.ToString() == b.g.Key) : null })
+                .Where(b => b.b.market != null || b.drawMarket != null)
                 .Select(b => b.b.market != null ? ToMarketStatement(b.b.market, b.b.g) : ToMarketStatement(b.drawMarket, b.b.g)).ToList();
 
             var transactions = await transTask;
