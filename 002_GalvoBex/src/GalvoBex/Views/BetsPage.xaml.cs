@@ -33,7 +33,7 @@ namespace GalvoBex.Views
                 var market = markets.Where(m => m.Id == record.MarketId).FirstOrDefault();
                 // A bet whose market is not in the list opens the draw-market view instead.
                 if (market != null)
-                    ((App)Application.Current).ShowMarketDetails(market, market.Name);
+                    ((App)Application.Current).ShowMarketDetails(market, market.Name, true);
                 else
                     ((App)Application.Current).ShowDrawMarketDetails(record.MarketId);
             }

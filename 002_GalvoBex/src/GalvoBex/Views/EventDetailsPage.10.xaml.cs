@@ -137,7 +137,7 @@ namespace GalvoBex.Views
 
             // Each generated tree gets its own scope, so every item can reuse the same names
             // without clashing. A duplicate name inside one scope would throw.
-            var nameScope = new NameScope();
+            INameScope nameScope = new NameScope();
             // The scope is attached to the root. A lookup by name from anywhere in this item's
             // tree then finds only this item's controls.
             NameScope.SetNameScope(root, nameScope);

@@ -6,13 +6,12 @@ using ReactiveUI;
 
 namespace GalvoBex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EventDetailsPage : ContentPage
     {
-        public EventDetailsPage ()
-        {
-            InitializeComponent ();
-        }
+        /// <summary>
+        /// The fancy book popup (EventDetailsPage.xaml) shows its orders with this template.
+        /// </summary>
+        internal static readonly DataTemplate OrderTemplate = CreateOrderTemplate();
 
         /// <summary>
         /// CreateOrderTemplate

@@ -16,44 +16,6 @@ namespace GalvoBex.Views
 {
     public partial class EventDetailsPage : ContentPage
     {
-        private void __InitComponentRuntime()
-        {
-            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(EventDetailsPage));
-            // Each field is looked up by the x:Name set in the XAML after it loads; a renamed
-            // element comes back null here.
-            MarketDetailsGrid = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "MarketDetailsGrid");
-            Home = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Button>(this, "Home");
-            ShowList = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Button>(this, "ShowList");
-            Refresh = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Button>(this, "Refresh");
-            Balance = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Balance");
-            Spent = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Spent");
-            Funds = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Funds");
-            Title = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Title");
-            StartTime = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "StartTime");
-            Countdown = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Countdown");
-            Live = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Live");
-            Winners = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Winners");
-            Status = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Status");
-            MatchedAmount = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "MatchedAmount");
-            TimeElapsed = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "TimeElapsed");
-            Score = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "Score");
-            BetsCounterLabel = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Label>(this, "BetsCounterLabel");
-            GameProgress = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "GameProgress");
-            Grid1 = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "Grid1");
-            FirstHalfTimeProgress = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.ProgressBar.SfLinearProgressBar>(this, "FirstHalfTimeProgress");
-            Grid2 = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "Grid2");
-            SecondHalfTimeProgress = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.ProgressBar.SfLinearProgressBar>(this, "SecondHalfTimeProgress");
-            Busy = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.ActivityIndicator>(this, "Busy");
-            DutchRunnerGrid = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "DutchRunnerGrid");
-            RunnersGrid = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "RunnersGrid");
-            FancyGrid = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Xamarin.Forms.Grid>(this, "FancyGrid");
-            BetsList = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.PopupLayout.SfPopupLayout>(this, "BetsList");
-            NewBet = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.PopupLayout.SfPopupLayout>(this, "NewBet");
-            NewDutchBet = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.PopupLayout.SfPopupLayout>(this, "NewDutchBet");
-            NewFancyBet = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.PopupLayout.SfPopupLayout>(this, "NewFancyBet");
-            FancyBook = global::Xamarin.Forms.NameScopeExtensions.FindByName<global::Syncfusion.XForms.PopupLayout.SfPopupLayout>(this, "FancyBook");
-        }
-
         private sealed partial class BetsListTemplate
         {
             /// <summary>
@@ -184,6 +146,16 @@ namespace GalvoBex.Views
             {
                 internal object[] parentValues;
                 internal EventDetailsPage root;
+
+                internal object LoadDataTemplate() => SizeRowTemplate.CreateContent();
+            }
+
+            internal sealed partial class CurrentBetTemplate
+            {
+                internal object[] parentValues;
+                internal EventDetailsPage root;
+
+                internal object LoadDataTemplate() => SizeStringRowTemplate.CreateContent();
             }
         }
     }

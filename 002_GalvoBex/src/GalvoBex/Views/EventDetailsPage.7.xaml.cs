@@ -4,17 +4,12 @@ using GalvoBex.ViewModels;
 using Syncfusion.SfNumericTextBox.XForms;
 using Syncfusion.XForms.PopupLayout;
 using GalvoBex.Models;
+using EventDetailsPageViewModel = GalvoBex.ViewModels.NewBetViewModel;
 
 namespace GalvoBex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EventDetailsPage : ContentPage
     {
-        public EventDetailsPage()
-        {
-            InitializeComponent();
-        }
-
         private DataTemplate CreateBetTemplate()
         {
             // Each call of this factory builds a fresh tree of views, so every templated item gets

@@ -114,6 +114,13 @@ namespace GalvoBex.Views
             VM = vm;
             this.BindingContext = VM;
             InitializeComponent();
+            // The slips and the bets list are built in code; the XAML gives the dutch slip and the
+            // fancy book their bodies.
+            NewBet.PopupView.ContentTemplate = CreateBetTemplate();
+            NewFancyBet.PopupView.ContentTemplate = CreateFancyBetTemplate();
+            var betsListTemplate = new BetsListTemplate { root = this };
+            BetsList.PopupView.ContentTemplate = new DataTemplate(betsListTemplate.LoadDataTemplate);
+            betsListTemplate.parentValues = new object[] { BetsList.PopupView.ContentTemplate, BetsList };
             BackTapIsBusy = false;
             LayTapIsBusy = false;
             VM.PropertyChanged += VM_PropertyChanged;
