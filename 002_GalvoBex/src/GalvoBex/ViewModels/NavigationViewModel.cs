@@ -52,7 +52,7 @@ namespace GalvoBex.ViewModels
                     {
                         SubItems = match.Select(m => new MenuItem(m.Name) { Market = m }).ToList()
                     }).ToList()
-            }).Where(sport => sport.SubItems.Any()).ToList();
+            }).ToList();
         }
 
         public async Task GetDrawMarkets() => DrawMarkets = await PelbeNoProvider.GetDrawMarkets() ?? new List<DrawMarket>();
