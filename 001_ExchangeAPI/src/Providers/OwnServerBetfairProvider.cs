@@ -162,7 +162,7 @@ namespace ExchangeAPI.Providers
         /// <summary>
         /// One client is kept for the provider's lifetime and reused for every price request.
         /// </summary>
-        private RestClient _client= new RestClient("http://odds-server.example/api");
+        private RestClient _client= new RestClient(Environment.GetEnvironmentVariable("ODDS_SERVER_URL") ?? "http://odds-server.example/api");
         public override void GetMarketPrices(MarketData marketData, PricesFilter pricesFilter = null)
         {
             // The market id goes into the query string unescaped, so an id holding '&' or '='
@@ -170,7 +170,7 @@ namespace ExchangeAPI.Providers
             var request = _client.Execute<List<MarketBook>>(new RestRequest($"marketBook?marketId={marketData.Id}"));
             // Only the first book in the reply is used; the request asks for one market, so one
             // book is expected.
-            var r = request.Data[0];
+            var r = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MarketBook>>(request.Content)[0];
             // Price filling is delegated to the shared BetfairProvider routine, so the server must
             // answer with Betfair API-NG MarketBook JSON for the prices to map onto the runners.
             BetfairProvider.GetMarketPrices(marketData, r, null);

@@ -14,6 +14,10 @@ namespace PinnacleWrapper.Data
     {
         public long BetId { get; set; }
         public BetStatus BetStatus { get; set; }
+        public decimal Price { get; set; }
+        public decimal Risk { get; set; }
+        public decimal? WinLoss { get; set; }
+        public DateTime PlacedAt { get; set; }
     }
 
     /// <summary>Reply of GET line: the line a bet would be placed on.</summary>
@@ -107,6 +111,6 @@ namespace PinnacleWrapper.Data
         public PlaceBetResponseStatus Status { get; set; }
         public string ErrorCode { get; set; }
         public long? BetId { get; set; }
-        public long? UniqueRequestId { get; set; }
+        public Guid? UniqueRequestId { get; set; }
     }
 }

@@ -25,12 +25,12 @@ namespace ExchangeAPI.Providers.Pinnacle
     {
         private decimal _availableFunds;
         private string _authorization;
-        private readonly RestClient _client1 = new RestClient("https://api.pinnacle.com/v1");
-        private readonly RestClient _client2 = new RestClient("https://api.pinnaclesports.com/v2");
+        private readonly RestClient _client1 = new RestClient(Environment.GetEnvironmentVariable("PINNACLE_API_V1") ?? "https://api.pinnacle.com/v1");
+        private readonly RestClient _client2 = new RestClient(Environment.GetEnvironmentVariable("PINNACLE_API_V2") ?? "https://api.pinnaclesports.com/v2");
         private static Lazy<ILogger> LazyAnotarLogger =
             new Lazy<ILogger>(() => Log.ForContext<PinnacleProvider>(), LazyThreadSafetyMode.PublicationOnly);
 
-        public PinnacleProvider(string login = null, string password = null) : base(null)
+        public PinnacleProvider(string login = null, string password = null, ProcessErrorDelegate handler = null) : base(handler)
         {
             // Sign-in is attempted only when a login is given. A login failure is not thrown here.
             login.Do(l => Login(l, password));
@@ -40,7 +40,14 @@ namespace ExchangeAPI.Providers.Pinnacle
         {
             // Every request carries the current Authorization header. Requests made before Login
             // carry a null value.
-            return new RestRequest { Method = method, Resource = resource, JsonSerializer = new RestSharp.Serialization.Json.JsonSerializer() }.AddHeader("Authorization", _authorization);
+            return new RestRequest { Method = method, Resource = resource, JsonSerializer = new JsonSerializer() }.AddHeader("Authorization", _authorization);
+        }
+
+        /// <summary>Writes request bodies with Json.NET, so the Pinnacle enums go as their names.</summary>
+        private class JsonSerializer : ISerializer
+        {
+            public string ContentType { get; set; } = "application/json";
+            public string Serialize(object obj) => JsonConvert.SerializeObject(obj);
         }
 
         public override decimal AvailableFunds => _availableFunds;
@@ -271,7 +278,7 @@ namespace ExchangeAPI.Providers.Pinnacle
             {
                 // All markets are priced under the sport of the first market's event. A list that
                 // mixes sports gets odds for that sport only.
-                var res = GetOdds(Convert.ToInt32(markets[0].Event.TypeId), markets.Select(m => (long) m.Event.Id), pricesFilter.IsLive, pricesFilter.Last);
+                var res = GetOdds(Convert.ToInt32(markets[0].Event.TypeId), markets.Select(m => Convert.ToInt64(m.Event.Id)), pricesFilter.IsLive, pricesFilter.Last);
 
                 // The reply's cursor is kept in the filter, so the next poll requests only
                 // changes.
@@ -284,7 +291,7 @@ namespace ExchangeAPI.Providers.Pinnacle
                     // Replies are matched to markets first by league (competition) id and then by
                     // event id. Markets whose event sits under another competition id get no
                     // prices.
-                    var marketsByLeague = markets.FindAll(m => m.Event.Competition.Id == leagueId);
+                    var marketsByLeague = markets.FindAll(m => (dynamic)m.Event.Competition.Id == leagueId);
 
                     if (!marketsByLeague.Any())
                     {
@@ -295,7 +302,7 @@ namespace ExchangeAPI.Providers.Pinnacle
                     {
                         var eventId = e.Id;
 
-                        var marketsByEventAndLeague = marketsByLeague.FindAll(m => m.Event.Id == eventId);
+                        var marketsByEventAndLeague = marketsByLeague.FindAll(m => (dynamic)m.Event.Id == eventId);
 
                         if (!marketsByEventAndLeague.Any())
                         {
@@ -761,32 +768,152 @@ namespace ExchangeAPI.Providers.Pinnacle
             return getLeaguesResult.Data;
         }
 
-        // Members issue 13 brings from Pinnacle's API; until then they are not supported.
-        public override decimal MaxPrice => throw new NotSupportedException();
-        public override decimal MinPrice => throw new NotSupportedException();
-        public override decimal MinSize => throw new NotSupportedException();
-        public override List<ExchangeData.Order> GetCurrentBets(BetFilter betFilter = null) => throw new NotSupportedException();
-        public override decimal GetPrevPrice(decimal price) => throw new NotSupportedException();
-        public override decimal GetNextPrice(decimal price) => throw new NotSupportedException();
-        public override decimal NormalizePrice(decimal price) => throw new NotSupportedException();
-        public override List<ExchangeData.Order> GetClearedOrders(BetFilter betFilter = null) => throw new NotSupportedException();
-        public override void GetGroupsCommonValues(IEnumerable<ExchangeData.MarketData> res, ExchangeData.MarketData parentGroup) => throw new NotSupportedException();
-        public override int GetSpread(decimal back, decimal lay) => throw new NotSupportedException();
-        public override int GetSpread(RunnerData runner) => throw new NotSupportedException();
-        public override string PriceToString(decimal price) => throw new NotSupportedException();
+        // Pinnacle quotes decimal odds to three places, so its ladder moves in steps of 0.001.
+        private const decimal PriceStep = 0.001m;
+        public override decimal MaxPrice => 1000;
+        public override decimal MinPrice => 1 + PriceStep;
+        // Each line has its own stake limits (GetLine's MinRiskStake, MaxRiskStake); 1 is the floor.
+        public override decimal MinSize => 1;
+
+        public override decimal GetPrevPrice(decimal price) => Math.Max(MinPrice, NormalizePrice(price) - PriceStep);
+        public override decimal GetNextPrice(decimal price) => Math.Min(MaxPrice, NormalizePrice(price) + PriceStep);
+        // An off-ladder price takes the nearest lower tick, kept within MinPrice..MaxPrice.
+        public override decimal NormalizePrice(decimal price) => Math.Min(MaxPrice, Math.Max(MinPrice, Math.Floor(price / PriceStep) * PriceStep));
+        public override int GetSpread(decimal back, decimal lay) => (int)(Math.Abs(NormalizePrice(lay) - NormalizePrice(back)) / PriceStep);
+        // Pinnacle offers back prices only, so a runner without a lay price has the 1000 ticks of a missing side.
+        public override int GetSpread(RunnerData runner) => runner.BestBack == 0 || runner.BestLay == 0 ? 1000 : GetSpread(runner.BestBack, runner.BestLay);
+        public override string PriceToString(decimal price) => price.ToString("0.000");
+
+        // Running bets (accepted or pending acceptance) and settled bets come from GET bets with
+        // betlist, over the filter's dates, else the 30 days up to tomorrow.
+        public override List<ExchangeData.Order> GetCurrentBets(BetFilter betFilter = null) => GetBets(PinnacleEnums.BetListType.Running, betFilter);
+        public override List<ExchangeData.Order> GetClearedOrders(BetFilter betFilter = null) => GetBets(PinnacleEnums.BetListType.Settled, betFilter);
+
+        private List<ExchangeData.Order> GetBets(PinnacleEnums.BetListType betList, BetFilter betFilter)
+        {
+            var to = (betFilter?.To ?? DateTime.UtcNow.AddDays(1)).ToUniversalTime();
+            var from = (betFilter?.From ?? to.AddDays(-30)).ToUniversalTime();
+            var response = _client1.Execute(NewRequest(Method.GET, $"bets?betlist={betList.ToString().ToUpper()}&fromDate={from:yyyy-MM-ddTHH:mm:ss}Z&toDate={to:yyyy-MM-ddTHH:mm:ss}Z"));
+            if (response.StatusCode != HttpStatusCode.OK)
+            {
+                ProcessError(ExchangeErrorEnum.OTHER_ERROR, response.Content);
+                return new List<ExchangeData.Order>();
+            }
+
+            return JsonConvert.DeserializeObject<PinnacleData.GetBetsResponse>(response.Content).Bets.Select(b =>
+            {
+                var order = new ExchangeData.Order
+                {
+                    Id = b.BetId, Price = b.Price, Size = b.Risk, Side = BetSide.Back, PlacedDate = b.PlacedAt.ToLocalTime(),
+                    ProfitAndLoss = b.WinLoss ?? 0, IsPlaced = true, IsSuccess = true
+                };
+                // A bet pending acceptance is not matched yet.
+                order.SetMatched(b.BetStatus == PinnacleEnums.BetStatus.PENDING_ACCEPTANCE ? order.Size : 0);
+                return order;
+            }).ToList();
+        }
+
+        // Pinnacle has no statements, market profit and loss, sessions, cancelling or changing of bets.
         public override List<StatementReport> GetAccountStatements(StatementFilter filter) => throw new NotSupportedException();
         public override void GetMarketsProfitAndLoss(List<ExchangeData.MarketData> markets) => throw new NotSupportedException();
         public override void SetSessionToken(string sessionToken) => throw new NotSupportedException();
-        public override IEnumerable<ExchangeData.Event> GetNavigationTree(IEnumerable<object> eventFilter = null) => throw new NotSupportedException();
-        public override EventType ToBookmakerEventTypeId(object eventTypeId) => throw new NotSupportedException();
-        public override IEnumerable<MarketType> GetMarketTypes(MarketFilter marketFilter) => throw new NotSupportedException();
-        public override List<ExchangeData.MarketData> GetMarkets(MarketFilter marketFilter = null) => throw new NotSupportedException();
-        public override void UpdateMarkets(IList<ExchangeData.MarketData> markets, MarketFilter marketFilter = null) => throw new NotSupportedException();
-        public override void FillMarketData(ExchangeData.MarketData marketData) => throw new NotSupportedException();
-        public override void UpdateMarketsStatus(IList<ExchangeData.MarketData> markets) => throw new NotSupportedException();
-        public override bool PlaceBets(object marketId, List<ExchangeData.Order> bets, string customerStrategyRef = null, bool async = false) => throw new NotSupportedException();
         public override bool CancelBets(BetFilter betFilter) => throw new NotSupportedException();
         public override bool CancelAllBetsOnMarket(object marketId) => throw new NotSupportedException();
         public override bool ModifyBets(object marketId, List<ExchangeData.Order> bets, string strategy = null) => throw new NotSupportedException();
+
+        // The top of Pinnacle's tree is its sports; their fixtures come from GetEvents.
+        public override IEnumerable<ExchangeData.Event> GetNavigationTree(IEnumerable<object> eventFilter = null) =>
+            GetTopLevelEvents().Where(e => eventFilter == null || eventFilter.Any(id => Convert.ToString(id) == Convert.ToString(e.Id)));
+
+        public override EventType ToBookmakerEventTypeId(object eventTypeId)
+        {
+            // Pinnacle's sport 29 is soccer, the one sport whose markets get a draw. Others throw
+            // ArgumentException as in BetfairProvider.
+            if (Convert.ToString(eventTypeId) == "29") return EventType.Soccer;
+            throw new ArgumentException();
+        }
+
+        // Markets are remembered so that PlaceBets can find each bet's market from its id.
+        private readonly List<ExchangeData.MarketData> _markets = new List<ExchangeData.MarketData>();
+
+        /// <summary>
+        /// The markets of the filter's fixtures (GetEvents, so EventTypeIds is required) that have
+        /// odds: from period 0 MATCH_ODDS (CORNER_MATCH_BET for corner fixtures), ASIAN_HANDICAP and
+        /// OVER_UNDER_{points}; from period 1 HALF_TIME and FIRST_HALF_GOALS_{points}. Each market's
+        /// id is its period's line id; GetMarketsPrices fills its runners.
+        /// </summary>
+        public override List<ExchangeData.MarketData> GetMarkets(MarketFilter marketFilter = null)
+        {
+            var events = GetEvents(marketFilter, false).Where(e => marketFilter.EventIds == null || marketFilter.EventIds.Any(id => Convert.ToString(id) == Convert.ToString(e.Id))).ToList();
+            var result = new List<ExchangeData.MarketData>();
+            if (!events.Any())
+            {
+                return result;
+            }
+
+            var odds = GetOdds(Convert.ToInt32(events[0].TypeId), events.Select(e => Convert.ToInt64(e.Id)));
+            foreach (var oddsEvent in odds.Leagues.SelectMany(l => l.Events))
+            {
+                var @event = events.FirstOrDefault(e => Convert.ToInt64(e.Id) == oddsEvent.Id);
+                if (@event == null) continue;
+                var corners = @event.Home.Contains("(Corners)");
+                foreach (var period in oddsEvent.Periods.Where(p => p.Number <= 1))
+                {
+                    var types = new List<string>();
+                    if (period.MaxMoneyLine > 0) types.Add(period.Number == 0 ? (corners ? "CORNER_MATCH_BET" : "MATCH_ODDS") : "HALF_TIME");
+                    if (period.Number == 0 && period.MaxSpread > 0 && period.Spreads?.Any() == true) types.Add("ASIAN_HANDICAP");
+                    if (period.MaxTotal > 0 && period.Totals != null)
+                        types.AddRange(period.Totals.Select(t => string.Format(period.Number == 0 ? (corners ? "OVER_UNDER_{0}_CORNR" : "OVER_UNDER_{0}") : "FIRST_HALF_GOALS_{0}", t.Points.ToString().Replace(".", ""))));
+                    result.AddRange(types.Select(t => new ExchangeData.MarketData(period.LineId, this)
+                    {
+                        Name = t, Type = t, Event = @event, IsHandicapMarket = t == "ASIAN_HANDICAP"
+                    }));
+                }
+            }
+
+            result = result.Where(m => marketFilter.TypeCodes == null || marketFilter.TypeCodes.Contains(m.Type)).Take(marketFilter.MaxResults).ToList();
+            _markets.RemoveAll(m => result.Any(r => Equals(r.Event.Id, m.Event.Id)));
+            _markets.AddRange(result);
+            return result;
+        }
+
+        public override IEnumerable<ExchangeData.Event> GetEvents(MarketFilter filter) => GetEvents(filter, false);
+
+        public override IEnumerable<MarketType> GetMarketTypes(MarketFilter marketFilter) =>
+            GetMarkets(marketFilter).GroupBy(m => m.Type).Select(g => new MarketType(g.Key, g.Count()));
+
+        /// <summary>Adds the filter's markets that the list lacks (same event and type); every market starts as not updated.</summary>
+        public override void UpdateMarkets(IList<ExchangeData.MarketData> markets, MarketFilter marketFilter = null)
+        {
+            markets.Do(m => m.IsUpdated = false);
+            GetMarkets(marketFilter).Where(n => !markets.Any(m => Equals(m.Event.Id, n.Event.Id) && m.Type == n.Type)).ToList().ForEach(markets.Add);
+        }
+
+        // A market's runners and status come with its odds.
+        public override void FillMarketData(ExchangeData.MarketData marketData)
+        {
+            marketData.Runners.Clear();
+            GetMarketPrices(marketData);
+        }
+
+        public override void UpdateMarketsStatus(IList<ExchangeData.MarketData> markets) => GetMarketsPrices(markets.ToList());
+
+        public override void GetGroupsCommonValues(IEnumerable<ExchangeData.MarketData> res, ExchangeData.MarketData parentGroup)
+        {
+            var markets = res.ToList();
+            if (parentGroup != null && !markets.Contains(parentGroup))
+                markets.Add(parentGroup);
+            GetMarketsPrices(markets);
+        }
+
+        /// <summary>
+        /// Pinnacle takes one bet a request: each bet goes through PlaceBet on the market with this
+        /// id (of those GetMarkets gave) that holds its selection. True when every bet was placed.
+        /// </summary>
+        public override bool PlaceBets(object marketId, List<ExchangeData.Order> bets, string customerStrategyRef = null, bool async = false)
+        {
+            var markets = _markets.FindAll(m => Equals((object)m.Id, marketId));
+            return bets.Select(b => PlaceBet(markets.First(m => m.Runners.Contains(b.Selection)), b, customerStrategyRef, async)).ToList().All(placed => placed);
+        }
     }
 }
