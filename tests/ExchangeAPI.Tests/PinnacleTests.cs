@@ -86,6 +86,17 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void MarketTypesUpdateMarketsAndFillMarketDataFollowTheOdds()
+        {
+            Assert.Contains(("MATCH_ODDS", 2), _pinnacle.GetMarketTypes(Soccer()).Select(t => (t.Id, t.MarketCount)));
+            var markets = new List<MarketData> { _pinnacle.GetMarkets(Soccer())[3] };
+            _pinnacle.UpdateMarkets(markets, Soccer());
+            Assert.Equal(6, markets.Count);
+            _pinnacle.FillMarketData(markets[0]);
+            Assert.Equal(("HALF_TIME", 5002L, 2.9m), (markets[0].Type, (long)markets[0].Id, markets[0].Runners[0].BestBack));
+        }
+
+        [Fact]
         public void LineGivesPriceAndLimitsOrNotExists()
         {
             var @event = _pinnacle.GetEvents(Soccer()).First();
