@@ -66,10 +66,12 @@ namespace ExchangeAPI
                     ).SelectOrDefault(o => o.
                         Where(s => eventTypeIds.SelectOrDefault(r => r.Contains(s.eventType.id.ToString())) ?? true).
                         Select(r => new Event(r.eventType.id, r.eventType.name, r.eventType.name.ToId()))).ToList();
-            var events = ProcessError(EventsFromBetfairRestError,
+            // Asked once per event type, so each event knows its TypeId for the join below.
+            var events = eventTypes.SelectMany(t => ProcessError(EventsFromBetfairRestError,
                 () => JsonRpcClient.listEvents(
                     filter: new Betfair_API_NG.TO.MarketFilter()
                     {
+                        EventTypeIds = new HashSet<string> { t.Id.ToString() },
                         EventIds = filter.EventIds.SelectOrDefault(s => s.Cast<string>().ToHashSet()).NullIfZeroCount(),
                         TextQuery = filter.TextQuery,
                         Locale = filter.Locale,
@@ -79,7 +81,7 @@ namespace ExchangeAPI
                         MarketStartTime = filter.StartDate.SelectOrDefault(f => new TimeRange(from: f, to: filter.StopDate)),
                         InPlayOnly = filter.InPlayOnly.NullIfFalse()
                     })
-                    ).SelectOrDefault(o => o.Select(s => new Event(s.@event.id, s.@event.name, s.@event.countryCode) { Venue = s.@event.venue, StartTime = s.@event.openDate.ToLocalTime() }).Where(s => !s.IsInactive)).ToList();
+                    ).SelectOrDefault(o => o.Select(s => new Event(s.@event.id, s.@event.name, s.@event.countryCode) { Venue = s.@event.venue, StartTime = s.@event.openDate.ToLocalTime(), TypeId = t.Id }).Where(s => !s.IsInactive)) ?? new List<Event>()).ToList();
 
 
             // An inner join: events whose TypeId matches no returned event type are dropped, and
@@ -983,6 +985,7 @@ namespace ExchangeAPI
                             {
                                 Venue = s.@event.venue,
                                 StartTime = s.@event.openDate.ToLocalTime(),
+                                Score = s.score,
                             }));
 
 

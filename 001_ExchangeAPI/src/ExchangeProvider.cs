@@ -141,7 +141,10 @@ namespace ExchangeAPI
             return wc;
         }
 
-        private static readonly RestClient Client = new RestClient("https://ips.betfair.com/inplayservice/v1");
+        private static readonly RestClient Client = new RestClient(LiveScoreUrl);
+
+        /// <summary>Betfair's in-play service; BETFAIR_LIVESCORE_URL points it elsewhere.</summary>
+        private static string LiveScoreUrl => Environment.GetEnvironmentVariable("BETFAIR_LIVESCORE_URL") ?? "https://ips.betfair.com/inplayservice/v1";
 
         public Result LiveResult(object eventId)
         {
@@ -149,8 +152,8 @@ namespace ExchangeAPI
             if (GetType() != typeof(BetfairProvider))
                 return null;
 
-            const string url =
-                "https://ips.betfair.com/inplayservice/v1/eventTimeline?alt=json&eventId={0}&language=en&locale=en_GB&productType=EXCHANGE&regionCode=UK";
+            var url =
+                LiveScoreUrl + "/eventTimeline?alt=json&eventId={0}&language=en&locale=en_GB&productType=EXCHANGE&regionCode=UK";
 
             var path = string.Format(url, eventId);
 

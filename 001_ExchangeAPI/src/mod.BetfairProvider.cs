@@ -258,8 +258,8 @@ namespace ExchangeAPI
 
     public void LoginBySession(string ssoid, string appKey)
     {
-      _bettingClient = new JsonRpcClient("https://api.betfair.com/exchange/betting", appKey, ssoid);
-      _accountClient = new JsonRpcClient("https://api.betfair.com/exchange/account", appKey, ssoid);
+      _bettingClient = new JsonRpcClient(Environment.GetEnvironmentVariable("BETFAIR_BETTING_URL") ?? "https://api.betfair.com/exchange/betting", appKey, ssoid);
+      _accountClient = new JsonRpcClient(Environment.GetEnvironmentVariable("BETFAIR_ACCOUNT_URL") ?? "https://api.betfair.com/exchange/account", appKey, ssoid);
       // Both clients are built before the account check, but Currency, the decreasing factor and
       // the keep-alive timer are set up only when that check succeeds.
       IsLoggedIn = GetAccountDetails();

@@ -17,8 +17,8 @@ namespace Betfair_API_NG
 {
     public class JsonRpcClient
     {
-        /// <summary>Betfair's identity (login) address; the caller may point it elsewhere.</summary>
-        public static string IdentityEndpoint { get; set; } = "https://identitysso.betfair.com/api";
+        /// <summary>Betfair's identity (login) address; BETFAIR_IDENTITY_URL or the caller may point it elsewhere.</summary>
+        public static string IdentityEndpoint { get; set; } = Environment.GetEnvironmentVariable("BETFAIR_IDENTITY_URL") ?? "https://identitysso.betfair.com/api";
 
         private const string Sports = "SportsAPING/v1.0/", Account = "AccountAPING/v1.0/";
         private static readonly HttpClient Http = new HttpClient();

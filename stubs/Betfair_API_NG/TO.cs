@@ -110,6 +110,9 @@ namespace Betfair_API_NG.TO
     {
         public Event Event { get; set; }
         public int MarketCount { get; set; }
+        /// <summary>The event's score, as listEventResults gives it.</summary>
+        public string Score { get; set; }
+        [JsonIgnore] public string score => Score;
         [JsonIgnore] public Event @event => Event;
     }
 

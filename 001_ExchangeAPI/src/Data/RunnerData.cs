@@ -71,7 +71,7 @@ namespace ExchangeAPI.Data
         public bool IsInPlay { get; set; }
         /// <summary>Position in the market: the catalogue's sort priority.</summary>
         public int Index => RunnerSummary?.SortPriority ?? SortPriority;
-        public decimal? FirstBackPriceListed => BackPrices.FirstOrDefault()?.Price;
+        public decimal? FirstBackPriceListed => BackPrices.FirstOrDefault()?.Price ?? (decimal?)RunnerSummary?.ex?.availableToBack?.FirstOrDefault()?.price;
 
         public decimal? Handicap
         {
