@@ -483,6 +483,8 @@ namespace Betfair_API_NG.TO
         public bool MoreAvailable { get; set; }
     }
 
+    /// <summary>Dates it lacks are left out when it is written, so a reader with plain DateTime members keeps their default.</summary>
+    [JsonObject(ItemNullValueHandling = NullValueHandling.Ignore)]
     public class SubscriptionHistory
     {
         public string SubscriptionToken { get; set; }

@@ -427,22 +427,24 @@ namespace ExchangeAPI.Data
             {
                 if (this.TradedMap == null)
                 {
+                    // Nothing was traded before the first fill.
+                    this.OldTradedMap = new Dictionary<decimal, decimal>();
                     this.TradedMap = new Dictionary<decimal, decimal>();
                 }
                 else
                 {
                     // Copy the previous volumes before clearing, because TradedMap is cleared and
                     // refilled in place. Without the copy, OldTradedMap would share the cleared
-                    // dictionary. On the first fill no snapshot is taken, and a null list leaves
-                    // both maps untouched.
+                    // dictionary. A null list leaves both maps untouched.
                     this.OldTradedMap = new Dictionary<decimal, decimal>(this.TradedMap);
                     // Clearing and refilling in place raises no TradedMap change event; only the
                     // first fill, which assigns a new dictionary, notifies.
                     this.TradedMap.Clear();
                 }
+                // Keyed by the price in hundredths, as TradedVolume looks it up.
                 foreach (var tv in volumes)
                 {
-                    this.TradedMap[tv.Price] = tv.Size;
+                    this.TradedMap[(int)Math.Round(tv.Price * 100)] = tv.Size;
                 }
             }
         }
