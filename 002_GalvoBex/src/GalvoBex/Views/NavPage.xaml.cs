@@ -161,6 +161,7 @@ namespace GalvoBex.Views
                     }
                     return true;
                 case "Administration":
+                    DisplayList.SelectedItem = null;
                     (Application.Current as App).ShowAdministrationPage(false);
                     return true;
                 default:
