@@ -45,7 +45,8 @@ namespace ConsoleHost
         Page shown, shownTab;
         bool quit;
 
-        public string Version => AppVersion;
+        // IVersionInfo: the installed build's version; a test may install an older one.
+        public string Version { get; set; } = AppVersion;
         public void LongAlert(string message) => Toast(message);
         public void ShortAlert(string message) => Toast(message);
         public void Close() { Closed = true; Note("App closed"); }

@@ -143,6 +143,7 @@ namespace GalvoBex.Views
                     {
                         Header.Text = item.Caption;
                         DisplayList.ItemsSource = item.SubItems;
+                        VM.SelectedMode = NavigationViewModel.SelectedType.SportList;
                     }
                     // Returns true even when nothing was loaded, so an empty category leaves the
                     // list unchanged with no message.
@@ -158,6 +159,7 @@ namespace GalvoBex.Views
                     {
                         Header.Text = item.Caption;
                         DisplayList.ItemsSource = item.SubItems;
+                        VM.SelectedMode = NavigationViewModel.SelectedType.SportList;
                     }
                     return true;
                 case "Administration":
@@ -246,6 +248,7 @@ namespace GalvoBex.Views
                     {
                         Header.Text = Parent.Caption;
                         DisplayList.ItemsSource = Parent.SubItems;
+                        selected = Parent;
                         VM.SelectedMode = NavigationViewModel.SelectedType.MatchList;
                         Refresh.IsVisible = true;
                         return true;
@@ -265,6 +268,7 @@ namespace GalvoBex.Views
                 {
                     Header.Text = Parent.Caption;
                     DisplayList.ItemsSource = Parent.SubItems;
+                    selected = VM.SelectedItem = Parent;
                     VM.SelectedMode = NavigationViewModel.SelectedType.Item;
                 }
                 else if (Parent.SubItems.Count == 0)
