@@ -86,6 +86,10 @@ namespace GalvoBex.Tests
             At(host, "tap Sports", "Greyhounds");
             Has(At(host, "back", "Label: BARI DRAW"), "Label: In play events");
             At(host, "tap Sports", "Greyhounds");
+            At(host, "tap Greyhounds", "Romford");
+            At(host, "tap Romford 19:02", "A4 400m");
+            Has(host.Run("back"), "Header:  Greyhounds", "Label: Romford 19:02");
+            Has(host.Run("back"), "Header: Sports", "Label:  Tennis");
             At(host, "tap Tennis", "Alcaraz");
             At(host, "tap Alcaraz v Sinner", "Match Odds");
             Has(host.Run("back"), "Header:  Tennis", "Label: Swiatek v Sabalenka", "Refresh");
@@ -101,16 +105,16 @@ namespace GalvoBex.Tests
             var host = LogIn();
             host.Run("ok");
             At(host, "tap Sports", "Greyhounds");
-            At(host, "tap Greyhounds", "Romford");
-            At(host, "tap Romford 19:02", "A4 400m");
-            Has(host.Run("back"), "Header:  Greyhounds", "Label: Romford 19:02");
-            const string hove = "{\"Id\":\"39005\",\"Name\":\"Hove 21:15\",\"TypeId\":\"4339\",\"Start\":60,\"Markets\":[{\"Id\":\"1.209005\",\"Name\":\"A1 500m\",\"Type\":\"WIN\",\"Status\":\"%\"}]}";
+            At(host, "tap Horse Races", "Ascot");
+            At(host, "tap 14:30 Ascot", "To Be Placed");
+            Has(host.Run("back"), "Header:  Horse Races", "Label: 14:30 Ascot");
+            const string kempton = "{\"Id\":\"39005\",\"Name\":\"16:10 Kempton\",\"TypeId\":\"7\",\"Start\":60,\"Markets\":[{\"Id\":\"1.209005\",\"Name\":\"Win\",\"Type\":\"WIN\",\"Status\":\"%\"}]}";
             using var http = new HttpClient();
-            void Post(string status) => http.PostAsync(BackendFixture.Url + "/admin/event", new StringContent(hove.Replace("%", status), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            void Post(string status) => http.PostAsync(BackendFixture.Url + "/admin/event", new StringContent(kempton.Replace("%", status), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
             Post("Open");
             try
             {
-                Has(At(host, "tap Refresh", "Hove"), "Header:  Greyhounds", "Label: Romford 19:02", "Label: Hove 21:15");
+                Has(At(host, "tap Refresh", "Kempton"), "Header:  Horse Races", "Label: 14:30 Ascot", "Label: 16:10 Kempton");
                 Has(host.Run("back"), "Header: Sports", "Label:  Tennis");
             }
             finally { Post("Closed"); }
