@@ -360,10 +360,18 @@ namespace ConsoleHost
             Switch sw => sw.IsToggled ? "on" : "off",
             CheckBox box => box.IsChecked ? "[x]" : "[ ]",
             ActivityIndicator busy => busy.IsRunning ? "running" : null,
+            Image image => Drawn(image.Source) ? "" : null,
             TextCell cell => cell.Text + (string.IsNullOrEmpty(cell.Detail) ? "" : " | " + cell.Detail),
             View view when view.GestureRecognizers.Count > 0 || !string.IsNullOrEmpty(view.StyleId) && !(view is Layout) => "",
             _ => null
         };
+
+        // The renderer draws an image only when its source gives a picture (a resource missing from the app gives none).
+        static bool Drawn(ImageSource source)
+        {
+            using var stream = (source as StreamImageSource)?.Stream(CancellationToken.None).Result;
+            return stream != null;
+        }
 
         class HostException : Exception
         {

@@ -294,7 +294,7 @@ namespace GalvoBex.Views
         {
         }
         /// <summary>
-        /// Refresh only fetches funds. The labels are updated by the timer handler, not here.
+        /// Refresh fetches funds. The labels are updated by the timer handler, run here at once.
         /// </summary>
         private async void Refresh_Clicked(object sender, EventArgs e)
         {
@@ -305,6 +305,7 @@ namespace GalvoBex.Views
             VM.IsBusy = true;
             await PelbeNoProvider.UpdateFundsAsync();
             VM.IsBusy = false;
+            FundsUpdateTimer_Elapsed(sender, null);
         }
         /// <summary>
         /// This handler runs on a timer thread. The funds are fetched there, and the labels are set

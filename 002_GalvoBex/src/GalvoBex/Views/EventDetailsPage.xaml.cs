@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using GalvoBex.ViewModels;
@@ -135,7 +136,14 @@ namespace GalvoBex.Views
             FundsUpdateTimer.Start();
 
             if (VM.Market.Event.TypeId == EventType.Soccer)
+            {
                 VM.EventUpdates.Details.CollectionChanged += UpdateDetails_CollectionChanged;
+                // The view model may have the score already (its channel was subscribed before):
+                // what it has is drawn now.
+                AddDetails(VM.EventUpdates.Details.ToList());
+                FirstHalfTimeProgress.SetProgress(VM.EventUpdates.FirstHalfTimeProgress, 0);
+                SecondHalfTimeProgress.SetProgress(VM.EventUpdates.SecondHalfTimeProgress, 0);
+            }
 
             if (VM.EventUpdates != null)
                 VM.EventUpdates.PropertyChanged += EventUpdates_PropertyChanged;
