@@ -65,10 +65,9 @@ namespace GalvoBex.Tests
             try
             {
                 var host = Open("Sports", "Soccer - Fixtures", "Ajax v PSV", "Match Odds");
-                var view = host.WaitFor("Label: 2.14");
                 foreach (var item in new[] { "Title: Ajax v PSV", "Countdown: -00:1", "Live:  (INPLAY)",
-                    "Winners: WINER: 1", "Status: PLAY OPEN", "MatchedAmount: Mach: 25", "Label: Ajax\n", "Label: 2.1\n", "Label: 500\n", "Label: 400\n", "Label: PSV\n", "Label: 3.4\n" })
-                    Assert.Contains(item, view);
+                    "Winners: WINER: 1", "Status: PLAY OPEN", "MatchedAmount: Mach: 25", "Label: Ajax\n", "Label: 2.1\n", "Label: 500\n", "Label: 2.14\n", "Label: 400\n", "Label: PSV\n", "Label: 3.4\n" })
+                    Assert.Contains(item, host.WaitFor(item));
                 Post(Ajax("Open", 2.2m));
                 Assert.Contains("Label: 2.2\n", host.WaitFor("Label: 2.2\n"));
                 Post(Ajax("Suspended", 2.2m));
