@@ -33,18 +33,11 @@ namespace GalvoBex.Tests
         }
 
         // Taps the n-th tap cell after the line that ends with the text (a runner's back 0 and lay 1, a fancy's NO 0 and YES 1).
-        // The rows are built anew while the market's data arrives, so a tap that hit a row being replaced is tried again.
         internal static string TapAfter(Host host, string text, int n = 0)
         {
-            for (var tries = 1; ; tries++)
-            {
-                var lines = host.WaitFor(": " + text + "\n").Split('\n');
-                var at = Array.FindLastIndex(lines, l => l.EndsWith(": " + text));
-                var view = host.Run("tap " + lines.Skip(at + 1).Where(l => l.Contains("(tap)")).ElementAt(n).Trim().Split(' ')[0]);
-                if (view.Contains("-- popup") || tries == 5)
-                    return view;
-                host.Run("wait 0.5");
-            }
+            var lines = host.WaitFor(": " + text + "\n").Split('\n');
+            var at = Array.FindLastIndex(lines, l => l.EndsWith(": " + text));
+            return host.Run("tap " + lines.Skip(at + 1).Where(l => l.Contains("(tap)")).ElementAt(n).Trim().Split(' ')[0]);
         }
 
         // Taps the last button showing the caption, by number ("+1" is read as a number).
