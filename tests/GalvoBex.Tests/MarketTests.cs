@@ -29,6 +29,8 @@ namespace GalvoBex.Tests
                 host.Run("select " + item);
             }
             host.WaitFor("Balance: ");
+            // The book (and with it the market's status) comes from the feed after the runners.
+            host.WaitFor("Status: PLAY OPEN");
             return host;
         }
 
