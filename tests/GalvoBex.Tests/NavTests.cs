@@ -121,6 +121,30 @@ namespace GalvoBex.Tests
         }
 
         [Fact]
+        public void AfterAMarketPageRefreshReloadsTheMatchsMarketsAndBackGoesUpOneLevel()
+        {
+            const string newbury = "{\"Id\":\"39006\",\"Name\":\"16:40 Newbury\",\"TypeId\":\"7\",\"Start\":60,\"Markets\":[%]}";
+            const string win = "{\"Id\":\"1.209006\",\"Name\":\"Win\",\"Type\":\"WIN\",\"Status\":\"Open\"}";
+            using var http = new HttpClient();
+            void Post(string markets) => http.PostAsync(BackendFixture.Url + "/admin/event", new StringContent(newbury.Replace("%", markets), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            Post(win);
+            try
+            {
+                var host = LogIn();
+                host.Run("ok");
+                At(host, "tap Sports", "Greyhounds");
+                At(host, "tap Horse Races", "Newbury");
+                At(host, "tap 16:40 Newbury", "Label: Win");
+                At(host, "tap Win", "EventDetailsPage");
+                Has(At(host, "back", "NavPage"), "Header: 16:40 Newbury", "Label: Win");
+                Post(win + "," + win.Replace("1.209006", "1.209007").Replace("Win", "Forecast"));
+                Has(At(host, "tap Refresh", "Forecast"), "Header: 16:40 Newbury", "Label: Win", "Label: Forecast");
+                Has(host.Run("back"), "Header:  Horse Races", "Label: 16:40 Newbury");
+            }
+            finally { Post(""); }
+        }
+
+        [Fact]
         public void AdministrationOpensAdminTabbedPage()
         {
             var host = LogIn();

@@ -112,13 +112,14 @@ namespace GalvoBex.Views
                     Busy.IsRunning = true;
                     (Application.Current as App).ShowMarketDetails(selected.Market, selected.Caption, false);
                     Busy.IsRunning = false;
+                    selected = VM.SelectedItem;
                 }
                 else if (selected.DrawMarket != null)
                 {
                     Busy.IsRunning = true;
                     (Application.Current as App).ShowDrawMarketDetails(selected.DrawMarket, selected.Caption);
                     Busy.IsRunning = false;
-                    
+                    selected = VM.SelectedItem;
                 }
                 else
                     DependencyService.Get<IMessage>().ShortAlert("No events found in this category!");
