@@ -59,6 +59,8 @@ namespace GalvoBex.Tests
         [Fact]
         public void DutchOfTickedRunnersIsPlacedAndAPlaceMarketHasNone()
         {
+            // As on a fresh Redis: the runners arrive from the feed after the page opened.
+            CacheForRedis.Redis.DefaultCache.KeyDelete("Market:1.200009:info");
             var host = MarketTests.Open("Sports", "Horse Races", "14:30 Ascot", "Win");
             Assert.DoesNotContain("Label: 1+2", host.WaitFor("Label: Westover\n"));
             Tick(host, "Desert Crown");

@@ -557,16 +557,19 @@ namespace GalvoBex.ViewModels
         {
             try
             {
-                // Runners come from the cached market info. A missing key leaves Runners null and
-                // makes this return false.
-                Runners = Redis.Get<MarketInfo>(Redis.DefaultCache, "Market:" + Market.Id + ":info")?.Runners;
+                // Runners come from the cached market info, made ready for dutching before they are
+                // handed to Runners, whose change has the page build the rows once. A missing key
+                // leaves Runners null and makes this return false.
+                var runners = Redis.Get<MarketInfo>(Redis.DefaultCache, "Market:" + Market.Id + ":info")?.Runners;
+                if (Market.AllowDutching)
+                    runners?.ForEach(r => r.IsSelected = false);
+                Runners = runners;
                 if (Runners != null)
                 {
                     if (Market.AllowDutching)
                     {
                         Runners.ForEach(r =>
                         {
-                            r.IsSelected = false;
                             // WhenAnyValue fires once on subscription too, so UpdateDutchRunner
                             // runs for every runner here.
                             r.WhenAnyValue(x => x.IsSelected).Subscribe(
