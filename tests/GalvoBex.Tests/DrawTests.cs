@@ -71,18 +71,23 @@ namespace GalvoBex.Tests
             Assert.Contains("[row 1] Label: 250\n", view);
             Assert.Contains("[row 1] Label: 125000\n", view);
             Assert.Contains("Entry Number: 000", view);
-            // A second bet within the page's five-second cooldown only warns.
-            host.Run("type Number 8");
+            // A second bet within the page's five-second cooldown only warns; after it, the entry as the page
+            // reset it bets on 000, and the first number's row stays.
             Assert.Contains("alert \"Warning\": Please wait before placing next bet.", host.Run("tap Place"));
             host.Run("ok");
+            host.Run("wait 5");
+            host.Run("tap Place");
+            view = host.WaitFor("[row 1] Label: 000\n");
+            foreach (var item in new[] { "[row 1] Label: 250\n", "[row 2] Label: 007\n", "[row 2] Label: 250\n" })
+                Assert.Contains(item, view);
             // A new page has no cooldown; an amount under MinBetSize is refused by the view model.
             Assert.Contains("== NavPage", host.Run("back"));
             Tap(host, Open3D).Run("type Size 50");
             host.Run("tap Place");
-            view = host.WaitFor("[row 1] Label: 007");
+            view = host.WaitFor("[row 2] Label: 007");
             Assert.Contains("Amount must be between 100 and 20000!", host.Toasts);
-            Assert.DoesNotContain("[row 2]", view);
-            Assert.Contains("Label Spent: -" + (spent + 250), host.WaitFor("Label Spent: -"));
+            Assert.DoesNotContain("[row 3]", view);
+            Assert.Contains("Label Spent: -" + (spent + 500), host.WaitFor("Label Spent: -"));
             Assert.Empty(host.Errors);
         }
 

@@ -226,10 +226,10 @@ namespace GalvoBex.Views
 
             // The all-zero texts are the placeholders set when the page opens and after each bet.
             // Returning here keeps them from raising the out-of-range alert when MinNumber is
-            // above zero, and VM.Number keeps its last value.
+            // above zero, and VM.Number becomes 0, the number they show.
             if(e.NewTextValue == "0" || e.NewTextValue == "00" || e.NewTextValue == "000" || e.NewTextValue == "0000")
             {
-
+                VM.Number = 0;
                 return;
 
             }    
