@@ -107,8 +107,9 @@ namespace ExchangeAPI
                     if (r.Status == Betfair_API_NG.TO.InstructionReportStatus.SUCCESS)
                     {
                         b.IsSuccess = true;
-                        // SizeRemaining is taken from the reported size reduction.
-                        b.SizeRemaining = (decimal)r.Instruction.SizeReduction.Value;
+                        // SizeRemaining is taken from the reported size reduction; a whole cancel
+                        // sends none, read as 0.
+                        b.SizeRemaining = (decimal)(r.Instruction.SizeReduction ?? 0);
                     }
                     else
                     {

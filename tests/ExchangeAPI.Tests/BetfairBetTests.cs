@@ -93,6 +93,19 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void CancelBetOfAPlacedBetSucceedsAndLeavesNothingExecutable()
+        {
+            var errors = new List<string>();
+            var betfair = Login(errors: errors);
+            var order = Back(Alcaraz, 4.2m, 5m);
+            betfair.PlaceBets("1.301", new List<Order> { order });
+            Assert.True(betfair.CancelBet(order));
+            Assert.True(order.IsSuccess);
+            Assert.Empty(errors);
+            Assert.DoesNotContain(betfair.GetCurrentBets(new BetFilter("1.301") { MatchedOnly = false }), o => (string)o.Id == (string)order.Id);
+        }
+
+        [Fact]
         public void BetfairProvider6PlacesUpdatesReplacesCancelsAndDownloadsOrders()
         {
             var betfair = Login();
