@@ -11,12 +11,13 @@ namespace GalvoBex.Droid
 {
     /// <summary>
     /// The shared app's platform services (FEPlatformServices.cs) on Android.
+    /// The shared code also calls the alerts from timer and thread-pool threads, so the toasts are made on the main thread.
     /// </summary>
     public class MessageAndroid : IMessage
     {
-        public void LongAlert(string message) => Toast.MakeText(Android.App.Application.Context, message, ToastLength.Long).Show();
+        public void LongAlert(string message) => Device.BeginInvokeOnMainThread(() => Toast.MakeText(Android.App.Application.Context, message, ToastLength.Long).Show());
 
-        public void ShortAlert(string message) => Toast.MakeText(Android.App.Application.Context, message, ToastLength.Short).Show();
+        public void ShortAlert(string message) => Device.BeginInvokeOnMainThread(() => Toast.MakeText(Android.App.Application.Context, message, ToastLength.Short).Show());
     }
 
     public class VersionInfoAndroid : IVersionInfo
