@@ -83,9 +83,9 @@ namespace ExchangeBackend
                 return Run(() => f(c, Parse<T>(text)));
             });
 
-            Get("client/login", c =>
+            api.MapPost("client/login", async (HttpContext c) => { var form = await c.Request.ReadFormAsync(); return Run(() =>
             {
-                string login = c.Request.Query["login"], password = c.Request.Query["password"];
+                string login = form["login"], password = form["password"];
                 if (string.IsNullOrEmpty(login) || string.IsNullOrEmpty(password)) throw Bad("Login and password are required.");
                 var u = S.Users.Find(x => x.Login == login);
                 if (u == null || u.Password != password) throw Bad("Wrong login or password.");
@@ -95,7 +95,7 @@ namespace ExchangeBackend
                 c.Response.Headers["SportLimitations"] = JsonSerializer.Serialize(S.SportLimitations, Json);
                 Publish("logout", login);
                 return $"Welcome, {login}";
-            });
+            }); });
             Get("client/funds", c => { var u = Auth(c); return new { Item1 = u.Balance, Item2 = Exposure(u) }; });
             Get("markets/all", c => Markets(false));
             Get("markets/inplay", c => Markets(true));

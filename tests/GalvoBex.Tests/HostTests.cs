@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net.Http;
 using CacheForRedis;
 using ConsoleHost;
@@ -76,7 +77,7 @@ namespace GalvoBex.Tests
             // The app subscribes to "logout" in the background after login: log in elsewhere until it hears.
             for (int i = 0; i < 20 && !view.Contains("Signed in on other device"); i++)
             {
-                elsewhere.GetAsync(BackendFixture.Url + "/client/login?login=alice&password=secret").Result.EnsureSuccessStatusCode();
+                elsewhere.PostAsync(BackendFixture.Url + "/client/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["login"] = "alice", ["password"] = "secret" })).Result.EnsureSuccessStatusCode();
                 view = host.WaitFor("Signed in on other device", 0.5);
             }
             Assert.Contains("\"Warning\": Signed in on other device", view);

@@ -156,7 +156,7 @@ namespace GalvoBex.Tests
         [Fact]
         public void BelowTheMinimumVersionTheUpdatePopupShowsAndClosingItEndsTheApp()
         {
-            var host = LogIn("0.9"); // the seed's latest and minimum are 100 = 1.00
+            var host = LogIn("0.90"); // the seed's latest and minimum are 100 = 1.00
             var view = host.WaitFor("popup UpdateInfo");
             Has(view, "Warning: This version is no longer supported", "Label Current: 0.9", "Label Latest: 1");
             Assert.False(host.Closed);
@@ -174,7 +174,7 @@ namespace GalvoBex.Tests
             Host host;
             // Others' apps are at 1.0, above 0.5: a lower minimum changes nothing for them.
             RedisSettingsClient.SettingsCache.StringSet(key, "50");
-            try { host = LogIn("0.9"); }
+            try { host = LogIn("0.90"); }
             finally { RedisSettingsClient.SettingsCache.StringSet(key, minimum); }
             Has(host.WaitFor("popup UpdateInfo"), "Warning: A new version is available.", "Label Current: 0.9");
             Console.SetOut(printed);

@@ -25,7 +25,7 @@ namespace CacheForRedis
 	        }
 
         static private readonly Lazy<ConnectionMultiplexer> LazyConnection = new(() =>
-	        ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,password=<redis-password>,ssl=True"},abortConnect=False"));
+	        ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,ssl=True"},abortConnect=False"));
 
         private static ConnectionMultiplexer Connection => LazyConnection.Value;
 
@@ -154,11 +154,11 @@ namespace CacheForRedis
             await Subscribe(channelKey, action);
         }
 
-        public static void Unsubscribe(this IDatabase cache, string channel)
+        public static async void Unsubscribe(this IDatabase cache, string channel)
         {
             try
             {
-                Subscriber.UnsubscribeAsync(channel);
+                await Subscriber.UnsubscribeAsync(channel);
             }
             catch (RedisConnectionException)
             {

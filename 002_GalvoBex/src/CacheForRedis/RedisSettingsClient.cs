@@ -10,7 +10,7 @@ namespace CacheForRedis
     public abstract class RedisSettingsClient
     {
 	    static private readonly Lazy<ConnectionMultiplexer> LazyConnection = new Lazy<ConnectionMultiplexer>(() => {
-										  var connectionMultiplexer = ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,password=<redis-password>,ssl=True"},defaultDatabase=2,abortConnect=False");
+										  var connectionMultiplexer = ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,ssl=True"},defaultDatabase=2,abortConnect=False");
 
 									      return connectionMultiplexer;
 									  });
@@ -82,7 +82,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_cricket_bet_delay");
 		        if (value.IsNull) return 4;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 4;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -99,7 +99,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_cricket_fancy_bet_delay");
 		        if (value.IsNull) return 1;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 1;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -116,7 +116,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_tennis_bet_delay");
 		        if (value.IsNull) return 3;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 3;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -133,7 +133,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_football_bet_delay");
 		        if (value.IsNull) return 3;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 3;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -150,7 +150,7 @@ namespace CacheForRedis
 
 				value = SettingsCache.StringGet("GalvoBex_cricket_profit_loss_limit");
 		        if (value.IsNull) return 2_500_000;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 2_500_000;
 				return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -167,7 +167,7 @@ namespace CacheForRedis
 
 				value = SettingsCache.StringGet("GalvoBex_fancy_cricket_profit_loss_limit");
 		        if (value.IsNull) return 500_000;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 500_000;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -184,7 +184,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_tennis_profit_loss_limit");
 		        if (value.IsNull) return 500_000;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 500_000;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -201,7 +201,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_football_profit_loss_limit");
 		        if (value.IsNull) return 1_000_000;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 1_000_000;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -218,7 +218,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_horse_race_profit_loss_limit");
 		        if (value.IsNull) return 1_000_000;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 1_000_000;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -235,7 +235,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_greyhound_profit_loss_limit");
 		        if (value.IsNull) return 1_000_000;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 1_000_000;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -252,7 +252,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_horse_race_betting_time");
 		        if (value.IsNull) return 2;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 2;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)
@@ -269,7 +269,7 @@ namespace CacheForRedis
 
 		        value = SettingsCache.StringGet("GalvoBex_greyhound_betting_time");
 		        if (value.IsNull) return 2;
-		        int.TryParse(value.ToString(), out var parse);
+		        if (!int.TryParse(value.ToString(), out var parse)) return 2;
 		        return parse;
 	        }
 	        catch (RedisConnectionException)

@@ -82,11 +82,11 @@ namespace GalvoBex.AppSettings
 
         /// <summary>
         /// When the key exists, Preferences.Get returns the stored string; when it is absent, value
-        /// stays empty, so an absent key yields an empty string, not defaultValue.
+        /// stays null, so an absent key yields defaultValue.
         /// </summary>
         private string GetValueOrDefaultInternal(string key, string defaultValue = null)
         {
-            string value = string.Empty;
+            string value = null;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 
@@ -94,13 +94,13 @@ namespace GalvoBex.AppSettings
         }
 
         /// <summary>
-        /// If the key is missing this returns 0, not defaultValue, because value starts at 0 and is
+        /// If the key is missing this returns defaultValue, because value starts at it and is
         /// only set when the key exists. The long, double, float and DateTime readers behave the
         /// same way.
         /// </summary>
         private int GetValueOrDefaultInternal(string key, int defaultValue = 0)
         {
-            int value = 0;
+            int value = defaultValue;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 
@@ -109,7 +109,7 @@ namespace GalvoBex.AppSettings
 
         private long GetValueOrDefaultInternal(string key, long defaultValue = 0)
         {
-            long value = 0;
+            long value = defaultValue;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 
@@ -118,7 +118,7 @@ namespace GalvoBex.AppSettings
 
         private double GetValueOrDefaultInternal(string key, double defaultValue = 0)
         {
-            double value = 0;
+            double value = defaultValue;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 
@@ -127,19 +127,16 @@ namespace GalvoBex.AppSettings
 
         private float GetValueOrDefaultInternal(string key, float defaultValue = 0)
         {
-            float value = 0;
+            float value = defaultValue;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 
             return value;
         }
 
-        /// <summary>
-        /// A missing key yields DateTime.MinValue, whatever default is passed.
-        /// </summary>
         private DateTime GetValueOrDefaultInternal(string key, DateTime defaultValue = default)
         {
-            DateTime value = DateTime.MinValue;
+            DateTime value = defaultValue;
             if (Preferences.ContainsKey(key, SharedName))
                 value = Preferences.Get(key, defaultValue, SharedName);
 

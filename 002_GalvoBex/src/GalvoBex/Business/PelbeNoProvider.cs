@@ -37,12 +37,14 @@ namespace GalvoBex.Business
 
         public static async Task<bool> Login(string userName, string password)
         {
-            var req = new RestRequest($"client/login?login={Uri.EscapeDataString(userName ?? string.Empty)}&password={Uri.EscapeDataString(password ?? string.Empty)}");
+            var req = new RestRequest("client/login", Method.POST);
+            req.AddParameter("login", userName ?? string.Empty);
+            req.AddParameter("password", password ?? string.Empty);
 
             var res = _restClient.Execute(req);
             if (res.StatusCode != HttpStatusCode.OK)
             {
-                throw new Exception(JsonObject.Parse(res.Content).Child("Message"));
+                throw new Exception(JsonObject.Parse(res.Content)?.Child("Message") ?? res.ErrorMessage);
             }
 
             Token = res.Headers.First(h => h.Name == "Authorization").Value.ToString();
@@ -141,7 +143,7 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, lastIndex - httpIndex);
+                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
                     await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
                 }
                 else
@@ -165,7 +167,7 @@ namespace GalvoBex.Business
 
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    throw new WrongMarketStatusException(JsonObject.Parse(response.Content).Child("Message"));
+                    throw new WrongMarketStatusException(JsonObject.Parse(response.Content)?.Child("Message") ?? response.ErrorMessage);
                 }
             }
             catch (WrongMarketStatusException wmse)
@@ -175,7 +177,7 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, lastIndex - httpIndex);
+                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
                     await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
                 }
                 else
@@ -199,7 +201,7 @@ namespace GalvoBex.Business
 
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    throw new WrongMarketStatusException(JsonObject.Parse(response.Content).Child("Message"));
+                    throw new WrongMarketStatusException(JsonObject.Parse(response.Content)?.Child("Message") ?? response.ErrorMessage);
                 }
             }
             catch (WrongMarketStatusException wmse)
@@ -209,7 +211,7 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, lastIndex - httpIndex);
+                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
                     await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
                 }
                 else
@@ -236,7 +238,7 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, lastIndex - httpIndex);
+                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
                     await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
                 }
                 else
@@ -256,7 +258,7 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, lastIndex - httpIndex);
+                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
                     await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
                 }
                 else
@@ -411,7 +413,7 @@ namespace GalvoBex.Business
                 }
             }
 
-            UpdateFundsAsync();
+            await UpdateFundsAsync();
         }
 
         public static async Task UpdateProfitLossAsync()
@@ -438,6 +440,7 @@ namespace GalvoBex.Business
                 var taskDMarkets = RestBase.AppendPathSegment("client/drawMarkets").WithOAuthBearerToken(Token)
                     .PostJsonAsync(bets.Select(x => x.MarketId).Distinct()).ReceiveJson<List<DrawMarket>>();
                 drawMarkets = await taskDMarkets;
+                await transTask;
             }
             catch (FlurlHttpException fle)
             {

@@ -9,7 +9,7 @@ namespace GalvoBex.Models
     /// <summary>
     /// One rung of a price/size ladder.
     /// </summary>
-    public class PriceSize
+    public class PriceSize : INotifyPropertyChanged
     {
         decimal price;
         public decimal Price {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -145,9 +146,9 @@ namespace GalvoBex.Models
             if (this.ClothNumber != r.ClothNumber)
                 return false;
             // Only the best back and lay levels take part in the comparison.
-            if (!(this.BackPrices[0] == r.BackPrices[0]))
+            if (!Equals(this.BackPrices[0], r.BackPrices[0]))
                 return false;
-            if (!(this.LayPrices[0] == r.LayPrices[0]))
+            if (!Equals(this.LayPrices[0], r.LayPrices[0]))
                 return false;
             if (this.IfWin != r.IfWin)
                 return false;
@@ -168,8 +169,9 @@ namespace GalvoBex.Models
                 Id = this.Id,
                 Name = this.Name,
                 ClothNumber = this.ClothNumber,
-                BackPrices = this.BackPrices,
-                LayPrices = this.LayPrices,
+                BackPrices = this.BackPrices.Select(p => { var c = new PriceSize(); c.CopyPropertiesFrom(p); return c; }).ToArray(),
+                LayPrices = this.LayPrices.Select(p => { var c = new PriceSize(); c.CopyPropertiesFrom(p); return c; }).ToArray(),
+                ProfitLossLimit = this.ProfitLossLimit,
                 IfWin = this.IfWin,
                 Status = this.Status,
                 RunnerUpdated = this.RunnerUpdated

@@ -629,12 +629,12 @@ namespace GalvoBex.ViewModels
 
         private void FillBook(MarketBook book)
         {
+            // The cast truncates the matched amount to a whole number. It is set first, so
+            // getCombinedMarketStatus compares against this book's total.
+            TotalMatched = (int)book.MarketDefinition.TotalMatched;
             Status = getCombinedMarketStatus(book);
             IsInPlay = book.MarketDefinition.IsInplay;
             NWinners = book.MarketDefinition.NWinners;
-            // The cast truncates the matched amount to a whole number. getCombinedMarketStatus,
-            // called just above, still compares against the previous book's total.
-            TotalMatched = (int)book.MarketDefinition.TotalMatched;
 
             // Runners are loaded lazily on the first book. Failing to load them aborts the update
             // with an exception.
@@ -755,10 +755,10 @@ namespace GalvoBex.ViewModels
             if (order.Side == OrderSide.Back)
             {
                 // The back side wins (price - 1) * size and risks size. Example: price 2.5, size
-                // 100 gives a win of 150 and a loss of 100. The lay side negates the win and keeps
-                // the same loss magnitude. Casts truncate toward zero.
+                // 100 gives a win of 150 and a loss of -100. The lay side negates both: it risks
+                // the win and takes the size when the runner loses. Casts truncate toward zero.
                 ifWinBack = (int)((order.Price - 1) * order.Size);
-                ifLoseBack = (int)order.Size;
+                ifLoseBack = -(int)order.Size;
             }
             else
             {
@@ -809,7 +809,16 @@ namespace GalvoBex.ViewModels
                 }
             }
 
-            var betres = await PelbeNoProvider.PlaceOrderAsync(order);
+            bool betres = false;
+            try
+            {
+                betres = await PelbeNoProvider.PlaceOrderAsync(order);
+            }
+            catch (Exception ex)
+            {
+                await Application.Current.MainPage.DisplayAlert("Bet isn't placed", ex.Message, "OK");
+            }
+
             if (betres)
             {
                 await UpdateCurrentBets();
@@ -845,7 +854,7 @@ namespace GalvoBex.ViewModels
             {
                 Betres = await PelbeNoProvider.PlaceFancyOrderAsync(order);
             }
-            catch (WrongMarketStatusException ex)
+            catch (Exception ex)
             {
                 await Application.Current.MainPage.DisplayAlert("Bet isn't placed", ex.Message, "OK");
             }

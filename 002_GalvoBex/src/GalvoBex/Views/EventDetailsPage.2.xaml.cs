@@ -178,10 +178,10 @@ namespace GalvoBex.Views
                         Label ifWinLabel = new Label();
 
                         ifWinLabel.BindingContext = runner;
-                        ifWinLabel.SetBinding(Label.TextProperty, "IfWin");
                         // The text is set once from the current value; later changes come through
-                        // the IfWin binding above.
+                        // the IfWin binding below (set after it, as a local value would remove it).
                         ifWinLabel.Text = runner.IfWin.ToString();
+                        ifWinLabel.SetBinding(Label.TextProperty, "IfWin");
                         ifWinLabel.TextColor = runner.IfWinColor;
                         ifWinLabel.FontSize = Device.GetNamedSize(NamedSize.Micro, typeof(Label));
 

@@ -357,9 +357,8 @@ namespace GalvoBex.Views
 
                 var val = new FancyBookViewModel();
                 val.RunPositions = await PelbeNoProvider.GetRunPositions(id);
-                // Orders are matched when their MarketId contains the runner id as a substring,
-                // not by exact equality.
-                val.FancyOrders = (from o in VM.CurrentFancyBets where o.MarketId.Contains(fancy.Id) select o).ToList();
+                // Orders are matched when their MarketId is this fancy's id (market id, dash, fancy id).
+                val.FancyOrders = (from o in VM.CurrentFancyBets where o.MarketId == id select o).ToList();
 
                 // The book opens only when the server returns at least one run position. Otherwise
                 // the tap does nothing.

@@ -64,8 +64,9 @@ namespace GalvoBex.Views
                 {
                     var fancy = runner.First();
                     fancy.RunPositions.IsVisible = true;
-                    // Each successful bet adds another tap recognizer to the same row. Repeated
-                    // bets on one fancy therefore attach several handlers.
+                    // Each successful bet replaces the row's tap recognizer, so repeated bets on one
+                    // fancy keep a single handler.
+                    fancy.RunPositions.GestureRecognizers.Clear();
                     var tapGestureRecognizer = new TapGestureRecognizer();
                     tapGestureRecognizer.Tapped += RunPositions_Tapped;
                     fancy.RunPositions.GestureRecognizers.Add(tapGestureRecognizer);
@@ -361,9 +362,9 @@ namespace GalvoBex.Views
                     // spanning 43 and 44.
                     if(time > 44) { time = 44; }
                 }                    
-                // The timeline columns are zero-based, so minute 1 maps to column 0. A time of 0,
-                // or of exactly 45 or 90, gives column -1 or 44 in the same way.
-                Grid.SetColumn(image, time -= 1);
+                // The timeline columns are zero-based, so minute 1 maps to column 0, and so does a
+                // time of 0. Exactly 45 or 90 gives column 44.
+                Grid.SetColumn(image, Math.Max(time -= 1, 0));
             }
         }
         /// <summary>

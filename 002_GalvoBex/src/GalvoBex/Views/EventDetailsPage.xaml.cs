@@ -127,7 +127,8 @@ namespace GalvoBex.Views
             VM.PropertyChanged += VM_PropertyChanged;
             CacheRunPositions();
 
-            // 60000 ms is one minute, and AutoReset makes the timer fire repeatedly. System.Timers
+            // 60000 ms is one minute, and AutoReset makes the timer fire repeatedly while the page
+            // is shown (OnDisappearing stops it, OnAppearing starts it again). System.Timers
             // raises Elapsed on a thread-pool thread, not on the UI thread.
             FundsUpdateTimer = new System.Timers.Timer();
             FundsUpdateTimer.Interval = 60000;
@@ -197,7 +198,7 @@ namespace GalvoBex.Views
             Runner runner = sender as Runner;
             if (runner == null) return;
 
-            foreach (var ui in RunnersUI)
+            foreach (var ui in RunnersUI.ToList())
             {
                 // Rows are matched to the runner by the label's displayed text, so every row whose
                 // text equals the runner name is updated.
@@ -354,6 +355,7 @@ namespace GalvoBex.Views
         protected override async void OnAppearing()
         {
             base.OnAppearing();
+            FundsUpdateTimer.Start();
             await PelbeNoProvider.UpdateFundsAsync();
             if (VM.Runners != null)
             {
@@ -430,6 +432,7 @@ namespace GalvoBex.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            FundsUpdateTimer.Stop();
             // Once cleared, Runner_RunnerUpdated finds no rows to update. The list is rebuilt by
             // the next OnAppearing, or by a Runners notification while the list is empty.
             RunnersUI.Clear();

@@ -43,10 +43,10 @@ namespace GalvoBex.Views
             end = end.AddMinutes(59);
             end = end.AddSeconds(59);
             await PelbeNoProvider.UpdateProfitLossAsync();
-            // Both bounds are exclusive, so a market settled exactly at the start midnight is left
-            // out.
+            // The start midnight is included and the range ends before the next midnight, so a
+            // market settled in the end date's last second is kept.
             var Markets = PelbeNoProvider.MarketStatements.Where
-                (s => s.SettledTime.CompareTo(start) > 0 && s.SettledTime.CompareTo(end) < 0).ToList();
+                (s => s.SettledTime.CompareTo(start) >= 0 && s.SettledTime.CompareTo(end.AddSeconds(1)) < 0).ToList();
             var LedgerVM = new LedgerViewModel(Markets);
             BindingContext = LedgerVM;
 

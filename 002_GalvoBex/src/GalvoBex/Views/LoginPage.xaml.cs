@@ -58,11 +58,12 @@ namespace GalvoBex.Views
 			}
 			catch (Exception ex)
 			{
+				Busy.IsRunning = false;
 				var pos = ex.Message.IndexOf("http");
 				if (pos != -1)
 				{
 					int lpos = ex.Message.LastIndexOf("/");
-					var s = ex.Message.Remove(pos, lpos - pos);
+					var s = ex.Message.Remove(pos, Math.Max(lpos - pos, 0));
 					await DisplayAlert("Can't login", s, "OK");
 				}
 				else

@@ -346,9 +346,12 @@ namespace GalvoBex.Views
             if (receive.Contains(" "))
                 receive = receive.Substring(0, receive.IndexOf(" "));
 
-            current = Convert.ToDouble(receive);
+            // The major and minor parts give major + minor / 100, the form the settings are stored
+            // in (1.10 is 110, 1.9 is 109), so "1.10" is above "1.9"; further parts are ignored.
+            var parts = receive.Split('.');
+            current = int.Parse(parts[0]) + (parts.Length > 1 ? int.Parse(parts[1]) : 0) / 100.0;
 
-            // Versions compare as doubles, so "1.10" is lower than "1.9". The popup opens when the
+            // Versions compare as doubles in that form. The popup opens when the
             // app is below either the latest or the minimum version; whether closing it quits the
             // app depends on the view model's IsUpdateRequired.
             if (current < minimum || current < latest)
