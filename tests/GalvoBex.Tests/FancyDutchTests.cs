@@ -13,7 +13,7 @@ namespace GalvoBex.Tests
             ""Markets"": [{{""Id"": ""1.297001"", ""Name"": ""Match Odds"", ""Status"": ""{(status == "Closed" ? status : "Open")}"", ""Matched"": 300000, ""Runners"": [
             {{""Id"": 11, ""Name"": ""Perth"", ""Back"": [[1.8, 500]], ""Lay"": [[1.82, 400]]}}, {{""Id"": 12, ""Name"": ""Hobart"", ""Back"": [[2.2, 300]], ""Lay"": [[2.24, 200]]}}],
             ""Fancy"": [{{""Id"": ""G1"", ""Name"": ""Perth 6 Over Runs"", ""BackRuns"": 50, ""BackPrice"": 100, ""LayRuns"": 48, ""LayPrice"": 100, ""Status"": """"}},
-            {{""Id"": ""G2"", ""Name"": ""Perth 10 Over Runs"", ""BackRuns"": 80, ""BackPrice"": 90, ""LayRuns"": 78, ""LayPrice"": 110, ""Status"": ""{status}""}}]}}]}}";
+            {{""Id"": ""G12"", ""Name"": ""Perth 10 Over Runs"", ""BackRuns"": 80, ""BackPrice"": 90, ""LayRuns"": 78, ""LayPrice"": 110, ""Status"": ""{status}""}}]}}]}}";
 
         [Fact]
         public void FancyBetShowsItsBookAndASuspendedFancyIsRefused()
@@ -34,8 +34,14 @@ namespace GalvoBex.Tests
                 host.WaitFor("Your bet is placed successfully!");
                 // The run-positions icon (GalvoBex.Images.Details.png) appears beside the fancy and opens its book.
                 Assert.Matches(@"Label: Perth 6 Over Runs\n.*Image \(tap\)\n", host.WaitFor("Image (tap)"));
+                // A bet on G12, whose id holds G1's, stays out of G1's book.
+                MarketTests.TapAfter(host, "Perth 10 Over Runs");
+                host.Run("tap Bet1");
+                host.Run("tap PlaceFancyBet");
+                host.WaitFor("Your bet is placed successfully!");
                 MarketTests.TapAfter(host, "Perth 6 Over Runs");
                 view = host.WaitFor("SelectionName: Perth 6 Over Runs");
+                Assert.DoesNotContain("SelectionName: Perth 10 Over Runs", view);
                 Assert.Matches(@"popup FancyBook.*\n.*Label: Run positions\n.*RunPositionsForMarket\n.*\] Label: 48\n.*\] Label: -1000\n.*\] Label: 49\n.*\] Label: -1000\n.*\] Label: 50\n.*\] Label: 1000\n", view);
                 host.Run("ok");
                 MarketTests.TapAfter(host, "Perth 10 Over Runs", 1);

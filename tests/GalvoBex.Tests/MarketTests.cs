@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using CacheForRedis;
 using ConsoleHost;
 using GalvoBex.Business;
 using GalvoBex.Models;
@@ -14,7 +15,7 @@ namespace GalvoBex.Tests
     [Collection("Backend")]
     public class MarketTests
     {
-        // Logs dave in (balance 5000; a user of these tests only, so no other login signs him out) and selects the captions from NavPage's root down to a market.
+        // Logs dave in (balance 10000; a user of these tests only, so no other login signs him out) and selects the captions from NavPage's root down to a market.
         internal static Host Open(params string[] path)
         {
             var host = HostTests.Launch();
@@ -90,7 +91,7 @@ namespace GalvoBex.Tests
             PelbeNoProvider.UpdateFundsAsync().Wait();
             var (exposure, available) = (PelbeNoProvider.Funds.Exposure, PelbeNoProvider.Funds.AvailableFundsDisplay);
             var view = host.Run("show");
-            Assert.Contains("Balance: 5000\n", view);
+            Assert.Contains("Balance: 10000\n", view);
             Assert.Contains($"Spent: {(exposure > 0 ? "-" : "")}{exposure}\n", view);
             Assert.Contains($"Funds: {available}\n", view);
             // A bet from elsewhere: Refresh shows the funds it leaves.
@@ -153,6 +154,24 @@ namespace GalvoBex.Tests
             Press(host, "+1");
             Press(host, "OK");
             Assert.Contains("\"Bet isn't placed\": Betting is closed.", host.WaitFor("Bet isn't placed"));
+            // A back bet loses its stake when another runner wins: a second 1000 on Ajax leaves PSV at -2000, over 1950.
+            const string key = "GalvoBex_football_profit_loss_limit";
+            var limit = RedisSettingsClient.SettingsCache.StringGet(key);
+            RedisSettingsClient.SettingsCache.StringSet(key, "1950");
+            Post(Ajax("Open", 1.95m));
+            try
+            {
+                host = Open("Sports", "Soccer - Fixtures", "Ajax v PSV", "Match Odds");
+                for (int i = 0; i < 2; i++)
+                {
+                    TapAfter(host, "Ajax");
+                    Press(host, "+1");
+                    Press(host, "OK");
+                    host.WaitFor(i == 0 ? "Your bet is placed successfully!" : "Bet isn't placed");
+                }
+                Assert.Contains("\"Bet isn't placed\": Profit lost is over limit of 1950", host.Run("show"));
+            }
+            finally { RedisSettingsClient.SettingsCache.StringSet(key, limit); Post(Ajax("Closed", 1.95m)); }
         }
 
         [Fact]
@@ -189,10 +208,11 @@ namespace GalvoBex.Tests
         public void SoccerScoreShowsTimeHalvesAndEventDetails()
         {
             var host = Open("Sports", "Soccer - Fixtures", "Arsenal v Chelsea", "Match Odds");
-            var view = host.WaitFor(" 22 Image\n");
+            var view = host.WaitFor(" 23 Image\n");
             Assert.Contains("TimeElapsed: 50'\n 18 Label Score: 1 - 0\n", view);
-            // The goal (23') and the yellow card (45') show as pictures on the first half's timeline.
-            Assert.Matches(@"FirstHalfTimeProgress: 100\n.*Image\n.*Image\n.*SecondHalfTimeProgress: 11\.1", view);
+            // The goal (23') and the yellow cards (45' and 0') show as pictures on the first half's timeline.
+            Assert.Matches(@"FirstHalfTimeProgress: 100\n.*Image\n.*Image\n.*Image\n.*SecondHalfTimeProgress: 11\.1", view);
+            Assert.Empty(host.Errors);
         }
     }
 }

@@ -183,5 +183,16 @@ namespace GalvoBex.Tests
             Assert.Contains("Launcher: open https://updates.example/GalvoBex.apk", printed.ToString());
             Assert.False(host.Closed);
         }
+
+        [Fact]
+        public void InstalledVersionIsReadAsMajorPlusMinorHundredths()
+        {
+            Assert.DoesNotContain("popup UpdateInfo", LogIn("1.0.3").Run("show"));
+            const string key = "GalvoBex_last_version";
+            var latest = RedisSettingsClient.SettingsCache.StringGet(key);
+            RedisSettingsClient.SettingsCache.StringSet(key, "110");
+            try { Has(LogIn("1.9").WaitFor("popup UpdateInfo"), "Warning: A new version is available.", "Label Current: 1.09", "Label Latest: 1.1"); }
+            finally { RedisSettingsClient.SettingsCache.StringSet(key, latest); }
+        }
     }
 }
