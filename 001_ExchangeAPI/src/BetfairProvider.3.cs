@@ -48,6 +48,7 @@ namespace ExchangeAPI
             {
                 this.ProcessError(ExchangeErrorEnum.OTHER_ERROR, string.Format("{0} {1}",
                     executionReport.Status, executionReport.ErrorCode));
+                succeed = false;
             }
             else
             {

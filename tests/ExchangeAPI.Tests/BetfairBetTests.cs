@@ -41,7 +41,7 @@ namespace ExchangeAPI.Tests
             var errors = new List<string>();
             var betfair = Login(errors: errors);
             var order = new Order(47972, BetSide.Back, 1.8m, 5m, BetPersistenceType.NONE) { MarketId = "1.202" };
-            Assert.True(betfair.PlaceBets("1.202", new List<Order> { order }));
+            Assert.False(betfair.PlaceBets("1.202", new List<Order> { order }));
             Assert.Equal("FAILURE MARKET_NOT_OPEN_FOR_BETTING", Assert.Single(errors));
             Assert.False(order.IsPlaced);
             Assert.Throws<BetfairAsyncException>(() => betfair.PlaceOrders(new[] { order }));
