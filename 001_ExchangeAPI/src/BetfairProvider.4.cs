@@ -34,9 +34,9 @@ namespace ExchangeAPI
             var placeBets = bets.FindAll(b => !cancelPlaceBets.Contains(b) && b.NewSize > 0 && b.NewSize > b.SizeRemaining);
             var updatePriceBets = bets.FindAll(b => !cancelPlaceBets.Contains(b) && b.NewPrice > 0 && b.NewPrice != b.Price);
 
-            if (cancelPlaceBets.Any())
+            // A failed cancel leaves the old orders live, so none is placed again.
+            if (cancelPlaceBets.Any() && (result &= CancelBets(new BetFilter(marketId, cancelPlaceBets.Select(b => b.Id)))))
             {
-                result &= CancelBets(new BetFilter(marketId, cancelPlaceBets.Select(b => b.Id)));
                 cancelPlaceBets.ForEach(b =>
                 {
                     // The new order takes the requested size, or else the unmatched remainder: an

@@ -59,7 +59,7 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
-        public void ModifyBetsReplacesThePriceUpdatesPersistenceAndCancelsDownToTheNewSize()
+        public void ModifyBetsReplacesThePriceUpdatesPersistenceCancelsDownToTheNewSizeAndLeavesAMatchedBet()
         {
             var betfair = Login();
             var order = Back(Djokovic, 3m, 10m);
@@ -75,6 +75,15 @@ namespace ExchangeAPI.Tests
             Assert.Equal((3.5m, BetPersistenceType.IP, 4m, (BetPersistenceType?)null), (order.Price, order.PersistenceType, order.SizeRemaining, order.NewPersistenceType));
             var placed = Current(betfair, order.Id);
             Assert.Equal((3.5m, BetPersistenceType.IP, 4m), (placed.Price, placed.PersistenceType, placed.SizeRemaining));
+
+            // A matched bet cannot be cancelled, so none is placed in its stead.
+            var matched = Back(Djokovic, 1.9m, 10m);
+            betfair.PlaceBets("1.301", new List<Order> { matched });
+            var matchedId = matched.Id;
+            matched.NewPrice = 2m;
+            matched.NewSize = 5m;
+            Assert.False(betfair.ModifyBets("1.301", new List<Order> { matched }));
+            Assert.Equal((matchedId, 1.9m), (matched.Id, matched.Price));
         }
 
         [Fact]
