@@ -297,33 +297,32 @@ namespace ExchangeAPI
                     {
                         if (runner.ex.availableToBack != null)
                         {
-                            // A fresh ThreadLocal reports IsValueCreated as false until its Value
-                            // is read on this thread. These additions therefore only land in lists
-                            // already touched on the current thread.
-                            if (ebspDataNew.AvailableToBack.IsValueCreated)
+                            // Reading Value creates the list on this thread, so each check holds
+                            // and the prices land, as in the baseball path below.
+                            if (ebspDataNew.AvailableToBack.Value != null)
                                 ebspDataNew.AvailableToBack.Value.AddRange(runner.ex.availableToBack?.Select(p => p.price));
-                            if (ebspDataNew.AvailPrices.IsValueCreated) 
+                            if (ebspDataNew.AvailPrices.Value != null) 
                                 ebspDataNew.AvailPrices.Value.AddRange(runner.ex.availableToBack?.Select(p => p.price));
                         }
                         if (runner.ex.availableToLay != null)
                         {
-                            if (ebspDataNew.AvailableToLay.IsValueCreated)
+                            if (ebspDataNew.AvailableToLay.Value != null)
                                 ebspDataNew.AvailableToLay.Value.AddRange(runner.ex.availableToLay?.Select(p => p.price));
-                            if (ebspDataNew.OfferPrices.IsValueCreated)
+                            if (ebspDataNew.OfferPrices.Value != null)
                                 ebspDataNew.OfferPrices.Value.AddRange(runner.ex.availableToLay?.Select(p => p.price));
                         }
                         if (runner.ex.availableToBack != null)
                         {
-                            if (ebspDataNew.AvailVolToBack.IsValueCreated)
+                            if (ebspDataNew.AvailVolToBack.Value != null)
                                 ebspDataNew.AvailVolToBack.Value.AddRange(runner.ex.availableToBack?.Select(p => p.size));
-                            if (ebspDataNew.AvailSizes.IsValueCreated)
+                            if (ebspDataNew.AvailSizes.Value != null)
                                 ebspDataNew.AvailSizes.Value.AddRange(runner.ex.availableToBack?.Select(p => p.size));
                         }
                         if (runner.ex.availableToLay != null)
                         {
-                            if (ebspDataNew.AvailVolToLay.IsValueCreated)
+                            if (ebspDataNew.AvailVolToLay.Value != null)
                                 ebspDataNew.AvailVolToLay.Value.AddRange(runner.ex.availableToLay?.Select(p => p.size));
-                            if (ebspDataNew.OfferSizes.IsValueCreated)
+                            if (ebspDataNew.OfferSizes.Value != null)
                                 ebspDataNew.OfferSizes.Value.AddRange(runner.ex.availableToLay?.Select(p => p.size));
                         }
                     }
@@ -334,8 +333,8 @@ namespace ExchangeAPI
                     if (ignorePriceValidity || (runner.isActiveRunner))
                     {
                         List<AvailablePricesRange> xdtn1 = null;
-                        if (bSP && ((runner.ex.availableToLay != null && ebspDataNew.OfferSP.IsValueCreated) ||
-                            (runner.ex.availableToBack != null && ebspDataNew.AvailSP.IsValueCreated)))
+                        if (bSP && runner.ex != null && ((runner.ex.availableToLay != null && ebspDataNew.OfferSP.Value != null) ||
+                            (runner.ex.availableToBack != null && ebspDataNew.AvailSP.Value != null)))
                         {
                             // Back levels come first, then lay levels. A missing side counts as
                             // empty.
@@ -344,9 +343,9 @@ namespace ExchangeAPI
                         }
                         if (xdtn1 != null)
                         {
-                            if (ebspDataNew.OfferSP.IsValueCreated)
+                            if (ebspDataNew.OfferSP.Value != null)
                                 ebspDataNew.OfferSP.Value.AddRange(xdtn1);
-                            if (ebspDataNew.AvailSP.IsValueCreated)
+                            if (ebspDataNew.AvailSP.Value != null)
                                 ebspDataNew.AvailSP.Value.AddRange(xdtn1);
                         }
                     }
@@ -418,7 +417,7 @@ namespace ExchangeAPI
                 if (ignorePriceValidity || (runner.status == CRActiveStatus))
                 {
                     List<AvailablePricesRange> xdt1 = null;
-                    if (bSP && ((runner.ex.availableToLay != null && ebspData.os1 != null) ||
+                    if (bSP && runner.ex != null && ((runner.ex.availableToLay != null && ebspData.os1 != null) ||
                         (runner.ex.availableToBack != null && ebspData.ap1 != null)))
                     {
                         xdt1 = (runner.ex.availableToBack ?? new List<AvailablePricesRange>()).
@@ -473,8 +472,8 @@ namespace ExchangeAPI
             var xd44 = new ThreadLocal<List<double?>>(() => new List<double?>());
             var ebspDataNew1 = new ExBestOffersOverestimatedNew(xd11, xd22, xd33, xd44);
 
-            // Reads only index 0, so a present but empty back list throws here.
-            if (runner.ex != null && (runner.ex.availableToBack != null))
+            // Reads only index 0; a present but empty back list counts as missing.
+            if (runner.ex != null && (runner.ex.availableToBack?.Count > 0))
 
                 ebspDataNew.AvailPrices.Value.Add((double)runner.ex.availableToBack[0].price);
 
@@ -484,7 +483,7 @@ namespace ExchangeAPI
                 foreach (var runner2 in Runners)
                 {
 
-                    if (runner2.ex != null && (runner2.ex.availableToBack != null))
+                    if (runner2.ex != null && (runner2.ex.availableToBack?.Count > 0))
                     {
 
                         ebspDataNew1.AvailableToLay.Value.Add((double)runner2.ex.availableToBack[0].price);
@@ -820,8 +819,8 @@ namespace ExchangeAPI
 
             // Max and Min give null when no runner has that side listed, and the later .Value
             // reads then throw.
-            double? max = market.Runners.Where(r => r.RunnerSummary.ex.availableToBack != null).Max(c => c.RunnerSummary.ex.availableToBack.Max(v => v.price));
-            double? min = market.Runners.Where(r => r.RunnerSummary.ex.availableToLay != null).Min(c => c.RunnerSummary.ex.availableToLay.Min(v => v.price));
+            double? max = market.Runners.Where(r => r.RunnerSummary.ex?.availableToBack != null).Max(c => c.RunnerSummary.ex.availableToBack.Max(v => v.price));
+            double? min = market.Runners.Where(r => r.RunnerSummary.ex?.availableToLay != null).Min(c => c.RunnerSummary.ex.availableToLay.Min(v => v.price));
 
             // Sums the whole units offered on every runner within a price band and adds 1. Back
             // levels count when at or above the larger of a tick-snapped value from the lowest lay
@@ -831,10 +830,10 @@ namespace ExchangeAPI
             // With min = 1.5 and a tick of 2, the snapped value is (1 + 50 / 2) × 2 / 100 = 0.52.
             double totalAmounts = (market.Runners.Aggregate(0, (c, r) =>
                c +
-                (r.RunnerSummary.ex.availableToBack == null ? 0 : (int)r.RunnerSummary.ex.availableToBack.Where(x => x.price >= Math.Max((int)(1 + (long)(min.Value * 100 - 100) / marketTickValue) * marketTickValue / 100.0,
+                (r.RunnerSummary.ex?.availableToBack == null ? 0 : (int)r.RunnerSummary.ex.availableToBack.Where(x => x.price >= Math.Max((int)(1 + (long)(min.Value * 100 - 100) / marketTickValue) * marketTickValue / 100.0,
                     Round((double)r.FirstBackPriceListed * (1 - depth))))
                      .Aggregate(0, (d, av) => d + (int)av.size))
-                + (r.RunnerSummary.ex.availableToLay == null ? 0 : (int)r.RunnerSummary.ex.availableToLay.Where(x => x.price <= Math.Min((int)(1 + (long)(max.Value * 100 - 100) / (marketTickValue)) * (marketTickValue) / 100.0,
+                + (r.RunnerSummary.ex?.availableToLay == null ? 0 : (int)r.RunnerSummary.ex.availableToLay.Where(x => x.price <= Math.Min((int)(1 + (long)(max.Value * 100 - 100) / (marketTickValue)) * (marketTickValue) / 100.0,
                 Round((double)r.FirstBackPriceListed * (1 + depth))))
                      .Aggregate(0, (d, av) => d + (int)av.size))
                 )

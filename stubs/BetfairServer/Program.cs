@@ -252,7 +252,7 @@ class Exchange(JObject seed)
                 selectionId = r["selectionId"], runnerName = r["runnerName"], handicap = 0, sortPriority = r["sortPriority"],
                 metadata = P("RUNNER_METADATA") ? new { runnerId = (string)r["selectionId"] } : null,
                 status = Status(r), isActiveRunner = Status(r) == "ACTIVE", runnerNumber = (string)r["sortPriority"],
-                ex = new { availableToBack = Levels(r["back"], 99), availableToLay = Levels(r["lay"], 99) }
+                ex = r["back"] == null && r["lay"] == null ? null : new { availableToBack = Levels(r["back"], 99), availableToLay = Levels(r["lay"], 99) }
             }) : null,
             eventType = P("EVENT_TYPE") ? Find("eventTypes", m["eventType"]) : null,
             competition = P("COMPETITION") && m["competition"] != null ? Find("competitions", m["competition"]) : null,

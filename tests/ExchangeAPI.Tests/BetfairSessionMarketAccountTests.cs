@@ -134,6 +134,14 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void StreamedRunnersWithBestPricesAreInPlayAndVolumeSkipsRunnersWithoutPrices()
+        {
+            var stream = Assert.Single(Alice.StreamMarkets(new MarketFilter { Status = new[] { "OPEN" }, MarketIds = new object[] { "1.301" }, PriceData = new PriceData[0], BestPricesDepth = 3 }));
+            Assert.All(stream.Runners, r => Assert.True(r.IsInPlay));
+            Assert.Equal(1, Alice.GetMarketVolume("1.203", 0.1).TotalAmountOfMoney);
+        }
+
+        [Fact]
         public void BetfairProvider6ReadsEventsCompetitionsScoresStatementsAndVolume()
         {
             Assert.Equal("GBP", Alice.BalanceCurrency);
