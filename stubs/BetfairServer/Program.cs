@@ -271,6 +271,7 @@ class Exchange(JObject seed)
             runners = m["runners"].Select(r => new
             {
                 selectionId = r["selectionId"], handicap = 0, status = Status(r), lastPriceTraded = r["last"] ?? r["traded"]?.FirstOrDefault()?[0], totalMatched = Sum(r["traded"]),
+                sp = data.Contains("SP_AVAILABLE") ? r["sp"] : null,
                 ex = data.Any(d => d.StartsWith("EX_")) ? new
                 {
                     availableToBack = Levels(r["back"], depth), availableToLay = Levels(r["lay"], depth),

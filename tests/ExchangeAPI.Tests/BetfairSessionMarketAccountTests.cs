@@ -73,6 +73,15 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void StartingPricesWithNoStakesTakenLeaveTheStakeListsNull()
+        {
+            var race = Alice.GetMarkets(new MarketFilter { MarketIds = new object[] { "1.401" }, IncludeRunners = true });
+            Alice.GetMarketsPrices(race, new PricesFilter { WithSpAvailable = true });
+            var sp = race[0].Runners[0].StartingPrices;
+            Assert.Equal((3.05, 2.9, null), (sp.NearPrice, sp.FarPrice, sp.BackStakeTaken));
+        }
+
+        [Fact]
         public void UpdateMarketsAddsNewOnesAndStatusFollowsTheBook()
         {
             var markets = new List<MarketData> { new MarketData("1.201", Alice) };
