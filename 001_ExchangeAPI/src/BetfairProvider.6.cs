@@ -65,7 +65,7 @@ namespace ExchangeAPI
                     })
                     ).SelectOrDefault(o => o.
                         Where(s => eventTypeIds.SelectOrDefault(r => r.Contains(s.eventType.id.ToString())) ?? true).
-                        Select(r => new Event(r.eventType.id, r.eventType.name, r.eventType.name.ToId()))).ToList();
+                        Select(r => new Event(r.eventType.id, r.eventType.name, r.eventType.name.ToId())))?.ToList() ?? new List<Event>();
             // Asked once per event type, so each event knows its TypeId for the join below.
             var events = eventTypes.SelectMany(t => ProcessError(EventsFromBetfairRestError,
                 () => JsonRpcClient.listEvents(
@@ -260,7 +260,7 @@ namespace ExchangeAPI
                         return market;
                     }
                     ).Where(m => !m.IsInactive)
-                    ).ToList();
+                    )?.ToList() ?? new List<MarketData>();
         }
 
         private RunnerData CreateRunnerData(RunnerDescription runner, double? totalMatched, List<RunnerDescription> runners,
@@ -884,7 +884,7 @@ namespace ExchangeAPI
                     SizeRemained = o.SizeCancelled,
                     Size = o.SizeSettled + o.SizeCancelled,
                     BetId = o.BetId
-                })).ToList();
+                }))?.ToList() ?? new List<StatementReport>();
         }
 
         public override List<ApplicationSubscriptionHistory> GetSubscriptionHistory()
@@ -929,7 +929,7 @@ namespace ExchangeAPI
 
         public override IEnumerable<ScoresData> GetScoresData(MarketFilter filter)
         {
-            var eventList = GetEventResults(filter);
+            var eventList = GetEventResults(filter) ?? new Event[] { };
             // Only events that already carry a score are queried. With none, no request is made
             // and an empty array is returned.
             List<string> eventIds = eventList.Where(r => r.Score != null).Select(r => (string)r.Id).Distinct().ToList();
@@ -941,7 +941,7 @@ namespace ExchangeAPI
                     ProcessError(ScoresFromBetfairRestError,
                                 () => JsonRpcClient.listScores(eventIds));
 
-                var scores = uu();
+                var scores = uu() ?? new GetScoreResponse[] { };
                 // Entries with neither a home nor an away score are dropped. SelectionId is always
                 // 0.
                 return scores.Where(sss => sss.HomeScore != null || sss.AwayScore != null).

@@ -7,7 +7,7 @@
 // rest is left unmatched. A market that takes no bets or funds that do not cover them fail the whole
 // placeOrders report; an instruction it refuses (runner, price off the ladder, stake) is reported as
 // failed inside a SUCCESS report while the others are placed. listScores and listEventResults (not
-// Betfair's own) answer from the seed's timelines.
+// Betfair's own) answer from the seed's timelines; listScores refuses an account marked noScores.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -164,6 +164,8 @@ class Exchange(JObject seed)
             case "listMarketBook":
                 return p["marketIds"].Select(Market).Where(m => m != null).Select(m => Book(m, p["priceProjection"]));
             case "listScores":
+                if ((bool?)Account(u)["noScores"] == true)
+                    throw new Fault("ACCESS_DENIED");
                 return p["eventIds"].Select(e => (e, t: Timeline((string)e))).Where(x => x.t != null).Select(x => new
                 {
                     eventId = x.e, marketId = Markets.First(m => (string)m["event"] == (string)x.e)["marketId"],

@@ -143,6 +143,18 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void ListingsTheExchangeRefusesAreEmpty()
+        {
+            var gone = Login();
+            gone.Logout();
+            Assert.Empty(gone.GetEvents(new MarketFilter()));
+            Assert.Empty(gone.StreamMarkets(new MarketFilter { Status = new[] { "OPEN" }, PriceData = new PriceData[0] }));
+            Assert.Empty(gone.GetStatementReport(new StatementFilter(new BetFilter())));
+            Assert.Empty(gone.GetScoresData(new MarketFilter()));
+            Assert.Empty(Login("bob", "hunter2").GetScoresData(new MarketFilter { EventCategoryIds = new object[] { "1" } }));
+        }
+
+        [Fact]
         public void StreamedRunnersWithBestPricesAreInPlayAndVolumeSkipsRunnersWithoutPrices()
         {
             var stream = Assert.Single(Alice.StreamMarkets(new MarketFilter { Status = new[] { "OPEN" }, MarketIds = new object[] { "1.301" }, PriceData = new PriceData[0], BestPricesDepth = 3 }));
