@@ -171,6 +171,10 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void OwnServerReportsAMarketItHasNoBookFor() =>
+            Assert.Contains("1.999", Assert.Throws<Exception>(() => new OwnServerBetfairProvider().GetMarketPrices(new MarketData("1.999", null))).Message);
+
+        [Fact]
         public void OwnServerFillsTheMarketsRunnersPrices()
         {
             var market = new MarketData("1.200", null) { Runners = { new RunnerData(11, "Home", 0), new RunnerData(12, "Away", 0) } };

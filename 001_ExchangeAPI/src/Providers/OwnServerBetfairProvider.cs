@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ExchangeAPI.Data;
 using RestSharp;
 using MarketBook = Betfair_API_NG.TO.MarketBook;
@@ -169,8 +170,13 @@ namespace ExchangeAPI.Providers
             // would change the request the server receives.
             var request = _client.Execute<List<MarketBook>>(new RestRequest($"marketBook?marketId={marketData.Id}"));
             // Only the first book in the reply is used; the request asks for one market, so one
-            // book is expected.
-            var r = Newtonsoft.Json.JsonConvert.DeserializeObject<List<MarketBook>>(request.Content)[0];
+            // book is expected. No answer, an error status or no book is reported as an error.
+            var r = request.IsSuccessful ? Newtonsoft.Json.JsonConvert.DeserializeObject<List<MarketBook>>(request.Content)?.FirstOrDefault() : null;
+            if (r == null)
+            {
+                ProcessError(ExchangeErrorEnum.OTHER_ERROR, $"No market book for {marketData.Id}: {(int)request.StatusCode} {request.ErrorMessage}");
+                return;
+            }
             // Price filling is delegated to the shared BetfairProvider routine, so the server must
             // answer with Betfair API-NG MarketBook JSON for the prices to map onto the runners.
             BetfairProvider.GetMarketPrices(marketData, r, null);
