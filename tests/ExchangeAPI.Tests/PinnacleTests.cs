@@ -121,6 +121,15 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void AFirstHalfTotalBetGoesOnItsAlternateLineAndSide()
+        {
+            var firstHalf = PricedMarkets()[4];
+            Assert.Equal(new[] { 7002L, 7002L }, firstHalf.Runners.Select(r => (long)r.Id));
+            Assert.True(_pinnacle.PlaceBet(firstHalf, Bet(firstHalf, "Under 1.5", 10)));
+            Assert.Equal(1.5m, _pinnacle.GetCurrentBets().Single().Price);
+        }
+
+        [Fact]
         public void ALiveBetIsPendingUntilUpdateBetsStatesFindsItAccepted()
         {
             var live = PricedMarkets()[5];

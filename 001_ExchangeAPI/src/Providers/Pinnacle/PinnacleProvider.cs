@@ -416,6 +416,8 @@ namespace ExchangeAPI.Providers.Pinnacle
 
                             // update
                             market.Id = period.LineId;
+                            // As with full-time totals, both runners carry the total's alternate line id.
+                            market.Runners.Do(r => r.Id = total.AltLineId);
                             market.Runners[0].BackPrices[0] = new PriceSize(total.Under, maxTotal);
                             market.Runners[1].BackPrices[0] = new PriceSize(total.Over, maxTotal);
                             market.IsUpdated = true;
@@ -706,7 +708,7 @@ namespace ExchangeAPI.Providers.Pinnacle
         private PinnacleEnums.SideType? GetSide(string type, string name)
         {
             PinnacleEnums.SideType? result = null;
-            if (type.Contains("TOTAL_POINTS") || type.StartsWith("OVER_UNDER_"))
+            if (type.Contains("TOTAL_POINTS") || type.StartsWith("OVER_UNDER_") || type.StartsWith("FIRST_HALF_GOALS_"))
             {
                 // Any name not starting with "Under" counts as Over.
                 result = name.StartsWith("Under") ? PinnacleEnums.SideType.Under : PinnacleEnums.SideType.Over;
