@@ -155,6 +155,17 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void ABetTheServerDoesNotAnswerFails()
+        {
+            var errors = new List<string>();
+            var pinnacle = new PinnacleProvider("alice", "secret", (code, message) => errors.Add(code.ToString()));
+            var market = PricedMarkets(pinnacle)[0];
+            _server.StopAsync().Wait();
+            Assert.False(pinnacle.PlaceBet(market, Bet(market, "Team1", 10)));
+            Assert.Equal("ASYNC_PLACE_BET_FAILED", errors.Single());
+        }
+
+        [Fact]
         public void PlaceBetsPlacesEachBetOnTheMarketOfItsSelection()
         {
             var markets = PricedMarkets();

@@ -664,7 +664,9 @@ namespace ExchangeAPI.Providers.Pinnacle
         private bool BetIsPlaced(IRestRequest request, ExchangeData.Order bet)
         {
             IRestResponse<PinnacleData.PlaceBetResponse> response = _client2.Execute<PinnacleData.PlaceBetResponse>(request);
-            var placeBetResponse = response.Data;
+            // No answer or an unreadable one counts as a refused bet.
+            var placeBetResponse = response.Data ?? new PinnacleData.PlaceBetResponse
+                { Status = PinnacleEnums.PlaceBetResponseStatus.PROCESSED_WITH_ERROR, ErrorCode = $"{(int)response.StatusCode} {response.ErrorMessage}" };
 
             LazyAnotarLogger.Value.Debug("\r\n{@PlaceBetResponse}", placeBetResponse);
 
