@@ -22,6 +22,10 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void OptimalSizeOfAnEmptyOppositeBookIsZero() =>
+            Assert.Equal(0m, PricesTests.Runner(new[] { (2m, 10m) }, new (decimal, decimal)[0]).OptimalSize(BetSide.Back));
+
+        [Fact]
         public void HedgingBetLaysAProfitAtBestLayAndIgnoresSmallSums()
         {
             var runner = PricesTests.Runner(new[] { (2m, 10m) }, new[] { (2.5m, 10m) }, id: 7);

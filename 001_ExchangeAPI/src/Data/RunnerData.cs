@@ -337,7 +337,7 @@ namespace ExchangeAPI.Data
         {
             // Sizes come from the opposite book, which holds the offers a bet on this side would
             // match against. The result averages the top two levels and halves it: sizes 100 and
-            // 50 give 150 / 2 / 2 = 37.5.
+            // 50 give 150 / 2 / 2 = 37.5. An empty book gives 0.
             var allPrices = side == BetSide.Back ? this.LayPrices : this.BackPrices;
             decimal sum = 0;
             const int maxLevel = 2;
@@ -346,7 +346,7 @@ namespace ExchangeAPI.Data
             {
                 sum += allPrices[count].Size;
             }
-            return Math.Round(sum / count / 2, 2);
+            return count == 0 ? 0 : Math.Round(sum / count / 2, 2);
         }
 
         public bool IsTraded(decimal price)
