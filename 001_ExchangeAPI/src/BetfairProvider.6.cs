@@ -195,7 +195,7 @@ namespace ExchangeAPI
                   MarketTypeCodes = filter.MarketTypeCodes.SelectOrDefault(s => s.Cast<string>().ToHashSet()).NullIfZeroCount(),
                   MarketStartTime = filter.StartDate.SelectOrDefault(f => new TimeRange(from: f, to: filter.StopDate)),
                   OrderByTime = filter.OrderByTime.NullIfFalse(),
-                  SortPriceAscending = filter.SortPriceAscending == null ? null : (OrderPriceByEnum?)OrderPriceByEnum.Ascending
+                  SortPriceAscending = filter.SortPriceAscending == null ? null : (OrderPriceByEnum?)(filter.SortPriceAscending.Value ? OrderPriceByEnum.Ascending : OrderPriceByEnum.Descending)
               })
                   ).SelectOrDefault(o => o.Where(s => eventType == null || eventType.id != 4339 || (s.priceLadderDescription != null && s.priceLadderDescription.type != "CLASSIC")).
                     Select(m =>
@@ -907,7 +907,7 @@ namespace ExchangeAPI
             where T : StatementFilter
         {
             ISet<string> EventTypes = filter.EventCategoryIds.SelectOrDefault(AddHandicap);
-            // Only the start of the settled range is converted to UTC. The end is passed as given.
+            // Both ends of the settled range are converted to UTC.
             var f1 = filter.From.SelectOrDefault(o => Betfair.ChangeTimeToUTC(o));
             var response = rpc.listClearedOrders(
                     betStatus: Betfair_API_NG.TO.BetStatus.SETTLED,
@@ -916,7 +916,7 @@ namespace ExchangeAPI
                     marketIds: filter.MarketIds.SelectOrDefault(AddHandicap),
                     runnerIds: filter.Runners.SelectOrDefault(AddHandicap),
                     side: filter.Side == Data.Side.ALL ? null : (Betfair_API_NG.TO.Side?)filter.Side,
-                    settledDateRange: new TimeRange(from: f1, to: filter.To),
+                    settledDateRange: new TimeRange(from: f1, to: filter.To.SelectOrDefault(o => (DateTime?)Betfair.ChangeTimeToUTC(o))),
                     groupBy: filter.GroupBy.SelectOrDefault(s => (GroupBy)s),
                     pageSize: (int)filter.PageSize,
                     fromRecord: (int)(filter.PageSize * (filter.CurrentPage - 1)),
