@@ -65,7 +65,7 @@ namespace ExchangeAPI
                     })
                     ).SelectOrDefault(o => o.
                         Where(s => eventTypeIds.SelectOrDefault(r => r.Contains(s.eventType.id.ToString())) ?? true).
-                        Select(r => new Event(r.eventType.id, r.eventType.name, r.eventType.name.ToId()))).ToList();
+                        Select(r => new Event(r.eventType.id, r.eventType.name, r.eventType.name.ToId())))?.ToList() ?? new List<Event>();
             // Asked once per event type, so each event knows its TypeId for the join below.
             var events = eventTypes.SelectMany(t => ProcessError(EventsFromBetfairRestError,
                 () => JsonRpcClient.listEvents(
@@ -195,7 +195,7 @@ namespace ExchangeAPI
                   MarketTypeCodes = filter.MarketTypeCodes.SelectOrDefault(s => s.Cast<string>().ToHashSet()).NullIfZeroCount(),
                   MarketStartTime = filter.StartDate.SelectOrDefault(f => new TimeRange(from: f, to: filter.StopDate)),
                   OrderByTime = filter.OrderByTime.NullIfFalse(),
-                  SortPriceAscending = filter.SortPriceAscending == null ? null : (OrderPriceByEnum?)OrderPriceByEnum.Ascending
+                  SortPriceAscending = filter.SortPriceAscending == null ? null : (OrderPriceByEnum?)(filter.SortPriceAscending.Value ? OrderPriceByEnum.Ascending : OrderPriceByEnum.Descending)
               })
                   ).SelectOrDefault(o => o.Where(s => eventType == null || eventType.id != 4339 || (s.priceLadderDescription != null && s.priceLadderDescription.type != "CLASSIC")).
                     Select(m =>
@@ -260,7 +260,7 @@ namespace ExchangeAPI
                         return market;
                     }
                     ).Where(m => !m.IsInactive)
-                    ).ToList();
+                    )?.ToList() ?? new List<MarketData>();
         }
 
         private RunnerData CreateRunnerData(RunnerDescription runner, double? totalMatched, List<RunnerDescription> runners,
@@ -297,33 +297,32 @@ namespace ExchangeAPI
                     {
                         if (runner.ex.availableToBack != null)
                         {
-                            // A fresh ThreadLocal reports IsValueCreated as false until its Value
-                            // is read on this thread. These additions therefore only land in lists
-                            // already touched on the current thread.
-                            if (ebspDataNew.AvailableToBack.IsValueCreated)
+                            // Reading Value creates the list on this thread, so each check holds
+                            // and the prices land, as in the baseball path below.
+                            if (ebspDataNew.AvailableToBack.Value != null)
                                 ebspDataNew.AvailableToBack.Value.AddRange(runner.ex.availableToBack?.Select(p => p.price));
-                            if (ebspDataNew.AvailPrices.IsValueCreated) 
+                            if (ebspDataNew.AvailPrices.Value != null) 
                                 ebspDataNew.AvailPrices.Value.AddRange(runner.ex.availableToBack?.Select(p => p.price));
                         }
                         if (runner.ex.availableToLay != null)
                         {
-                            if (ebspDataNew.AvailableToLay.IsValueCreated)
+                            if (ebspDataNew.AvailableToLay.Value != null)
                                 ebspDataNew.AvailableToLay.Value.AddRange(runner.ex.availableToLay?.Select(p => p.price));
-                            if (ebspDataNew.OfferPrices.IsValueCreated)
+                            if (ebspDataNew.OfferPrices.Value != null)
                                 ebspDataNew.OfferPrices.Value.AddRange(runner.ex.availableToLay?.Select(p => p.price));
                         }
                         if (runner.ex.availableToBack != null)
                         {
-                            if (ebspDataNew.AvailVolToBack.IsValueCreated)
+                            if (ebspDataNew.AvailVolToBack.Value != null)
                                 ebspDataNew.AvailVolToBack.Value.AddRange(runner.ex.availableToBack?.Select(p => p.size));
-                            if (ebspDataNew.AvailSizes.IsValueCreated)
+                            if (ebspDataNew.AvailSizes.Value != null)
                                 ebspDataNew.AvailSizes.Value.AddRange(runner.ex.availableToBack?.Select(p => p.size));
                         }
                         if (runner.ex.availableToLay != null)
                         {
-                            if (ebspDataNew.AvailVolToLay.IsValueCreated)
+                            if (ebspDataNew.AvailVolToLay.Value != null)
                                 ebspDataNew.AvailVolToLay.Value.AddRange(runner.ex.availableToLay?.Select(p => p.size));
-                            if (ebspDataNew.OfferSizes.IsValueCreated)
+                            if (ebspDataNew.OfferSizes.Value != null)
                                 ebspDataNew.OfferSizes.Value.AddRange(runner.ex.availableToLay?.Select(p => p.size));
                         }
                     }
@@ -334,8 +333,8 @@ namespace ExchangeAPI
                     if (ignorePriceValidity || (runner.isActiveRunner))
                     {
                         List<AvailablePricesRange> xdtn1 = null;
-                        if (bSP && ((runner.ex.availableToLay != null && ebspDataNew.OfferSP.IsValueCreated) ||
-                            (runner.ex.availableToBack != null && ebspDataNew.AvailSP.IsValueCreated)))
+                        if (bSP && runner.ex != null && ((runner.ex.availableToLay != null && ebspDataNew.OfferSP.Value != null) ||
+                            (runner.ex.availableToBack != null && ebspDataNew.AvailSP.Value != null)))
                         {
                             // Back levels come first, then lay levels. A missing side counts as
                             // empty.
@@ -344,9 +343,9 @@ namespace ExchangeAPI
                         }
                         if (xdtn1 != null)
                         {
-                            if (ebspDataNew.OfferSP.IsValueCreated)
+                            if (ebspDataNew.OfferSP.Value != null)
                                 ebspDataNew.OfferSP.Value.AddRange(xdtn1);
-                            if (ebspDataNew.AvailSP.IsValueCreated)
+                            if (ebspDataNew.AvailSP.Value != null)
                                 ebspDataNew.AvailSP.Value.AddRange(xdtn1);
                         }
                     }
@@ -418,7 +417,7 @@ namespace ExchangeAPI
                 if (ignorePriceValidity || (runner.status == CRActiveStatus))
                 {
                     List<AvailablePricesRange> xdt1 = null;
-                    if (bSP && ((runner.ex.availableToLay != null && ebspData.os1 != null) ||
+                    if (bSP && runner.ex != null && ((runner.ex.availableToLay != null && ebspData.os1 != null) ||
                         (runner.ex.availableToBack != null && ebspData.ap1 != null)))
                     {
                         xdt1 = (runner.ex.availableToBack ?? new List<AvailablePricesRange>()).
@@ -473,8 +472,8 @@ namespace ExchangeAPI
             var xd44 = new ThreadLocal<List<double?>>(() => new List<double?>());
             var ebspDataNew1 = new ExBestOffersOverestimatedNew(xd11, xd22, xd33, xd44);
 
-            // Reads only index 0, so a present but empty back list throws here.
-            if (runner.ex != null && (runner.ex.availableToBack != null))
+            // Reads only index 0; a present but empty back list counts as missing.
+            if (runner.ex != null && (runner.ex.availableToBack?.Count > 0))
 
                 ebspDataNew.AvailPrices.Value.Add((double)runner.ex.availableToBack[0].price);
 
@@ -484,7 +483,7 @@ namespace ExchangeAPI
                 foreach (var runner2 in Runners)
                 {
 
-                    if (runner2.ex != null && (runner2.ex.availableToBack != null))
+                    if (runner2.ex != null && (runner2.ex.availableToBack?.Count > 0))
                     {
 
                         ebspDataNew1.AvailableToLay.Value.Add((double)runner2.ex.availableToBack[0].price);
@@ -820,8 +819,8 @@ namespace ExchangeAPI
 
             // Max and Min give null when no runner has that side listed, and the later .Value
             // reads then throw.
-            double? max = market.Runners.Where(r => r.RunnerSummary.ex.availableToBack != null).Max(c => c.RunnerSummary.ex.availableToBack.Max(v => v.price));
-            double? min = market.Runners.Where(r => r.RunnerSummary.ex.availableToLay != null).Min(c => c.RunnerSummary.ex.availableToLay.Min(v => v.price));
+            double? max = market.Runners.Where(r => r.RunnerSummary.ex?.availableToBack != null).Max(c => c.RunnerSummary.ex.availableToBack.Max(v => v.price));
+            double? min = market.Runners.Where(r => r.RunnerSummary.ex?.availableToLay != null).Min(c => c.RunnerSummary.ex.availableToLay.Min(v => v.price));
 
             // Sums the whole units offered on every runner within a price band and adds 1. Back
             // levels count when at or above the larger of a tick-snapped value from the lowest lay
@@ -831,10 +830,10 @@ namespace ExchangeAPI
             // With min = 1.5 and a tick of 2, the snapped value is (1 + 50 / 2) × 2 / 100 = 0.52.
             double totalAmounts = (market.Runners.Aggregate(0, (c, r) =>
                c +
-                (r.RunnerSummary.ex.availableToBack == null ? 0 : (int)r.RunnerSummary.ex.availableToBack.Where(x => x.price >= Math.Max((int)(1 + (long)(min.Value * 100 - 100) / marketTickValue) * marketTickValue / 100.0,
+                (r.RunnerSummary.ex?.availableToBack == null ? 0 : (int)r.RunnerSummary.ex.availableToBack.Where(x => x.price >= Math.Max((int)(1 + (long)(min.Value * 100 - 100) / marketTickValue) * marketTickValue / 100.0,
                     Round((double)r.FirstBackPriceListed * (1 - depth))))
                      .Aggregate(0, (d, av) => d + (int)av.size))
-                + (r.RunnerSummary.ex.availableToLay == null ? 0 : (int)r.RunnerSummary.ex.availableToLay.Where(x => x.price <= Math.Min((int)(1 + (long)(max.Value * 100 - 100) / (marketTickValue)) * (marketTickValue) / 100.0,
+                + (r.RunnerSummary.ex?.availableToLay == null ? 0 : (int)r.RunnerSummary.ex.availableToLay.Where(x => x.price <= Math.Min((int)(1 + (long)(max.Value * 100 - 100) / (marketTickValue)) * (marketTickValue) / 100.0,
                 Round((double)r.FirstBackPriceListed * (1 + depth))))
                      .Aggregate(0, (d, av) => d + (int)av.size))
                 )
@@ -885,7 +884,7 @@ namespace ExchangeAPI
                     SizeRemained = o.SizeCancelled,
                     Size = o.SizeSettled + o.SizeCancelled,
                     BetId = o.BetId
-                })).ToList();
+                }))?.ToList() ?? new List<StatementReport>();
         }
 
         public override List<ApplicationSubscriptionHistory> GetSubscriptionHistory()
@@ -908,7 +907,7 @@ namespace ExchangeAPI
             where T : StatementFilter
         {
             ISet<string> EventTypes = filter.EventCategoryIds.SelectOrDefault(AddHandicap);
-            // Only the start of the settled range is converted to UTC. The end is passed as given.
+            // Both ends of the settled range are converted to UTC.
             var f1 = filter.From.SelectOrDefault(o => Betfair.ChangeTimeToUTC(o));
             var response = rpc.listClearedOrders(
                     betStatus: Betfair_API_NG.TO.BetStatus.SETTLED,
@@ -917,7 +916,7 @@ namespace ExchangeAPI
                     marketIds: filter.MarketIds.SelectOrDefault(AddHandicap),
                     runnerIds: filter.Runners.SelectOrDefault(AddHandicap),
                     side: filter.Side == Data.Side.ALL ? null : (Betfair_API_NG.TO.Side?)filter.Side,
-                    settledDateRange: new TimeRange(from: f1, to: filter.To),
+                    settledDateRange: new TimeRange(from: f1, to: filter.To.SelectOrDefault(o => (DateTime?)Betfair.ChangeTimeToUTC(o))),
                     groupBy: filter.GroupBy.SelectOrDefault(s => (GroupBy)s),
                     pageSize: (int)filter.PageSize,
                     fromRecord: (int)(filter.PageSize * (filter.CurrentPage - 1)),
@@ -930,7 +929,7 @@ namespace ExchangeAPI
 
         public override IEnumerable<ScoresData> GetScoresData(MarketFilter filter)
         {
-            var eventList = GetEventResults(filter);
+            var eventList = GetEventResults(filter) ?? new Event[] { };
             // Only events that already carry a score are queried. With none, no request is made
             // and an empty array is returned.
             List<string> eventIds = eventList.Where(r => r.Score != null).Select(r => (string)r.Id).Distinct().ToList();
@@ -942,7 +941,7 @@ namespace ExchangeAPI
                     ProcessError(ScoresFromBetfairRestError,
                                 () => JsonRpcClient.listScores(eventIds));
 
-                var scores = uu();
+                var scores = uu() ?? new GetScoreResponse[] { };
                 // Entries with neither a home nor an away score are dropped. SelectionId is always
                 // 0.
                 return scores.Where(sss => sss.HomeScore != null || sss.AwayScore != null).

@@ -7,7 +7,7 @@
 // rest is left unmatched. A market that takes no bets or funds that do not cover them fail the whole
 // placeOrders report; an instruction it refuses (runner, price off the ladder, stake) is reported as
 // failed inside a SUCCESS report while the others are placed. listScores and listEventResults (not
-// Betfair's own) answer from the seed's timelines.
+// Betfair's own) answer from the seed's timelines; listScores refuses an account marked noScores.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -164,6 +164,8 @@ class Exchange(JObject seed)
             case "listMarketBook":
                 return p["marketIds"].Select(Market).Where(m => m != null).Select(m => Book(m, p["priceProjection"]));
             case "listScores":
+                if ((bool?)Account(u)["noScores"] == true)
+                    throw new Fault("ACCESS_DENIED");
                 return p["eventIds"].Select(e => (e, t: Timeline((string)e))).Where(x => x.t != null).Select(x => new
                 {
                     eventId = x.e, marketId = Markets.First(m => (string)m["event"] == (string)x.e)["marketId"],
@@ -252,7 +254,7 @@ class Exchange(JObject seed)
                 selectionId = r["selectionId"], runnerName = r["runnerName"], handicap = 0, sortPriority = r["sortPriority"],
                 metadata = P("RUNNER_METADATA") ? new { runnerId = (string)r["selectionId"] } : null,
                 status = Status(r), isActiveRunner = Status(r) == "ACTIVE", runnerNumber = (string)r["sortPriority"],
-                ex = new { availableToBack = Levels(r["back"], 99), availableToLay = Levels(r["lay"], 99) }
+                ex = r["back"] == null && r["lay"] == null ? null : new { availableToBack = Levels(r["back"], 99), availableToLay = Levels(r["lay"], 99) }
             }) : null,
             eventType = P("EVENT_TYPE") ? Find("eventTypes", m["eventType"]) : null,
             competition = P("COMPETITION") && m["competition"] != null ? Find("competitions", m["competition"]) : null,
@@ -271,6 +273,7 @@ class Exchange(JObject seed)
             runners = m["runners"].Select(r => new
             {
                 selectionId = r["selectionId"], handicap = 0, status = Status(r), lastPriceTraded = r["last"] ?? r["traded"]?.FirstOrDefault()?[0], totalMatched = Sum(r["traded"]),
+                sp = data.Contains("SP_AVAILABLE") ? r["sp"] : null,
                 ex = data.Any(d => d.StartsWith("EX_")) ? new
                 {
                     availableToBack = Levels(r["back"], depth), availableToLay = Levels(r["lay"], depth),

@@ -73,6 +73,15 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void StartingPricesWithNoStakesTakenLeaveTheStakeListsNull()
+        {
+            var race = Alice.GetMarkets(new MarketFilter { MarketIds = new object[] { "1.401" }, IncludeRunners = true });
+            Alice.GetMarketsPrices(race, new PricesFilter { WithSpAvailable = true });
+            var sp = race[0].Runners[0].StartingPrices;
+            Assert.Equal((3.05, 2.9, null), (sp.NearPrice, sp.FarPrice, sp.BackStakeTaken));
+        }
+
+        [Fact]
         public void UpdateMarketsAddsNewOnesAndStatusFollowsTheBook()
         {
             var markets = new List<MarketData> { new MarketData("1.201", Alice) };
@@ -131,6 +140,26 @@ namespace ExchangeAPI.Tests
 
             Assert.Equal(new[] { "sub-1", "sub-2" }, Alice.SubscriptionHistory().Select(s => s.SubscriptionToken));
             Assert.Equal(new[] { SubscriptionStatus.ACTIVATED, SubscriptionStatus.UNACTIVATED }, Alice.GetSubscriptionHistory().Select(s => s.Status));
+        }
+
+        [Fact]
+        public void ListingsTheExchangeRefusesAreEmpty()
+        {
+            var gone = Login();
+            gone.Logout();
+            Assert.Empty(gone.GetEvents(new MarketFilter()));
+            Assert.Empty(gone.StreamMarkets(new MarketFilter { Status = new[] { "OPEN" }, PriceData = new PriceData[0] }));
+            Assert.Empty(gone.GetStatementReport(new StatementFilter(new BetFilter())));
+            Assert.Empty(gone.GetScoresData(new MarketFilter()));
+            Assert.Empty(Login("bob", "hunter2").GetScoresData(new MarketFilter { EventCategoryIds = new object[] { "1" } }));
+        }
+
+        [Fact]
+        public void StreamedRunnersWithBestPricesAreInPlayAndVolumeSkipsRunnersWithoutPrices()
+        {
+            var stream = Assert.Single(Alice.StreamMarkets(new MarketFilter { Status = new[] { "OPEN" }, MarketIds = new object[] { "1.301" }, PriceData = new PriceData[0], BestPricesDepth = 3 }));
+            Assert.All(stream.Runners, r => Assert.True(r.IsInPlay));
+            Assert.Equal(1, Alice.GetMarketVolume("1.203", 0.1).TotalAmountOfMoney);
         }
 
         [Fact]

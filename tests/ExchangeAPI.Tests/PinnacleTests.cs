@@ -121,6 +121,15 @@ namespace ExchangeAPI.Tests
         }
 
         [Fact]
+        public void AFirstHalfTotalBetGoesOnItsAlternateLineAndSide()
+        {
+            var firstHalf = PricedMarkets()[4];
+            Assert.Equal(new[] { 7002L, 7002L }, firstHalf.Runners.Select(r => (long)r.Id));
+            Assert.True(_pinnacle.PlaceBet(firstHalf, Bet(firstHalf, "Under 1.5", 10)));
+            Assert.Equal(1.5m, _pinnacle.GetCurrentBets().Single().Price);
+        }
+
+        [Fact]
         public void ALiveBetIsPendingUntilUpdateBetsStatesFindsItAccepted()
         {
             var live = PricedMarkets()[5];
@@ -143,6 +152,17 @@ namespace ExchangeAPI.Tests
             Assert.False(pinnacle.PlaceBet(markets[0], bet));
             Assert.Equal("ASYNC_PLACE_BET_FAILED ABOVE_MAX_BET_AMOUNT", errors.Single());
             Assert.Equal("PROCESSED_WITH_ERROR", bet.ErrorText);
+        }
+
+        [Fact]
+        public void ABetTheServerDoesNotAnswerFails()
+        {
+            var errors = new List<string>();
+            var pinnacle = new PinnacleProvider("alice", "secret", (code, message) => errors.Add(code.ToString()));
+            var market = PricedMarkets(pinnacle)[0];
+            _server.StopAsync().Wait();
+            Assert.False(pinnacle.PlaceBet(market, Bet(market, "Team1", 10)));
+            Assert.Equal("ASYNC_PLACE_BET_FAILED", errors.Single());
         }
 
         [Fact]
@@ -169,6 +189,10 @@ namespace ExchangeAPI.Tests
             Assert.Equal((1.953m, 1.951m, 1.952m), (_pinnacle.GetNextPrice(1.952m), _pinnacle.GetPrevPrice(1.952m), _pinnacle.NormalizePrice(1.9527m)));
             Assert.Equal((1.001m, 10), (_pinnacle.GetPrevPrice(1.001m), _pinnacle.GetSpread(1.96m, 1.95m)));
         }
+
+        [Fact]
+        public void OwnServerReportsAMarketItHasNoBookFor() =>
+            Assert.Contains("1.999", Assert.Throws<Exception>(() => new OwnServerBetfairProvider().GetMarketPrices(new MarketData("1.999", null))).Message);
 
         [Fact]
         public void OwnServerFillsTheMarketsRunnersPrices()
