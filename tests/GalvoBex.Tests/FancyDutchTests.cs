@@ -89,8 +89,8 @@ namespace GalvoBex.Tests
             host.Run("back");
             host.WaitFor(" To Be Placed\n");
             host.Run("select To Be Placed");
-            view = host.WaitFor("Label: Mishriff\n");
-            Assert.Contains("Label: 1.55\n", view);
+            view = host.WaitFor("Label: 1.55\n");
+            Assert.Contains("Label: Mishriff\n", view);
             Assert.DoesNotContain("SfCheckBox", view);
         }
     }

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using CacheForRedis;
 using ConsoleHost;
 using GalvoBex.Business;
@@ -30,8 +32,12 @@ namespace GalvoBex.Tests
                 host.Run("select " + item);
             }
             host.WaitFor("Balance: ");
-            // The book (and with it the market's status) comes from the feed after the runners.
+            // The feed's first book sets the market's status; then the runner rows are drawn, with
+            // zeros, just before that book's prices reach them.
             host.WaitFor("Status: PLAY OPEN");
+            var end = DateTime.UtcNow.AddSeconds(5);
+            while (Regex.Match(host.Run("show"), @"\(tap\)\n +\d+ Label: (.*)\n").Groups[1].Value is "" or "0" && DateTime.UtcNow < end)
+                Thread.Sleep(100);
             return host;
         }
 

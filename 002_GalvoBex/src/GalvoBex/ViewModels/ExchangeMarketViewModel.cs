@@ -23,6 +23,7 @@ namespace GalvoBex.ViewModels
         private string _bookChannel;
         private string _scoreChannel;
         private string _fancyChannel;
+        private readonly object _runnersLock = new object();
         private static Lazy<ILogger> LazyAnotarLogger = new Lazy<ILogger>(Log.ForContext<ExchangeMarketViewModel>, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 
         private Market _market;
@@ -637,7 +638,9 @@ namespace GalvoBex.ViewModels
             NWinners = book.MarketDefinition.NWinners;
 
             // Runners are loaded lazily on the first book. Failing to load them aborts the update
-            // with an exception.
+            // with an exception. Books come in on several threads, so only one of them loads the
+            // list that the rows and every later update share.
+            lock (_runnersLock)
             if (Runners == null && !GetRunnersFromRedis())
             {
                 throw new Exception("Failed to access the market");
