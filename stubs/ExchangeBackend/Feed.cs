@@ -70,7 +70,8 @@ namespace ExchangeBackend
             db?.Publish(RedisChannel.Literal(key), s, CommandFlags.FireAndForget);
         }
 
-        void Publish(string channel, string message) => db?.Publish(RedisChannel.Literal(channel), message, CommandFlags.FireAndForget);
+        // Waited for: the app that logged in subscribes only after the answer, so it never hears its own login.
+        void Publish(string channel, string message) => db?.Publish(RedisChannel.Literal(channel), message);
 
         void Book(string id, bool info)
         {
