@@ -1,11 +1,8 @@
 using Android.App;
 using Android.Content.PM;
-using Android_Content=Android.Content;
-using Android_Runtime=Android.Runtime;
-using Android_Views   =Android.Views;
-using Android_OS      =Android.OS;
-using Android_Plat=Xamarin.Essentials.Platform;
+using Android.OS;
 using Android.Runtime;
+using Android.Views;
 using System;
 
 namespace GalvoBex.Droid
@@ -18,7 +15,7 @@ namespace GalvoBex.Droid
     {
         public static Android.App.Activity ActivityContext { get; private set; }
 
-        protected override void OnCreate(Android_OS.Bundle savedInstanceState)
+        protected override void OnCreate(Bundle savedInstanceState)
         {
 
             AppDomain.CurrentDomain.UnhandledException += HandleUnhandledException;
@@ -36,7 +33,7 @@ namespace GalvoBex.Droid
 
             base.OnCreate(savedInstanceState);
 
-            Android_Plat.Init(this, savedInstanceState);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
 
             Xamarin.Forms.Forms.Init(this, savedInstanceState);
 
@@ -46,7 +43,7 @@ namespace GalvoBex.Droid
 
             LoadApplication(new App());
 
-            Window.AddFlags(Android_Views.WindowManagerFlags.KeepScreenOn);
+            Window.AddFlags(WindowManagerFlags.KeepScreenOn);
         }
 
         private void HandleUnhandledException(object sender, UnhandledExceptionEventArgs e)
@@ -57,10 +54,10 @@ namespace GalvoBex.Droid
         {
             Android.Util.Log.Debug("ERROR", e.Exception.ToString());
         }
-        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [Android_Runtime.GeneratedEnum] Android.Content.PM.Permission[] grantResults)
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
             // Essentials needs these results to finish its pending permission requests.
-            Android_Plat.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
 
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
