@@ -129,7 +129,7 @@ namespace ExchangeAPI.Data
         public static DateTime ChangeTimeToUTC(DateTime time) => time.ToUniversalTime();
     }
 
-    /// <summary>Status names BetfairProvider.6 uses in its own numbering.</summary>
+    /// <summary>Status names as BetfairProvider's market and order calls spell them.</summary>
     public static class Bet
     {
         public static class MarketStatus

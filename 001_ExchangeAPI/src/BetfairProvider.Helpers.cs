@@ -13,13 +13,13 @@ namespace ExchangeAPI
 {
     public partial class BetfairProvider : ExchangeProvider
     {
-        // What BetfairProvider.6.cs expects beside its own lines.
+        // Values the market and order calls (BetfairProvider.MarketsAndOrders.cs) compare with or give back.
         private const string BaseballEvent = "Baseball";
         private const string CRActiveStatus = "ACTIVE";
         private const string CREmptyStatus = null;
         private const string InvalidIDPlaceHolder = "0";
 
-        /// <summary>The betting client under the name BetfairProvider.6.cs calls it by.</summary>
+        /// <summary>The betting client, by the name the market and order calls use for it.</summary>
         private JsonRpcClient JsonRpcClient => _bettingClient;
 
         public Wallet AccountData { get; private set; }
