@@ -23,18 +23,18 @@ namespace ExchangeAPI
             {
 
                 // Every exchange error is accepted as handled.
-                bool processErrorFromBetfair2(ExchangeErrorEnum err, dynamic data) { return true; }
-                return ProcessError(processErrorFromBetfair2,
+                bool AccountDetailsFromBetfairRestError(ExchangeErrorEnum err, dynamic data) { return true; }
+                return ProcessError(AccountDetailsFromBetfairRestError,
                     () => JsonRpcClient.getAccountDetails()).SelectOrDefault(r => r.currencyCode);
 
             }
         }
         public override void GetDeveloperTools()
         {
-            bool processErrorFromBetfair1(ExchangeErrorEnum err, dynamic data) { return true; }
+            bool AccountDetailsFromBetfairRestError(ExchangeErrorEnum err, dynamic data) { return true; }
             // rPT is 100 divided by the discount rate, and the default commission is the points
             // balance in hundredths. For example, 250 points gives 2.5.
-            AccountData = ProcessError(processErrorFromBetfair1,
+            AccountData = ProcessError(AccountDetailsFromBetfairRestError,
                 () => JsonRpcClient.getAccountDetails()).SelectOrDefault(o => new Wallet(
                     name: WalletName,
                     currencyCode: o.currencyCode,
@@ -95,7 +95,7 @@ namespace ExchangeAPI
 
         public override IEnumerable<Competition> GetCompetitions(MarketFilter filter)
         {
-            var compitions = JsonRpcClient.listCompetitions(
+            var competitions = JsonRpcClient.listCompetitions(
            filter: new Betfair_API_NG.TO.MarketFilter()
            {
                InPlayOnly = filter.InPlayOnly.NullIfFalse(),
@@ -108,7 +108,7 @@ namespace ExchangeAPI
                EventTypeIds = filter.EventCategoryIds.SelectOrDefault(s => s.Cast<string>().ToHashSet()).NullIfZeroCount()
            }
            );
-            return compitions.Select(o => new Data.Competition(id: o.competition.id, name: o.competition.name)
+            return competitions.Select(o => new Data.Competition(id: o.competition.id, name: o.competition.name)
             {
                 MarketsCount = o.marketCount,
             });
@@ -169,7 +169,7 @@ namespace ExchangeAPI
             bool MarketsFromBetfairRestError(ExchangeErrorEnum err, dynamic data) { return true; }
 
             // Subtracts one from the runner's sort priority, for example 1 becomes 0.
-            Action<RunnerDescription> makeProperIndiciesIntro = (RunnerDescription r) => { r.SortPriority = r.SortPriority - 1; };
+            Action<RunnerDescription> decrementSortPriority = (RunnerDescription r) => { r.SortPriority = r.SortPriority - 1; };
             Action<MarketData> addExtraRunnerData = (MarketData b) =>
             {
                 // RunnerNumbers are filled once, in Index order, and a list already set is never
@@ -215,9 +215,9 @@ namespace ExchangeAPI
                             {
                                 // This row is used only to decide IsInPlay. The prices it gathers
                                 // are not copied into the returned runner.
-                                var rm1 = this.CreateRunnerData(j, m.totalMatched, m.runners,
+                                var pricedRunner = this.CreateRunnerData(j, m.totalMatched, m.runners,
                                     bSP, ignorePriceValidity, eventType == null ? "" : eventType.name);
-                                var rm = new RunnerData(
+                                var runnerData = new RunnerData(
                                     id: j.selectionId,
                                     name: j.runnerName,
                                     sortPriority: j.sortPriority,
@@ -231,12 +231,12 @@ namespace ExchangeAPI
                                 // original sortPriority. Only the shared RunnerSummary sees the
                                 // shifted value.
                                 if (m.eventType.id == Betfair.ToteEventTypeId)
-                                    makeProperIndiciesIntro(rm.RunnerSummary);
+                                    decrementSortPriority(runnerData.RunnerSummary);
                                 // E-sport runners are always in play. Others are in play when the
                                 // computed row has any back or lay price.
-                                rm.IsInPlay = m.eventType.id == Betfair.ESportEventTypeId ||
-                                    (rm1?.LayPrices?.Any() ?? false) || (rm1?.BackPrices?.Any() ?? false);
-                                return rm;
+                                runnerData.IsInPlay = m.eventType.id == Betfair.ESportEventTypeId ||
+                                    (pricedRunner?.LayPrices?.Any() ?? false) || (pricedRunner?.BackPrices?.Any() ?? false);
+                                return runnerData;
                             }
                             ).OrderBy(r => r.SortPriority).ToList(),
                             totalMatched: null,
@@ -271,18 +271,16 @@ namespace ExchangeAPI
             if (eventType != BaseballEvent)
             {
 
-                Func<List<RunnerData>, RunnerData> xdt =
-                        (List<RunnerData> rs) => rs.FirstOrDefault(r => r.Id == runner.SelectionId && r.Handicap == (decimal?)runner.Handicap);
                 // Counts runners whose status equals CREmptyStatus. A single one sends the market
                 // down the normal price path.
-                int iCOunt = runners.Count(y => y.Status == CREmptyStatus);
+                int emptyStatusCount = runners.Count(y => y.Status == CREmptyStatus);
 
                 // The synthetic-price path applies only when every runner has a non-empty status,
                 // nothing has matched, and the event type name starts with one of the listed
                 // prefixes. A null event type name always takes the normal path.
-                if (iCOunt == 0 && totalMatched == 0 && eventType != null && (eventType.StartsWith("Crick") || eventType.StartsWith("USA") || eventType.StartsWith("Soccer")))
+                if (emptyStatusCount == 0 && totalMatched == 0 && eventType != null && (eventType.StartsWith("Crick") || eventType.StartsWith("USA") || eventType.StartsWith("Soccer")))
                 {
-                    return CreateRows1(runner,  runners);
+                    return CreateSyntheticRunnerData(runner,  runners);
                 }
                 else
                 {
@@ -457,7 +455,7 @@ namespace ExchangeAPI
         /// Builds a runner row with one synthetic back price. It is used for markets with nothing
         /// matched and no empty-status runners.
         /// </summary>
-        private RunnerData CreateRows1(RunnerDescription runner,  List<RunnerDescription> Runners)
+        private RunnerData CreateSyntheticRunnerData(RunnerDescription runner,  List<RunnerDescription> Runners)
         {
             var xd = new ThreadLocal<List<double?>>(() => new List<double?>());
             var xd1 = new ThreadLocal<List<double?>>(() => new List<double?>());
@@ -504,7 +502,7 @@ namespace ExchangeAPI
             // Mirrors the single derived price into both available lists, so the result has one
             // price on each side.
             CopyPricesToAvailable(ebspDataNew);
-            var rd1 = new RunnerData(
+            return new RunnerData(
             id: runner.selectionId,
             name: runner.runnerName,
             sortPriority: runner.sortPriority,
@@ -514,7 +512,6 @@ namespace ExchangeAPI
             backVolumes: ebspDataNew.AvailSizes.IsValueCreated ? ebspDataNew.AvailSizes.Value : null,
             layVolumes: ebspDataNew.OfferSizes.IsValueCreated ? ebspDataNew.OfferSizes.Value : null,
             runnerSummary: runner);
-            return rd1;
 
         }
         public override IEnumerable<MarketData> StreamMarkets(MarketFilter filter)
@@ -540,7 +537,7 @@ namespace ExchangeAPI
             foreach (var po in placeOrders)
                 po.OriginalPrice = (decimal)(double)Math.Round(po.Price, GetBetFairDecimalNumber((double)po.Price));
 
-            var bst = placeOrders.Cast<Order>().
+            var instructions = placeOrders.
             Select(b => new PlaceInstruction()
             {
                 OrderType = b.PersistenceType == BetPersistenceType.SP ?
@@ -562,7 +559,7 @@ namespace ExchangeAPI
             }).ToList();
             // Every instruction goes to the first order's market, so the caller must group orders
             // by market. An empty sequence throws at First().
-            var orderResults = TimeProcess(placeOrders, () => JsonRpcClient.placeOrders(marketId: placeOrders.First().MarketId, instructions: bst, customerRef: YPBetRef, async: async)).Value;
+            var orderResults = TimeProcess(placeOrders, () => JsonRpcClient.placeOrders(marketId: placeOrders.First().MarketId, instructions: instructions, customerRef: YPBetRef, async: async)).Value;
             // A top-level error code aborts after the bets were already sent, so some may exist on
             // the exchange.
             if (orderResults.ErrorCode != null)
@@ -585,8 +582,7 @@ namespace ExchangeAPI
             // Only fills the available lists while AvailableToBack is empty, so prices already
             // there are never doubled. Offer prices are copied before back prices, and each list
             // receives both.
-            bool v = ebspDataNew.AvailableToBack.Value.Count != 0;
-            if (v == false)
+            if (ebspDataNew.AvailableToBack.Value.Count == 0)
             {
                 if (ebspDataNew.OfferPrices.IsValueCreated)
                 {
@@ -607,13 +603,13 @@ namespace ExchangeAPI
             if (updateOrder.IsNew == true)
                 throw new ExchangeException(ErrorCode.InstructionFailure, ExchangeErrorEnum.InstructionFailure, YPBetRef, "Order with IsNew true not accepted");
 
-            UpdateInstruction b = new UpdateInstruction()
+            UpdateInstruction instruction = new UpdateInstruction()
             {
                 BetId = updateOrder.Id,
                 NewPersistenceType = (PersistenceType)updateOrder.NewPersistenceType.Value,
             };
 
-            var orderResults = TimeProcess(updateOrder, () => JsonRpcClient.updateOrders(marketId: updateOrder.MarketId, instructions: new UpdateInstruction[] { b }, customerRef: YPBetRef)).Value;
+            var orderResults = TimeProcess(updateOrder, () => JsonRpcClient.updateOrders(marketId: updateOrder.MarketId, instructions: new UpdateInstruction[] { instruction }, customerRef: YPBetRef)).Value;
             // Only the first report is read, matching the single instruction sent.
             var ir = orderResults.InstructionReports[0];
             return new OrderResult(
@@ -642,7 +638,7 @@ namespace ExchangeAPI
                 // unrounded price.
                 po.OriginalPrice = Math.Round(po.Price, GetBetFairDecimalNumber(po.Price));
             }
-            var repOrders = replaceOrders.
+            var instructions = replaceOrders.
                 Select(b => new ReplaceInstruction()
                 {
                     BetId = b.Id,
@@ -650,7 +646,7 @@ namespace ExchangeAPI
                 }).ToList();
 
             var orderResults = TimeProcess(replaceOrders1,
-                () => JsonRpcClient.replaceOrders(marketId: replaceOrders.First().MarketId, instructions: repOrders, customerRef: YPBetRef)).Value;
+                () => JsonRpcClient.replaceOrders(marketId: replaceOrders.First().MarketId, instructions: instructions, customerRef: YPBetRef)).Value;
 
 
             if (orderResults.ErrorCode != null)
@@ -689,8 +685,8 @@ namespace ExchangeAPI
 
 
             // Built lazily and enumerated when the request is sent.
-            var ords = cancelOrders.Select(FromOrderToCancel).Where(r => r != null);
-            var orderResults = TimeProcess(cancelOrders, () => JsonRpcClient.cancelOrders(marketId: cancelOrders.First().MarketId, instructions: ords, customerRef: YPBetRef)).Value;
+            var instructions = cancelOrders.Select(FromOrderToCancel).Where(r => r != null);
+            var orderResults = TimeProcess(cancelOrders, () => JsonRpcClient.cancelOrders(marketId: cancelOrders.First().MarketId, instructions: instructions, customerRef: YPBetRef)).Value;
             if (orderResults.ErrorCode != null)
             {
                 throw new ExchangeException(orderResults.ErrorCode.Value, YPBetRef, "Max instructions error AFTER SENDING THE BETS");
@@ -698,7 +694,7 @@ namespace ExchangeAPI
             // Returns null rather than an empty sequence when the exchange sends no reports.
             if (orderResults.InstructionReports.Any() != true)
                 return null;
-            var resutl = orderResults.InstructionReports.Select(r => new OrderResult(
+            var results = orderResults.InstructionReports.Select(r => new OrderResult(
                         betId: r.CancelledDate == null ? InvalidIDPlaceHolder : r.BetId,
                         averagePriceMatched: (double?)r.AveragePriceMatched,
                         sizeCancelled: (double?)r.SizeCancelled,
@@ -719,10 +715,10 @@ namespace ExchangeAPI
                 // Assumes the first order's MarketFilter is a MarketFilter with at least one
                 // market id. Otherwise this throws.
                 GetBets((cancelOrders.First().MarketFilter as MarketFilter).MarketIds.First(), true);
-                var first = AccountData?.BetsOnMarket.Where(f => cancelOrders.Select(c => c.Id).Contains((object)f.Id)).ToList();
+                var refreshedBets = AccountData?.BetsOnMarket.Where(f => cancelOrders.Select(c => c.Id).Contains((object)f.Id)).ToList();
                 foreach (var cancelOrder in cancelOrders)
                 {
-                    var m = first?.Where(o => o.Id == cancelOrder.Id)?.FirstOrDefault();
+                    var m = refreshedBets?.Where(o => o.Id == cancelOrder.Id)?.FirstOrDefault();
                     if (m != null)
                     {
                         m.Price = cancelOrder.Price;
@@ -733,7 +729,7 @@ namespace ExchangeAPI
                 }
             }
 
-            return resutl;
+            return results;
         }
 
         private CancelInstruction FromOrderToCancel(Order r)
@@ -901,22 +897,22 @@ namespace ExchangeAPI
             return result?.ToList();
         }
 
-        private static HashSet<string> AddHandicap(IEnumerable<object> s) => new HashSet<string>(s.Cast<string>());
+        private static HashSet<string> ToStringSet(IEnumerable<object> s) => new HashSet<string>(s.Cast<string>());
 
         private static IEnumerable<ClearedOrderSummary> GetClearedOrders<T>(T filter, JsonRpcClient rpc)
             where T : StatementFilter
         {
-            ISet<string> EventTypes = filter.EventCategoryIds.SelectOrDefault(AddHandicap);
+            ISet<string> eventTypeIds = filter.EventCategoryIds.SelectOrDefault(ToStringSet);
             // Both ends of the settled range are converted to UTC.
-            var f1 = filter.From.SelectOrDefault(o => Betfair.ChangeTimeToUTC(o));
+            var settledFrom = filter.From.SelectOrDefault(o => Betfair.ChangeTimeToUTC(o));
             var response = rpc.listClearedOrders(
                     betStatus: Betfair_API_NG.TO.BetStatus.SETTLED,
-                    eventTypeIds: EventTypes,
-                    eventIds: filter.EventIds.SelectOrDefault(AddHandicap),
-                    marketIds: filter.MarketIds.SelectOrDefault(AddHandicap),
-                    runnerIds: filter.Runners.SelectOrDefault(AddHandicap),
+                    eventTypeIds: eventTypeIds,
+                    eventIds: filter.EventIds.SelectOrDefault(ToStringSet),
+                    marketIds: filter.MarketIds.SelectOrDefault(ToStringSet),
+                    runnerIds: filter.Runners.SelectOrDefault(ToStringSet),
                     side: filter.Side == Data.Side.ALL ? null : (Betfair_API_NG.TO.Side?)filter.Side,
-                    settledDateRange: new TimeRange(from: f1, to: filter.To.SelectOrDefault(o => (DateTime?)Betfair.ChangeTimeToUTC(o))),
+                    settledDateRange: new TimeRange(from: settledFrom, to: filter.To.SelectOrDefault(o => (DateTime?)Betfair.ChangeTimeToUTC(o))),
                     groupBy: filter.GroupBy.SelectOrDefault(s => (GroupBy)s),
                     pageSize: (int)filter.PageSize,
                     fromRecord: (int)(filter.PageSize * (filter.CurrentPage - 1)),
@@ -936,15 +932,12 @@ namespace ExchangeAPI
             if (eventIds.Any())
             {
                 bool ScoresFromBetfairRestError(ExchangeErrorEnum err, dynamic data) { return true; }
-                Func<GetScoreResponse[]> uu = null;
-                uu = () =>
+                var scores =
                     ProcessError(ScoresFromBetfairRestError,
-                                () => JsonRpcClient.listScores(eventIds));
-
-                var scores = uu() ?? new GetScoreResponse[] { };
+                                () => JsonRpcClient.listScores(eventIds)) ?? new GetScoreResponse[] { };
                 // Entries with neither a home nor an away score are dropped. SelectionId is always
                 // 0.
-                return scores.Where(sss => sss.HomeScore != null || sss.AwayScore != null).
+                return scores.Where(s => s.HomeScore != null || s.AwayScore != null).
                         Select(r => new ScoresData()
                         {
                             MatchId = r.EventId,
