@@ -233,7 +233,7 @@ namespace ExchangeAPI
                     bf.GroupBy,
                     true,
                     "en", index);
-                ret.AddRange(orders.ClearedOrders.Select(x => x.ToStatemement()));
+                ret.AddRange(orders.ClearedOrders.Select(x => x.ToStatement()));
                 // Pages within one bet-id chunk first. Index moves on by 1000 while skip holds, so
                 // the same id chunk is asked again for its next page.
                 if (orders.MoreAvailable)
@@ -263,10 +263,9 @@ namespace ExchangeAPI
 
         public override IEnumerable<Event> GetNavigationTree(IEnumerable<object> eventFilter = null)
         {
-            var cards = this._bettingClient.getNavigationMenu().Children
+            return this._bettingClient.getNavigationMenu().Children
                 .Where(c => eventFilter == null || eventFilter.Contains(c.Id))
                 .Select(@event => CreateEvent(@event));
-            return cards;
         }
         private Event CreateEvent(NavigationMenu @event, bool withMarkets = true)
         {

@@ -115,9 +115,7 @@ namespace ExchangeAPI
                 AccountData.BetsOnMarket = GetCurrentBets(new BetFilter(marketId));
         }
 
-        private MarketData ee(MarketBook b) => ToMarketData(b);
-
-        private Order ee(CurrentOrderSummary o) => new Order(o.SelectionId, o.Side, o.PriceSize?.Price, o.PriceSize?.Size, o.PersistenceType)
+        private Order ToOrder(CurrentOrderSummary o) => new Order(o.SelectionId, o.Side, o.PriceSize?.Price, o.PriceSize?.Size, o.PersistenceType)
         {
             Id = o.BetId,
             MarketId = o.MarketId,

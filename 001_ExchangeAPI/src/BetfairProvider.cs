@@ -45,7 +45,7 @@ namespace ExchangeAPI
 
         public List<MarketData> ListMarketBooks(IEnumerable marketIds)
         {
-            return _bettingClient.listMarketBook(marketIds).Select(ee).ToList();
+            return _bettingClient.listMarketBook(marketIds).Select(ToMarketData).ToList();
         }
 
         public override void  GetMarketPrices(MarketData marketData, PricesFilter pricesFilter = null)
@@ -269,7 +269,7 @@ namespace ExchangeAPI
                         null,
                         fromRecord);
 
-                    result.AddRange(ordersReport.CurrentOrders.Select(ee));
+                    result.AddRange(ordersReport.CurrentOrders.Select(ToOrder));
 
                     // Each page is assumed to hold 1000 records. Paging continues while the report
                     // says more are available.

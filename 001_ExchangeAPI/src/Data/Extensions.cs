@@ -41,7 +41,7 @@ namespace ExchangeAPI.Data
 
         public static Betfair_API_NG.TO.Side ToSide(this BetSide side) => (Betfair_API_NG.TO.Side)side;
 
-        public static StatementReport ToStatemement(this ClearedOrderSummary o) => new StatementReport
+        public static StatementReport ToStatement(this ClearedOrderSummary o) => new StatementReport
         {
             Event = new Event(o.EventId, o.ItemDescription?.EventDesc)
             {
