@@ -167,13 +167,11 @@ namespace ExchangeAPI
                 if (res == null)
                     throw new Exception("No live result");
 
-                var l = new Result(statusConvert(res.inPlayMatchStatus), res.score.home.score, res.score.away.score)
+                return new Result(statusConvert(res.inPlayMatchStatus), res.score.home.score, res.score.away.score)
                 {
                     TimeElapsed = res.timeElapsed,
                     HalfTimeScore = (res.score.home.halfTimeScore + " - " + res.score.away.halfTimeScore)
                 };
-
-                return l;
             }
             catch (Exception e)
             {

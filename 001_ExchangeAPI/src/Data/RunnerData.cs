@@ -386,12 +386,11 @@ namespace ExchangeAPI.Data
                 if (price > Decimal.Zero)
                 {
                     decimal size = sum / price;
-                    var hedgBet = new Order(Id, sum > Decimal.Zero ? BetSide.Lay : BetSide.Back, price, Math.Round(Math.Abs(size), 2), BetPersistenceType.NONE)
+                    return new Order(Id, sum > Decimal.Zero ? BetSide.Lay : BetSide.Back, price, Math.Round(Math.Abs(size), 2), BetPersistenceType.NONE)
                     {
                         // The order carries this runner's ResetCount.
                         ResetCount = this.ResetCount
                     };
-                    return hedgBet;
                 }
             }
             return null;

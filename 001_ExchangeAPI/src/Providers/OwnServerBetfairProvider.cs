@@ -168,18 +168,18 @@ namespace ExchangeAPI.Providers
         {
             // The market id goes into the query string unescaped, so an id holding '&' or '='
             // would change the request the server receives.
-            var request = _client.Execute<List<MarketBook>>(new RestRequest($"marketBook?marketId={marketData.Id}"));
+            var response = _client.Execute<List<MarketBook>>(new RestRequest($"marketBook?marketId={marketData.Id}"));
             // Only the first book in the reply is used; the request asks for one market, so one
             // book is expected. No answer, an error status or no book is reported as an error.
-            var r = request.IsSuccessful ? Newtonsoft.Json.JsonConvert.DeserializeObject<List<MarketBook>>(request.Content)?.FirstOrDefault() : null;
-            if (r == null)
+            var book = response.IsSuccessful ? Newtonsoft.Json.JsonConvert.DeserializeObject<List<MarketBook>>(response.Content)?.FirstOrDefault() : null;
+            if (book == null)
             {
-                ProcessError(ExchangeErrorEnum.OTHER_ERROR, $"No market book for {marketData.Id}: {(int)request.StatusCode} {request.ErrorMessage}");
+                ProcessError(ExchangeErrorEnum.OTHER_ERROR, $"No market book for {marketData.Id}: {(int)response.StatusCode} {response.ErrorMessage}");
                 return;
             }
             // Price filling is delegated to the shared BetfairProvider routine, so the server must
             // answer with Betfair API-NG MarketBook JSON for the prices to map onto the runners.
-            BetfairProvider.GetMarketPrices(marketData, r, null);
+            BetfairProvider.GetMarketPrices(marketData, book, null);
         }
 
         public override void UpdateMarketsStatus(IList<MarketData> markets)

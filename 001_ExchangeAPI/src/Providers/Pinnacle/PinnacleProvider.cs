@@ -110,11 +110,11 @@ namespace ExchangeAPI.Providers.Pinnacle
 
             var response = _client1.Execute(NewRequest(Method.GET, $"bets?betids={betIds}"));
 
-            var placeBetResponse = JsonConvert.DeserializeObject<PinnacleData.GetBetsResponse>(response.Content);
+            var getBetsResponse = JsonConvert.DeserializeObject<PinnacleData.GetBetsResponse>(response.Content);
 
             LazyAnotarLogger.Value.Debug("{@GetBetsResponse}", response.Content);
 
-            placeBetResponse.Bets.Do(b =>
+            getBetsResponse.Bets.Do(b =>
             {
                 // Bets in the reply with no matching order id are ignored.
                 orders.FirstOrDefault(o => o.Id == b.BetId).Do(o =>
@@ -762,14 +762,14 @@ namespace ExchangeAPI.Providers.Pinnacle
 
         public GetInRunningResponse GetInRunning()
         {
-            var getOddsRequest = NewRequest(Method.GET, "inrunning");
+            var getInRunningRequest = NewRequest(Method.GET, "inrunning");
             // With the serializer cleared, this request does not carry the JSON serializer set by
             // NewRequest.
-            getOddsRequest.JsonSerializer = null;
+            getInRunningRequest.JsonSerializer = null;
 
-            var getLeaguesResult = _client1.Execute<GetInRunningResponse>(getOddsRequest);
+            var getInRunningResult = _client1.Execute<GetInRunningResponse>(getInRunningRequest);
 
-            return getLeaguesResult.Data;
+            return getInRunningResult.Data;
         }
 
         // Pinnacle quotes decimal odds to three places, so its ladder moves in steps of 0.001.
