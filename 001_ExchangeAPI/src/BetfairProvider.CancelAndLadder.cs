@@ -25,7 +25,7 @@ namespace ExchangeAPI
                 var executionReport = _bettingClient.updateOrders(marketId, updatePersistenceTypeBets.Select(b => new Betfair_API_NG.TO.UpdateInstruction
                 {
                     BetId = b.Id,
-                    NewpersistenceType = (Betfair_API_NG.TO.PersistenceType)b.NewPersistenceType.Value
+                    NewPersistenceType = (Betfair_API_NG.TO.PersistenceType)b.NewPersistenceType.Value
                 }), null);
 
                 if (executionReport.Status == Betfair_API_NG.TO.ExecutionReportStatus.SUCCESS)

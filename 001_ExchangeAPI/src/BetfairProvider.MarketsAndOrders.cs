@@ -330,21 +330,21 @@ namespace ExchangeAPI
                     // back levels at exactly 1000.
                     if (ignorePriceValidity || (runner.isActiveRunner))
                     {
-                        List<AvailablePricesRange> xdtn1 = null;
+                        List<AvailablePricesRange> offers = null;
                         if (bSP && runner.ex != null && ((runner.ex.availableToLay != null && ebspDataNew.OfferSP.Value != null) ||
                             (runner.ex.availableToBack != null && ebspDataNew.AvailSP.Value != null)))
                         {
                             // Back levels come first, then lay levels. A missing side counts as
                             // empty.
-                            xdtn1 = (runner.ex.availableToBack ?? new List<AvailablePricesRange>()).
+                            offers = (runner.ex.availableToBack ?? new List<AvailablePricesRange>()).
                                 Concat(runner.ex.availableToLay ?? new List<AvailablePricesRange>()).ToList();
                         }
-                        if (xdtn1 != null)
+                        if (offers != null)
                         {
                             if (ebspDataNew.OfferSP.Value != null)
-                                ebspDataNew.OfferSP.Value.AddRange(xdtn1);
+                                ebspDataNew.OfferSP.Value.AddRange(offers);
                             if (ebspDataNew.AvailSP.Value != null)
-                                ebspDataNew.AvailSP.Value.AddRange(xdtn1);
+                                ebspDataNew.AvailSP.Value.AddRange(offers);
                         }
                     }
                     else
@@ -414,19 +414,19 @@ namespace ExchangeAPI
                 // isActiveRunner flag.
                 if (ignorePriceValidity || (runner.status == CRActiveStatus))
                 {
-                    List<AvailablePricesRange> xdt1 = null;
+                    List<AvailablePricesRange> offers = null;
                     if (bSP && runner.ex != null && ((runner.ex.availableToLay != null && ebspData.os1 != null) ||
                         (runner.ex.availableToBack != null && ebspData.ap1 != null)))
                     {
-                        xdt1 = (runner.ex.availableToBack ?? new List<AvailablePricesRange>()).
+                        offers = (runner.ex.availableToBack ?? new List<AvailablePricesRange>()).
                             Concat(runner.ex.availableToLay ?? new List<AvailablePricesRange>()).ToList();
                     }
-                    if (xdt1 != null)
+                    if (offers != null)
                     {
                         if (ebspData.op1 != null)
-                            ebspData.op1.AddRange(xdt1);
+                            ebspData.op1.AddRange(offers);
                         if (ebspData.ap1 != null)
-                            ebspData.ap1.AddRange(xdt1);
+                            ebspData.ap1.AddRange(offers);
                     }
                 }
                 else
@@ -455,7 +455,7 @@ namespace ExchangeAPI
         /// Builds a runner row with one synthetic back price. It is used for markets with nothing
         /// matched and no empty-status runners.
         /// </summary>
-        private RunnerData CreateSyntheticRunnerData(RunnerDescription runner,  List<RunnerDescription> Runners)
+        private RunnerData CreateSyntheticRunnerData(RunnerDescription runner,  List<RunnerDescription> runners)
         {
             var xd = new ThreadLocal<List<double?>>(() => new List<double?>());
             var xd1 = new ThreadLocal<List<double?>>(() => new List<double?>());
@@ -478,13 +478,13 @@ namespace ExchangeAPI
             else
             {
 
-                foreach (var runner2 in Runners)
+                foreach (var otherRunner in runners)
                 {
 
-                    if (runner2.ex != null && (runner2.ex.availableToBack?.Count > 0))
+                    if (otherRunner.ex != null && (otherRunner.ex.availableToBack?.Count > 0))
                     {
 
-                        ebspDataNew1.AvailableToLay.Value.Add((double)runner2.ex.availableToBack[0].price);
+                        ebspDataNew1.AvailableToLay.Value.Add((double)otherRunner.ex.availableToBack[0].price);
                     }
 
                     else
@@ -631,8 +631,8 @@ namespace ExchangeAPI
                 throw new ExchangeException(ErrorCode.InstructionFailure, ExchangeErrorEnum.InstructionFailure, YPBetRef, "No sequence has been entered");
             if (replaceOrders.Cast<dynamic>().Select(r => (string)r.MarketId).Distinct().Count() != 1)
                 throw new ExchangeException(ErrorCode.InstructionFailure, ExchangeErrorEnum.InstructionFailure, YPBetRef, "The collection does distinct more than 1 markets");
-            var replaceOrders1 = replaceOrders.ToList();
-            foreach (var po in replaceOrders1)
+            var orders = replaceOrders.ToList();
+            foreach (var po in orders)
             {
                 // Records the rounded price as OriginalPrice. NewPrice below still sends the
                 // unrounded price.
@@ -645,7 +645,7 @@ namespace ExchangeAPI
                     NewPrice = (double)b.Price
                 }).ToList();
 
-            var orderResults = TimeProcess(replaceOrders1,
+            var orderResults = TimeProcess(orders,
                 () => JsonRpcClient.replaceOrders(marketId: replaceOrders.First().MarketId, instructions: instructions, customerRef: YPBetRef)).Value;
 
 
@@ -658,20 +658,20 @@ namespace ExchangeAPI
             // instruction order. Success marks the order MATCHED and anything else FAILED.
             return orderResults.InstructionReports.Select((ir, j) =>
             {
-                var order = replaceOrders1[j];
+                var order = orders[j];
                 order.Status = ir.Status == Bet.ExecutionReportStatus.SUCCESS ? OrderStatus.MATCHED : OrderStatus.FAILED;
                 order.IsNew = false;
                 order.PlacedDate = DateTime.Now;
                 // Keeps the old bet id when the replacement reports none.
-                order.Id = ir.PlaceInstructionReport.BetId == null ? (string)replaceOrders1[j].Id :
+                order.Id = ir.PlaceInstructionReport.BetId == null ? (string)orders[j].Id :
                                     ir.PlaceInstructionReport.BetId;
-                order.AveragePriceMatched = ir.PlaceInstructionReport.AveragePriceMatched == null ? replaceOrders1[j].Price :
+                order.AveragePriceMatched = ir.PlaceInstructionReport.AveragePriceMatched == null ? orders[j].Price :
                                     (decimal)ir.PlaceInstructionReport.AveragePriceMatched;
                 order.SizeMatched = ir.PlaceInstructionReport.SizeMatched == null ? 0 :
                         (decimal)ir.PlaceInstructionReport.SizeMatched;
                 // Without a reported remaining size, NewSize is taken as still unmatched, and a
                 // null NewSize throws.
-                order.SizeRemaining = ir.PlaceInstructionReport.SizeRemaining == null ? replaceOrders1[j].NewSize :
+                order.SizeRemaining = ir.PlaceInstructionReport.SizeRemaining == null ? orders[j].NewSize :
                                     (decimal)ir.PlaceInstructionReport.SizeRemaining;
                 return order;
             }).ToList();

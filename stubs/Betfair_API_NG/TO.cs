@@ -394,7 +394,6 @@ namespace Betfair_API_NG.TO
     {
         public string BetId { get; set; }
         public PersistenceType NewPersistenceType { get; set; }
-        [JsonIgnore] public PersistenceType NewpersistenceType { get => NewPersistenceType; set => NewPersistenceType = value; }
     }
 
     public class InstructionReport<TInstruction>
