@@ -794,9 +794,9 @@ namespace ExchangeAPI
             else
                 MarketOrders = null;
         }
-        public override bool HasMatchingStationKey(string v)
+        public override bool HasMatchingStationKey(string stationKey)
         {
-            return GetSettings().StationKey == v;
+            return GetSettings().StationKey == stationKey;
         }
         private void GetSettings(Settings defSettings)
         {

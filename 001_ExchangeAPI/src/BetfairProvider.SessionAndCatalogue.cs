@@ -231,7 +231,7 @@ namespace ExchangeAPI
 
     public void ActivateApplicationSubscription(string subscriptionToken)
     {
-      string str = _accountClient.CustomHeaders["X-Application"];
+      string appKeyHeader = _accountClient.CustomHeaders["X-Application"];
       // The X-Application header is taken off for this one call and put back in the finally block,
       // so the client keeps its application key whether activation succeeds or throws.
       _accountClient.CustomHeaders.Remove("X-Application");
@@ -252,7 +252,7 @@ namespace ExchangeAPI
       finally
       {
         // Puts back the header value read before the call, even when activation failed.
-        _accountClient.CustomHeaders["X-Application"] = str;
+        _accountClient.CustomHeaders["X-Application"] = appKeyHeader;
       }
     }
 

@@ -357,17 +357,17 @@ namespace ExchangeAPI.Data
         public decimal TradedVolume(decimal price)
         {
             // The price is scaled to hundredths and rounded, so 2.5 becomes 250.
-            var rpr = (int)Math.Round(price * 100);
+            var priceKey = (int)Math.Round(price * 100);
             decimal r = 0;
             // A null TradedMap yields false here, so the volume is zero.
-            if (TradedMap.Return(tm => tm.ContainsKey(rpr), false))
+            if (TradedMap.Return(tm => tm.ContainsKey(priceKey), false))
             {
-                r = TradedMap[rpr];
-                if (OldTradedMap.ContainsKey(rpr))
+                r = TradedMap[priceKey];
+                if (OldTradedMap.ContainsKey(priceKey))
                 {
                     // The result is the volume traded since the previous fill. For example, 300
                     // now and 120 before gives 180.
-                    r -= OldTradedMap[rpr];
+                    r -= OldTradedMap[priceKey];
                 }
             }
             return r;
