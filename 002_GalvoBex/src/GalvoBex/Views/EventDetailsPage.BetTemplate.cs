@@ -4,7 +4,6 @@ using GalvoBex.ViewModels;
 using Syncfusion.SfNumericTextBox.XForms;
 using Syncfusion.XForms.PopupLayout;
 using GalvoBex.Models;
-using EventDetailsPageViewModel = GalvoBex.ViewModels.NewBetViewModel;
 
 namespace GalvoBex.Views
 {
@@ -20,7 +19,7 @@ namespace GalvoBex.Views
                 // Bindings here have no explicit source, so they resolve against whatever
                 // BindingContext the template instance inherits; that context must expose these
                 // view-model property names.
-                ret.SetBinding(Grid.BackgroundColorProperty, new Binding(nameof(EventDetailsPageViewModel.SideBackgroundColor)));
+                ret.SetBinding(Grid.BackgroundColorProperty, new Binding(nameof(NewBetViewModel.SideBackgroundColor)));
                 ret.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 ret.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 ret.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -59,7 +58,7 @@ namespace GalvoBex.Views
                 priceGrid.Children.Add(priceDec, 0, 0);
 
                 var price = new SfNumericTextBox();
-                price.SetBinding(SfNumericTextBox.ValueProperty, new Binding(nameof(EventDetailsPageViewModel.Price)));
+                price.SetBinding(SfNumericTextBox.ValueProperty, new Binding(nameof(NewBetViewModel.Price)));
                 price.HorizontalOptions = LayoutOptions.Center;
                 price.TextAlignment = TextAlignment.Center;
                 priceGrid.Children.Add(price, 1, 0);
@@ -72,7 +71,7 @@ namespace GalvoBex.Views
                 sizeGrid.Children.Add(priceGrid, 0, 0);
 
                 var size = new SfNumericTextBox { };
-                size.SetBinding(SfNumericTextBox.ValueProperty, new Binding(nameof(EventDetailsPageViewModel.Size)));
+                size.SetBinding(SfNumericTextBox.ValueProperty, new Binding(nameof(NewBetViewModel.Size)));
                 // The stake is pushed to the binding only when the box loses focus, so a
                 // half-typed value is not written while the user is still typing.
                 size.ValueChangeMode = ValueChangeMode.OnLostFocus;
@@ -153,7 +152,7 @@ namespace GalvoBex.Views
                 };
                 // The OK button is enabled only while IsBettingEnabled is true, so the click
                 // handler is not reached when betting is disabled.
-                placeBetButton.SetBinding(VisualElement.IsEnabledProperty, new Binding(nameof(EventDetailsPageViewModel.IsBettingEnabled)));
+                placeBetButton.SetBinding(VisualElement.IsEnabledProperty, new Binding(nameof(NewBetViewModel.IsBettingEnabled)));
                 placeBetButton.Clicked += PlaceBet_Clicked;
                 placeBetButton.TextColor = Color.Magenta;
                 sizes.Children.Add(placeBetButton, 2, 2);
@@ -163,7 +162,7 @@ namespace GalvoBex.Views
                     Color = Color.Blue,
                     HorizontalOptions = LayoutOptions.Center,
                 };
-                busy.SetBinding(ActivityIndicator.IsRunningProperty, new Binding(nameof(EventDetailsPageViewModel.IsBusy)));
+                busy.SetBinding(ActivityIndicator.IsRunningProperty, new Binding(nameof(NewBetViewModel.IsBusy)));
                 // The indicator goes in a fourth row under the buttons, and the span of 3 set next
                 // centres it across all three columns.
                 sizes.Children.Add(busy, 0, 3);
