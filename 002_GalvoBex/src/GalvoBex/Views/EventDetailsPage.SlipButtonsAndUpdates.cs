@@ -375,12 +375,12 @@ namespace GalvoBex.Views
         {
             if (e.NewItems == null)
                 return;
-            var runners = e.NewItems.Cast<GalvoBex.Models.UpdateDetail>();
+            var details = e.NewItems.Cast<GalvoBex.Models.UpdateDetail>();
             // Grid children are added on the main thread because the collection may change off the
             // UI thread.
             Device.BeginInvokeOnMainThread(() =>
             {
-                AddDetails(runners);
+                AddDetails(details);
             });
         }
     }
