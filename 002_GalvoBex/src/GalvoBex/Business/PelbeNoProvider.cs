@@ -143,8 +143,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -177,8 +177,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -211,8 +211,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -238,8 +238,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -258,8 +258,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {

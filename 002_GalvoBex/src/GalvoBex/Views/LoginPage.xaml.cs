@@ -63,8 +63,8 @@ namespace GalvoBex.Views
 				if (pos != -1)
 				{
 					int lpos = ex.Message.LastIndexOf("/");
-					var s = ex.Message.Remove(pos, Math.Max(lpos - pos, 0));
-					await DisplayAlert("Can't login", s, "OK");
+					var withoutAddress = ex.Message.Remove(pos, Math.Max(lpos - pos, 0));
+					await DisplayAlert("Can't login", withoutAddress, "OK");
 				}
 				else
 				{
