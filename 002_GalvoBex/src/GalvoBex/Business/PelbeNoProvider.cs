@@ -292,10 +292,8 @@ namespace GalvoBex.Business
         {
             try
             {
-                var json = await RestBase.AppendPathSegment("client/currentOrders")
+                return await RestBase.AppendPathSegment("client/currentOrders")
                     .WithOAuthBearerToken(Token).SetQueryParam("marketId", marketId).GetJsonAsync<List<Order>>();
-
-                return json;
             }
             catch(FlurlHttpException fle)
             {
@@ -311,10 +309,8 @@ namespace GalvoBex.Business
         {
             try
             {
-                var json = await $"{RestBase}/client/drawOrders".WithOAuthBearerToken(Token)
+                return await $"{RestBase}/client/drawOrders".WithOAuthBearerToken(Token)
                     .SetQueryParam("marketId", marketId).GetJsonAsync<List<DrawMarketPosition>>();
-
-                return json;
             }
             catch (FlurlHttpException fle)
             {
@@ -330,8 +326,7 @@ namespace GalvoBex.Business
 
             try
             {
-                var result = await $"{RestBase}/draw/result".AddQueryParam("marketId", marketId).GetStringAsync();
-                return result;
+                return await $"{RestBase}/draw/result".AddQueryParam("marketId", marketId).GetStringAsync();
             }
             catch (FlurlHttpException fle)
             {
