@@ -86,16 +86,14 @@ namespace GalvoBex
             
             // Remember the navigation page only when it is current, so opening details from
             // details keeps the earlier one for BackToNavigation.
-            if (MainPage as NavPage != null) Navigation = MainPage as Page;
+            if (MainPage as NavPage != null) Navigation = MainPage;
 
             var vm = new ExchangeMarketViewModel(market);
 
             if (fromBets)
                 vm.NavigatedFromBets = true;
             
-            var detailsPage = new EventDetailsPage(vm);
-
-            this.MainPage = (Page)detailsPage;
+            this.MainPage = new EventDetailsPage(vm);
             isOpeningDetails = false;
         }
 
@@ -104,10 +102,9 @@ namespace GalvoBex
 			if (isOpeningDetails) return;
             isOpeningDetails = true;
 			
-			if (MainPage as NavPage != null) Navigation = MainPage as Page;
+			if (MainPage as NavPage != null) Navigation = MainPage;
 
-            var page = new DrawMarketDetailsPage(new DrawMarketViewModel(market));
-			MainPage = (Page)page;
+			MainPage = new DrawMarketDetailsPage(new DrawMarketViewModel(market));
 			isOpeningDetails = false;
         }
 
@@ -116,14 +113,13 @@ namespace GalvoBex
             if (isOpeningDetails) return;
             isOpeningDetails = true;
 
-            if (MainPage as NavPage != null) Navigation = MainPage as Page;
+            if (MainPage as NavPage != null) Navigation = MainPage;
 
             // Ids are matched as strings; with no match, MainPage stays unchanged.
             var market = VM.Menu.DrawMarkets.Where(d => d.Id.ToString() == marketId).FirstOrDefault();
             if (market != null)
             {
-                var page = new DrawMarketDetailsPage(new DrawMarketViewModel(market));
-                MainPage = (Page)page;
+                MainPage = new DrawMarketDetailsPage(new DrawMarketViewModel(market));
             }
             isOpeningDetails = false;
         }
@@ -137,7 +133,7 @@ namespace GalvoBex
             else
                 Navigation = MainPage;
             
-            this.MainPage = (Page)page;
+            this.MainPage = page;
         }
 
         public void BackToNavigation(bool ToRoot = false)
