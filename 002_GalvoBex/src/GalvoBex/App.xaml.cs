@@ -65,17 +65,11 @@ namespace GalvoBex
 
         public void SetLoggedIn()
         {
-            var sw = Stopwatch.StartNew();
             VM = new NavigationViewModel();
-            sw.Stop();
-            var sw1 = Stopwatch.StartNew();
             // Subscribing runs in the background so the navigation page is shown without waiting
             // for Redis.
             Task.Run(() => Redis.SubscribeToString("logout", ForceLogout));
-            sw1.Stop();
-            var sw2 = Stopwatch.StartNew();
             this.MainPage = new NavPage(VM);
-            sw2.Stop();
         }
 
         public void ShowMarketDetails(Market market, string title, bool fromBets = false)

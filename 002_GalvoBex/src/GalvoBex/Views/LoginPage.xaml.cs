@@ -44,12 +44,10 @@ namespace GalvoBex.Views
 				if (!PelbeNoProvider.IsLoggedIn)
 				{
 					Busy.IsRunning = true;
-					var sw = System.Diagnostics.Stopwatch.StartNew();
 					await System.Threading.Tasks.Task.Run(async () =>
 					{
 						await PelbeNoProvider.Login(LoginEntry.Text,PasswordEntry.Text);
 					});
-					sw.Stop();
 				}
 				else
 				{
@@ -91,9 +89,7 @@ namespace GalvoBex.Views
 					App.Settings.Password = string.Empty;
 				}
 
-				var sw = System.Diagnostics.Stopwatch.StartNew();
 				((App) Application.Current).SetLoggedIn();
-				sw.Stop();
 			}
 		}
 
