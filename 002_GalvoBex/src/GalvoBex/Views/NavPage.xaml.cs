@@ -301,11 +301,11 @@ namespace GalvoBex.Views
 
         private async void Update_Clicked(object sender, System.EventArgs e)
         {
-            string LINK = CacheForRedis.RedisSettingsClient.GetUpdateLink();
+            string link = CacheForRedis.RedisSettingsClient.GetUpdateLink();
 
-            if (!string.IsNullOrWhiteSpace(LINK))
+            if (!string.IsNullOrWhiteSpace(link))
             {
-                await Launcher.TryOpenAsync(LINK);
+                await Launcher.TryOpenAsync(link);
             }
 
             UpdateInfo.IsOpen = false;
@@ -325,8 +325,7 @@ namespace GalvoBex.Views
             // unsupported version.
             if (vm.IsUpdateRequired)
             {
-                var closer = DependencyService.Get<ICloseApp>();
-                closer.Close();
+                DependencyService.Get<ICloseApp>().Close();
             }
         }
         private void CheckAppUpdates()
@@ -336,19 +335,19 @@ namespace GalvoBex.Views
             latest = CacheForRedis.RedisSettingsClient.Get("GalvoBex_last_version");
             minimum = CacheForRedis.RedisSettingsClient.Get("GalvoBex_minimum_version");
 
-            string receive = DependencyService.Get<IVersionInfo>().Version;
+            string version = DependencyService.Get<IVersionInfo>().Version;
 
             // A latest version of zero or less means no usable setting, so the whole check is
             // skipped, including the minimum-version test.
             if (latest <= 0)
                 return;
 
-            if (receive.Contains(" "))
-                receive = receive.Substring(0, receive.IndexOf(" "));
+            if (version.Contains(" "))
+                version = version.Substring(0, version.IndexOf(" "));
 
             // The major and minor parts give major + minor / 100, the form the settings are stored
             // in (1.10 is 110, 1.9 is 109), so "1.10" is above "1.9"; further parts are ignored.
-            var parts = receive.Split('.');
+            var parts = version.Split('.');
             current = int.Parse(parts[0]) + (parts.Length > 1 ? int.Parse(parts[1]) : 0) / 100.0;
 
             // Versions compare as doubles in that form. The popup opens when the
@@ -356,8 +355,7 @@ namespace GalvoBex.Views
             // app depends on the view model's IsUpdateRequired.
             if (current < minimum || current < latest)
             {
-                var viewModel = new VersionViewModel(current, minimum, latest);
-                UpdateInfo.BindingContext = viewModel;
+                UpdateInfo.BindingContext = new VersionViewModel(current, minimum, latest);
                 UpdateInfo.Show();
             }
         }
