@@ -89,9 +89,9 @@ namespace GalvoBex.Models
         {
             // Every public settable property is copied through its setter, so Price truncation and
             // change notifications apply. Property order follows reflection.
-            var pros = typeof(PriceSize).GetProperties();
+            var properties = typeof(PriceSize).GetProperties();
 
-            foreach (var pi in pros)
+            foreach (var pi in properties)
             {
                 //readonly properties are excluded with the next if
                 if (pi.CanWrite)

@@ -106,10 +106,10 @@ namespace GalvoBex.Models
             }
         }
 
-        Nullable<bool> issSelected;
+        Nullable<bool> isSelected;
         [Obfuscation(Exclude = true)]
-        public Nullable<bool> IsSelected { get { return issSelected; }
-            set { if (!IsSelected.Equals(value)) { issSelected = value; OnPropertyChanged("IsCheckBoxVisible"); OnPropertyChanged(); } } }
+        public Nullable<bool> IsSelected { get { return isSelected; }
+            set { if (!IsSelected.Equals(value)) { isSelected = value; OnPropertyChanged("IsCheckBoxVisible"); OnPropertyChanged(); } } }
         [Obfuscation(Exclude = true)]
         public bool IsCheckBoxVisible { get {return (IsSelected.HasValue && Status != RunnerStatus.REMOVED); } }
         private int profitLossLimit;
