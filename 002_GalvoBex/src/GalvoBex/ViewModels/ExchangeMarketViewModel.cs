@@ -400,7 +400,7 @@ namespace GalvoBex.ViewModels
         void ShowFancyMarkets()
         {
             // Fancy markets are shown only for the "Match Odds" market of event type "4".
-            ShowFancy = Market.Event.TypeId == "4" && Market.Name == "Match Odds";
+            ShowFancy = Market.Event.TypeId == EventType.Cricket && Market.Name == "Match Odds";
             if (ShowFancy)
             {
                 _fancyChannel = "Fancy " + Market.Id;
@@ -847,7 +847,7 @@ namespace GalvoBex.ViewModels
             }
 
             IsBusy = true;
-            if (Market.Name != "To Win the Toss" && Market.Event.TypeId == "4")
+            if (Market.Name != "To Win the Toss" && Market.Event.TypeId == EventType.Cricket)
             {
                 await Task.Delay(RedisSettingsClient.GetCricketFancyBetDelay() * 1000);
             }
@@ -907,7 +907,7 @@ namespace GalvoBex.ViewModels
 
         void CheckBetDelay()
         {
-            if (Market.Event.TypeId == "1")
+            if (Market.Event.TypeId == EventType.Soccer)
             {
                 // The history only grows for football markets, so OldMarketStatus stays null for
                 // every other sport.

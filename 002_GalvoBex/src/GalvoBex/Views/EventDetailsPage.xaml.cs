@@ -321,7 +321,7 @@ namespace GalvoBex.Views
 
             if (e.PropertyName == nameof(VM.Countdown))
             {
-                if (VM.Market.Event.TypeId == "4" && VM.Market.Name == "Match Odds")
+                if (VM.Market.Event.TypeId == EventType.Cricket && VM.Market.Name == "Match Odds")
                 {
                     // The fancy grid is shown once the event starts in less than 15 minutes. That
                     // includes events that have already started, because the difference is then
