@@ -631,9 +631,9 @@ namespace GalvoBex.ViewModels
         private void FillBook(MarketBook book)
         {
             // The cast truncates the matched amount to a whole number. It is set first, so
-            // getCombinedMarketStatus compares against this book's total.
+            // GetCombinedMarketStatus compares against this book's total.
             TotalMatched = (int)book.MarketDefinition.TotalMatched;
-            Status = getCombinedMarketStatus(book);
+            Status = GetCombinedMarketStatus(book);
             IsInPlay = book.MarketDefinition.IsInplay;
             NWinners = book.MarketDefinition.NWinners;
 
@@ -659,20 +659,20 @@ namespace GalvoBex.ViewModels
             UpdateDutchOdds();
         }
 
-        private MarketStatus getCombinedMarketStatus(MarketBook book)
+        private MarketStatus GetCombinedMarketStatus(MarketBook book)
         {
             if (book.MarketDefinition.Status == MarketStatus.Open)
             {
                 // This indexer throws if the sport type has no entry in SportLimitations. The
                 // exception propagates out of FillBook.
-                var o = PelbeNoProvider.SportLimitations[Market.Event.TypeId];
-                if (o.MaxBetfairMatched > TotalMatched)
+                var limitation = PelbeNoProvider.SportLimitations[Market.Event.TypeId];
+                if (limitation.MaxBetfairMatched > TotalMatched)
                 {
                     // An open market is shown as Inactive while its matched volume is below the
                     // sport's minimum, or while it is pre-play and starts more than five minutes
                     // from now. Both checks apply only while the volume is still under the sport's
                     // maximum. At or above that maximum, the feed status is passed through.
-                    if (o.MinBetfairMatched > TotalMatched || (!book.MarketDefinition.IsInplay && Market.Event.StartTime > DateTime.Now.AddMinutes(5)))
+                    if (limitation.MinBetfairMatched > TotalMatched || (!book.MarketDefinition.IsInplay && Market.Event.StartTime > DateTime.Now.AddMinutes(5)))
                     {
                         return MarketStatus.Inactive;
                     }
@@ -812,17 +812,17 @@ namespace GalvoBex.ViewModels
                 }
             }
 
-            bool betres = false;
+            bool isPlaced = false;
             try
             {
-                betres = await PelbeNoProvider.PlaceOrderAsync(order);
+                isPlaced = await PelbeNoProvider.PlaceOrderAsync(order);
             }
             catch (Exception ex)
             {
                 await Application.Current.MainPage.DisplayAlert("Bet isn't placed", ex.Message, "OK");
             }
 
-            if (betres)
+            if (isPlaced)
             {
                 await UpdateCurrentBets();
 
@@ -831,7 +831,7 @@ namespace GalvoBex.ViewModels
 
             }
             Device.BeginInvokeOnMainThread(() => IsBusy = false);
-            return betres;
+            return isPlaced;
         }
 
         public async Task<bool> PlaceFancyBet(FancyOrder order)
@@ -852,10 +852,10 @@ namespace GalvoBex.ViewModels
                 await Task.Delay(RedisSettingsClient.GetCricketFancyBetDelay() * 1000);
             }
 
-            bool Betres = false;
+            bool isPlaced = false;
             try
             {
-                Betres = await PelbeNoProvider.PlaceFancyOrderAsync(order);
+                isPlaced = await PelbeNoProvider.PlaceFancyOrderAsync(order);
             }
             catch (Exception ex)
             {
@@ -863,14 +863,14 @@ namespace GalvoBex.ViewModels
             }
             
 
-            if (Betres)
+            if (isPlaced)
             {
                 await UpdateCurrentFancyBets();
                 OnPropertyChanged(nameof(CurrentFancyBets));
 
             }
             IsBusy = false;
-            return Betres;
+            return isPlaced;
         }
 
         public async Task<bool> PlaceDutchBet(OrderSide side, decimal price, decimal size)
@@ -886,8 +886,8 @@ namespace GalvoBex.ViewModels
             SelectedRunners = Runners.FindAll(r => r.IsSelected == true);
             order.Selections = SelectedRunners.Select(r => new DutchSelection { Id = r.Id, Name = r.Name }).ToList();
 
-            bool Betres = await PelbeNoProvider.PlaceDutchOrderAsync(order);
-            if (Betres)
+            bool isPlaced = await PelbeNoProvider.PlaceDutchOrderAsync(order);
+            if (isPlaced)
             {
                 IsFancyBetsTabSelected = false;
                 await UpdateCurrentBets();
@@ -897,7 +897,7 @@ namespace GalvoBex.ViewModels
 
             }
 
-            return Betres;
+            return isPlaced;
         }
 
         public void Close()
