@@ -207,13 +207,13 @@ namespace GalvoBex.Views
                 // The positions key is "<market id>-<runner id>", for example "M1-R7".
                 // RunPositions_Tapped builds the same key to fetch the book, so both places must
                 // stay in step.
-                var Id = VM.Market.Id + "-" + runner.Id;
-                var pPositions = from p in RunnerPositionsCache where p.RunnerId == Id select p;
+                var positionsKey = VM.Market.Id + "-" + runner.Id;
+                var positions = from p in RunnerPositionsCache where p.RunnerId == positionsKey select p;
 
                 // The run-positions icon is shown only when the cache holds a non-empty position
                 // list for this runner. The tap handler is attached only then too, so an icon that
                 // stays hidden never has a recognizer.
-                if(pPositions.Any() && pPositions.First().RunPositions.Count != 0)
+                if(positions.Any() && positions.First().RunPositions.Count != 0)
                 {
                     detailsButton.IsVisible = true;
 
@@ -495,18 +495,18 @@ namespace GalvoBex.Views
             if (FancyBackTapIsBusy) return;
             FancyBackTapIsBusy = true;
 
-            var FancyMarket = (sender as View).BindingContext as FancyMarket;
+            var fancy = (sender as View).BindingContext as FancyMarket;
             // A view not bound to a FancyMarket ends the tap here.
-            if (FancyMarket == null) { return; }
+            if (fancy == null) { return; }
 
             // The over panel opens a lay-side slip priced at the market's BackPrice.
             var vm = new NewBetViewModel
             {
-                Name = FancyMarket.Name,
-                Price = FancyMarket.BackPrice,
+                Name = fancy.Name,
+                Price = fancy.BackPrice,
                 Size = 0,
                 Side = OrderSide.Lay,
-                Fancy = FancyMarket
+                Fancy = fancy
             };
 
             NewFancyBet.BindingContext = vm;
@@ -520,21 +520,21 @@ namespace GalvoBex.Views
             if (FancyLayTapIsBusy) return;
             FancyLayTapIsBusy = true;
 
-            var fancyPlay = (sender as View).BindingContext as FancyMarket;
-            if (fancyPlay == null) { return; }
+            var fancy = (sender as View).BindingContext as FancyMarket;
+            if (fancy == null) { return; }
 
             // The under panel opens a back-side slip priced at the market's LayPrice.
             var vm = new NewBetViewModel
             {
-                Name = fancyPlay.Name,
-                Price = fancyPlay.LayPrice,
+                Name = fancy.Name,
+                Price = fancy.LayPrice,
                 Size = 0,
                 Side = OrderSide.Back,
-                Fancy = fancyPlay
+                Fancy = fancy
             };
 
             // Side is Back here, so this picks LayPrice again, the same value the initializer set.
-            vm.Price = (vm.Side == OrderSide.Lay) ? fancyPlay.BackPrice : fancyPlay.LayPrice;
+            vm.Price = (vm.Side == OrderSide.Lay) ? fancy.BackPrice : fancy.LayPrice;
 
             NewFancyBet.BindingContext = vm;
             NewFancyBet.Show(false);
