@@ -253,18 +253,18 @@ namespace GalvoBex.Views
 
             // The tapped view's BindingContext must be a Runner. Anything else ends the tap
             // without a slip.
-            var result = (sender as View).BindingContext as Runner;
-            if (result == null) { BackTapIsBusy = false; return; }
+            var runner = (sender as View).BindingContext as Runner;
+            if (runner == null) { BackTapIsBusy = false; return; }
             // A runner with no back prices has nothing to pre-fill, so no slip is shown.
-            if (result.BackPrices.Length == 0) { BackTapIsBusy = false; return; }
+            if (runner.BackPrices.Length == 0) { BackTapIsBusy = false; return; }
 
             var val = new NewBetViewModel
             {
-                Name = result.Name,
-                Price = result.BackPrices[0].Price,  // takes best price
+                Name = runner.Name,
+                Price = runner.BackPrices[0].Price,  // takes best price
                 Size = 0,
                 Side = OrderSide.Back,
-                Runner = result
+                Runner = runner
             };
             NewBet.BindingContext = val;
             NewBet.Show(false);
@@ -278,18 +278,18 @@ namespace GalvoBex.Views
             if (LayTapIsBusy) return;
             LayTapIsBusy = true;
 
-            var result = (sender as View).BindingContext as Runner;
-            if (result == null) { LayTapIsBusy = false; return; }
+            var runner = (sender as View).BindingContext as Runner;
+            if (runner == null) { LayTapIsBusy = false; return; }
 
-            if (result.LayPrices.Length == 0) { LayTapIsBusy = false; return; }
+            if (runner.LayPrices.Length == 0) { LayTapIsBusy = false; return; }
 
             var val = new NewBetViewModel
             {
-                Name = result.Name,
-                Price = result.LayPrices[0].Price,  // takes best price
+                Name = runner.Name,
+                Price = runner.LayPrices[0].Price,  // takes best price
                 Size = 0,
                 Side = OrderSide.Lay,
-                Runner = result
+                Runner = runner
             };
 
             NewBet.BindingContext = val;

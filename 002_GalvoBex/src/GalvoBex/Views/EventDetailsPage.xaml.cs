@@ -464,7 +464,7 @@ namespace GalvoBex.Views
             };
             DutchRunnerGrid.Children.Add(frame);
 
-            var obj = VM.DutchRunner;
+            var dutchRunner = VM.DutchRunner;
             Grid pricesGrid = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitionCollection
@@ -497,12 +497,12 @@ namespace GalvoBex.Views
             {
                 Padding = 0,
                 BackgroundColor = Color.FromHex("#77BBEF"),
-                BindingContext = obj
+                BindingContext = dutchRunner
             };
             Grid.SetRowSpan(backLayout, 2);
             // The initial Text is filled directly, and the binding on BackPrices[0].Price then
             // keeps it in step with the dutch runner.
-            var back = new Label { BindingContext = obj, Text = obj.BackPrices[0]?.Price.ToString(CultureInfo.InvariantCulture) };
+            var back = new Label { BindingContext = dutchRunner, Text = dutchRunner.BackPrices[0]?.Price.ToString(CultureInfo.InvariantCulture) };
             back.SetBinding(Label.TextProperty, "BackPrices[0].Price");
             back.FontSize = 20;
             back.FontAttributes = FontAttributes.Bold;
@@ -519,12 +519,12 @@ namespace GalvoBex.Views
             {
                 Padding = 0,
                 BackgroundColor = Color.FromHex("#FAA9BA"),
-                BindingContext = obj
+                BindingContext = dutchRunner
             };
             Grid.SetRowSpan(layLayout, 2);
             // The lay label follows the same pattern as back: an initial value, then a live
             // binding to LayPrices[0].Price.
-            var lay = new Label { BindingContext = obj, Text = obj.LayPrices[0]?.Price.ToString(CultureInfo.InvariantCulture) };
+            var lay = new Label { BindingContext = dutchRunner, Text = dutchRunner.LayPrices[0]?.Price.ToString(CultureInfo.InvariantCulture) };
             lay.SetBinding(Label.TextProperty, "LayPrices[0].Price");
             lay.FontSize = 20;
             lay.FontAttributes = FontAttributes.Bold;
