@@ -9,11 +9,8 @@ namespace CacheForRedis
 {
     public abstract class RedisSettingsClient
     {
-	    static private readonly Lazy<ConnectionMultiplexer> LazyConnection = new Lazy<ConnectionMultiplexer>(() => {
-										  var connectionMultiplexer = ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,ssl=True"},defaultDatabase=2,abortConnect=False");
-
-									      return connectionMultiplexer;
-									  });
+	    static private readonly Lazy<ConnectionMultiplexer> LazyConnection = new Lazy<ConnectionMultiplexer>(() =>
+										  ConnectionMultiplexer.Connect($"{Environment.GetEnvironmentVariable("GALVOBEX_REDIS") ?? "cache.redis.example:6380,ssl=True"},defaultDatabase=2,abortConnect=False"));
 
         private static ConnectionMultiplexer Connection => LazyConnection.Value;
 
@@ -49,8 +46,7 @@ namespace CacheForRedis
 
                 value = SettingsCache.StringGet(key);
                 if (value.IsNull) return 0;
-                double result = JsonConvert.DeserializeObject<double>(value);
-                return result/100;
+                return JsonConvert.DeserializeObject<double>(value) / 100;
             }
             catch (RedisConnectionException)
             {
