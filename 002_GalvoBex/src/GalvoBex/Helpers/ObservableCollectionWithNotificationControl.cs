@@ -40,8 +40,8 @@ namespace GalvoBex.Helpers
         {
         }
 
-        public ObservableCollectionWithNotificationControl(IEnumerable<T> observableCollection)
-            : base(observableCollection)
+        public ObservableCollectionWithNotificationControl(IEnumerable<T> collection)
+            : base(collection)
         {
         }
 
