@@ -335,15 +335,15 @@ namespace GalvoBex.Views
         }
         /// <summary>
         /// Draws each match event as an image on one of two timeline grids. Minutes 1 to 45 go to
-        /// Grid1 and later minutes to Grid2, with later minutes shifted back by 45. Example: minute
-        /// 60 lands on Grid2 and becomes 15, then column 14.
+        /// FirstHalfGrid and later minutes to SecondHalfGrid, with later minutes shifted back by
+        /// 45. Example: minute 60 lands on SecondHalfGrid and becomes 15, then column 14.
         /// </summary>
         private void AddDetails(IEnumerable<UpdateDetail> updateDetails)
         {
             foreach (var update in updateDetails)
             {
                 var time = update.Time;
-                var grid = time < 46 ? Grid1 : Grid2;
+                var grid = time < 46 ? FirstHalfGrid : SecondHalfGrid;
                 
                 var image = new Image
                 {
