@@ -143,8 +143,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -177,8 +177,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -211,8 +211,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -238,8 +238,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -258,8 +258,8 @@ namespace GalvoBex.Business
                 if (httpIndex != -1)
                 {
                     var lastIndex = message.LastIndexOf("/");
-                    var regex = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
-                    await Application.Current.MainPage.DisplayAlert("Error", regex, "OK");
+                    var withoutAddress = message.Remove(httpIndex, Math.Max(lastIndex - httpIndex, 0));
+                    await Application.Current.MainPage.DisplayAlert("Error", withoutAddress, "OK");
                 }
                 else
                 {
@@ -292,10 +292,8 @@ namespace GalvoBex.Business
         {
             try
             {
-                var json = await RestBase.AppendPathSegment("client/currentOrders")
+                return await RestBase.AppendPathSegment("client/currentOrders")
                     .WithOAuthBearerToken(Token).SetQueryParam("marketId", marketId).GetJsonAsync<List<Order>>();
-
-                return json;
             }
             catch(FlurlHttpException fle)
             {
@@ -311,10 +309,8 @@ namespace GalvoBex.Business
         {
             try
             {
-                var json = await $"{RestBase}/client/drawOrders".WithOAuthBearerToken(Token)
+                return await $"{RestBase}/client/drawOrders".WithOAuthBearerToken(Token)
                     .SetQueryParam("marketId", marketId).GetJsonAsync<List<DrawMarketPosition>>();
-
-                return json;
             }
             catch (FlurlHttpException fle)
             {
@@ -330,8 +326,7 @@ namespace GalvoBex.Business
 
             try
             {
-                var result = await $"{RestBase}/draw/result".AddQueryParam("marketId", marketId).GetStringAsync();
-                return result;
+                return await $"{RestBase}/draw/result".AddQueryParam("marketId", marketId).GetStringAsync();
             }
             catch (FlurlHttpException fle)
             {
