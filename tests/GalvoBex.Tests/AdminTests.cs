@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GalvoBex.Tests
 {
-    // Issue 9: Administration (AdminTabbedPage) opened from NavPage: the ledger, the current bets, the password change.
+    // Administration (AdminTabbedPage) opened from NavPage: the ledger, the current bets, the password change.
     [Collection("Backend")]
     public class AdminTests
     {

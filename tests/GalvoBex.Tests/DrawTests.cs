@@ -7,7 +7,7 @@ using Xunit;
 
 namespace GalvoBex.Tests
 {
-    // Issue 8: draw markets (BARI DRAW) on DrawMarketDetailsPage. Bets are carol's, so alice's funds stay as others expect.
+    // Draw markets (BARI DRAW) on DrawMarketDetailsPage. Bets are carol's, so alice's funds stay as others expect.
     [Collection("Backend")]
     public class DrawTests
     {

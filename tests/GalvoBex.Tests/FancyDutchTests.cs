@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GalvoBex.Tests
 {
-    // Issue 7: fancy bets and their book, dutch bets, and the pictures the market page draws.
+    // Fancy bets and their book, dutch bets, and the pictures the market page draws.
     [Collection("Backend")]
     public class FancyDutchTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GalvoBex.Tests
 {
-    // Issue 4: the app started in the console host as MainActivity starts it, against the backend stand-in and Redis.
+    // The app started in the console host as MainActivity starts it, against the backend stand-in and Redis.
     [Collection("Backend")]
     public class HostTests
     {

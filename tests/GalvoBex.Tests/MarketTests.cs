@@ -13,7 +13,7 @@ using Xunit;
 
 namespace GalvoBex.Tests
 {
-    // Issue 6: the market page (EventDetailsPage) opened from NavPage, fed by the backend stand-in through Redis.
+    // The market page (EventDetailsPage) opened from NavPage, fed by the backend stand-in through Redis.
     [Collection("Backend")]
     public class MarketTests
     {

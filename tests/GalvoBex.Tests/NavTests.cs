@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GalvoBex.Tests
 {
-    // Issue 5: browsing from NavPage in the console host against the backend stand-in and Redis.
+    // Browsing from NavPage in the console host against the backend stand-in and Redis.
     [Collection("Backend")]
     public class NavTests
     {

@@ -3,7 +3,6 @@ using GalvoBex.Models;
 using GalvoBex.ViewModels;
 using GalvoBex.Views;
 using System;
-using System.Diagnostics;
 using System.Linq;
 using GalvoBex.AppSettings;
 using Syncfusion.Licensing;
