@@ -1,4 +1,4 @@
-// Stands in for the Android head (003_GalvoBexDroid/src/MainActivity.cs: Forms.Init, then LoadApplication(new App()))
+// Stands in for the Android head (GalvoBexDroid/src/MainActivity.cs: Forms.Init, then LoadApplication(new App()))
 // and for Xamarin.Forms' Android renderer: pages appear and disappear as App.MainPage changes, the screen is printed
 // as numbered elements, and commands do what a person's touches and the hardware back button do.
 using System;
