@@ -197,7 +197,7 @@ namespace ExchangeAPI
                   OrderByTime = filter.OrderByTime.NullIfFalse(),
                   SortPriceAscending = filter.SortPriceAscending == null ? null : (OrderPriceByEnum?)(filter.SortPriceAscending.Value ? OrderPriceByEnum.Ascending : OrderPriceByEnum.Descending)
               })
-                  ).SelectOrDefault(o => o.Where(s => eventType == null || eventType.id != 4339 || (s.priceLadderDescription != null && s.priceLadderDescription.type != "CLASSIC")).
+                  ).SelectOrDefault(o => o.Where(s => eventType == null || eventType.id != EventType.Greyhounds.id || (s.priceLadderDescription != null && s.priceLadderDescription.type != "CLASSIC")).
                     Select(m =>
                     {
                         var market =
@@ -253,8 +253,8 @@ namespace ExchangeAPI
                             status: null,
                             totalAvailable: null,
                             version: null);
-                        // The each-way divisor is copied only for event type id 4339.
-                        if (m.eventType.id == 4339)
+                        // The each-way divisor is copied only for greyhound racing.
+                        if (m.eventType.id == EventType.Greyhounds.id)
                             market.EachWayDivisor = m.description.eachWayDivisor;
                         if (addExtraRunnerData != null) addExtraRunnerData(market);
                         return market;
